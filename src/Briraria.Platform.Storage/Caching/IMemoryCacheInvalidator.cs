@@ -1,0 +1,12 @@
+using Briraria.Configuration;
+using Briraria.Platform.Storage.EntityFrameworkCore.Caching;
+using System.Threading.Tasks;
+using Briraria.Platform.Storage.Middleware;
+
+namespace Briraria.Platform.Storage.Caching;
+
+public interface IMemoryCacheInvalidator<out T> where T : IDbContext
+{
+    void CheckForUpdates(MutationContext context);
+    Task InvalidateAsync();
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
+
+public interface IDatabaseInitializer
+{
+	void Seed(DbContext context);
+}

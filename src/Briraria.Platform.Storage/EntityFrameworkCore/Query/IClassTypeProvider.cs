@@ -1,0 +1,8 @@
+using System;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Query;
+
+public interface IClassTypeProvider
+{
+    Type GetClassType(Type interfaceType);
+}

@@ -1,0 +1,7 @@
+namespace Briraria.Platform.Storage.Exceptions
+{
+    public class ExceptionConstants
+    {
+        public const string CodeKey = "Code";
+    }
+}

@@ -1,0 +1,6 @@
+namespace Briraria.Platform.Storage.Exceptions;
+
+public interface IClientException
+{
+    string Message { get; }
+}

@@ -1,0 +1,267 @@
+using Briraria.Platform.Storage.Predicates;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
+{
+    internal class FilterByEntityVisitor : ExpressionVisitor
+    {
+        private readonly IReadOnlyDictionary<Type, LambdaExpression> _sections;
+        private readonly LambdaExpression _filter;
+        private bool _skipQueryRoot;
+        private bool _wasFilterAdded;
+        private class FoundMemberState
+        {
+            public bool FilterTypeWasFoundInMember { get; private set; }
+            public bool SectionTypeWasFoundInMember { get; private set; }
+            public bool FilterTypeCollectionWasFoundInMember { get; private set; }
+            public bool SectionTypeCollectionWasFoundInMember { get; private set; }
+            public Expression? FoundedFilteredEntity { get; private set; }
+            public Expression? FoundedFilteredEntityCollection { get; private set; }
+            public List<(Type SectionType, Expression SectionEntity)> FoundedSectionEntityCollection { get; private set; } = [];
+            public (Type SectionType, Expression SectionEntity) FoundedSectionEntity { get; private set; }
+
+            public void FilterTypeFoundInMember(Expression foundedFilteredEntity)
+            {
+                FilterTypeWasFoundInMember = true;
+                FoundedFilteredEntity = foundedFilteredEntity;
+            }
+
+            public void SectionTypeFoundInMember(Type sectionType, Expression foundedSectionEntity)
+            {
+                SectionTypeWasFoundInMember = true;
+                FoundedSectionEntity = (sectionType, foundedSectionEntity);
+            }
+
+            public void FilterTypeCollectionFoundInMember(Expression foundedFilteredEntityCollection)
+            {
+                FilterTypeCollectionWasFoundInMember = true;
+                FoundedFilteredEntityCollection = foundedFilteredEntityCollection;
+            }
+
+            public void SectionTypeCollectionFoundInMember(Type sectionType, Expression foundedSectionEntity)
+            {
+                SectionTypeCollectionWasFoundInMember = true;
+                FoundedSectionEntityCollection.Add((sectionType, foundedSectionEntity));
+            }
+        }
+
+        private bool _needSearchMemberByFilterType;
+        private Stack<FoundMemberState> _foundMemberState = new();
+        private bool _needReplaceMember;
+        private Expression? _sourceMemberToReplace;
+        private Expression? _targetMemberToReplace;
+
+        internal FilterByEntityVisitor(IFilterPredicate predicate)
+        {
+            _filter = predicate.Filter;
+            _sections = predicate.Sections;
+            _skipQueryRoot = predicate.SkipQueryRoot;
+        }
+        protected override Expression VisitExtension(Expression node)
+        {
+            if (_skipQueryRoot || _wasFilterAdded)
+            {
+                return base.VisitExtension(node);
+            }
+
+            if (node.Type.IsGenericType && node.Type.GetGenericTypeDefinition() == typeof(IQueryable<>))
+            {
+                Type genericArgType = node.Type.GetGenericArguments()[0];
+                if (genericArgType.IsAssignableTo(_filter.Parameters[0].Type))
+                {
+                    return AddFilterToQueryableExpression(node, _filter);
+                }
+
+                Type? foundedSectionType = _sections.Keys.FirstOrDefault(key => genericArgType.IsAssignableTo(key));
+                if (foundedSectionType != null)
+                {
+                    var foundedSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[foundedSectionType].Body), _sections[foundedSectionType].Parameters[0]);
+                    return AddFilterToQueryableExpression(node, foundedSectionPredicate);
+                }
+            }
+
+            return base.VisitExtension(node);
+        }
+
+
+
+        protected override Expression VisitMethodCall(MethodCallExpression node)
+        {
+            List<Expression> arguments = new();
+            Expression? @object = node.Object;
+            if (node.Type == typeof(bool))
+            {
+                _wasFilterAdded = false;
+            }
+
+            if (@object != null)
+            {
+                @object = Visit(@object);
+            }
+
+            foreach (Expression argument in node.Arguments.Reverse())
+            {
+                arguments.Add(Visit(argument));
+            }
+
+            arguments.Reverse();
+            return System.Linq.Expressions.Expression.Call(@object, node.Method, arguments);
+        }
+
+        protected override Expression VisitLambda<T>(Expression<T> node)
+        {
+            LambdaExpression exp;
+            FoundMemberState foundMemberState;
+
+            if (node.Body.Type == typeof(bool))
+            {
+                ParameterExpression? filterParameterOfLambda = node.Parameters.FirstOrDefault(p => p.Type.IsAssignableTo(_filter.Parameters[0].Type));
+                if (filterParameterOfLambda != null)
+                {
+                    var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], filterParameterOfLambda);
+
+                    _wasFilterAdded = true;
+                    return System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                }
+
+                ParameterExpression? sectionParameterOfLambda = node.Parameters.FirstOrDefault(p => _sections.Keys.Any(k => p.Type.IsAssignableTo(k)));
+                if (sectionParameterOfLambda != null)
+                {
+                    var sectionExpression = _sections.FirstOrDefault(x => sectionParameterOfLambda.Type.IsAssignableTo(x.Key)).Value;
+                    var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], sectionExpression.Body);
+                    replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(replacedForCurrentParameterFilter, sectionExpression.Parameters[0], sectionParameterOfLambda);
+
+                    _wasFilterAdded = true;
+                    return System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                }
+            }
+
+            (exp, foundMemberState) = SearchFilterTypeInLambda(node);
+
+            if (_wasFilterAdded)
+            {
+                return exp;
+            }
+
+
+
+            if (node.Body.Type == typeof(bool))
+            {
+                if (foundMemberState.FilterTypeWasFoundInMember)
+                {
+                    var replacedExp = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundMemberState.FoundedFilteredEntity!);
+                    exp = System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(exp.Body, replacedExp), exp.Parameters);
+
+                    _wasFilterAdded = true;
+                }
+
+                if (foundMemberState.SectionTypeWasFoundInMember)
+                {
+                    var sectionData = foundMemberState.FoundedSectionEntity;
+                    var foundedSectionPredicate = _sections[sectionData.SectionType];
+                    var replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundedSectionPredicate.Body);
+                    replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(replacedParameterInSectionExpression, foundedSectionPredicate.Parameters[0], sectionData.SectionEntity);
+                    exp = System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(exp.Body, replacedParameterInSectionExpression), exp.Parameters);
+
+                    _wasFilterAdded = true;
+                }
+            }
+
+            if (foundMemberState.FilterTypeCollectionWasFoundInMember)
+            {
+                var expressionByWhere = AddFilterToEnumerableExpression(foundMemberState.FoundedFilteredEntityCollection!, _filter);
+                exp = (LambdaExpression)ReplaceMember(exp, foundMemberState.FoundedFilteredEntityCollection!, expressionByWhere)!;
+                _wasFilterAdded = true;
+            }
+
+            if (foundMemberState.SectionTypeCollectionWasFoundInMember)
+            {
+                foreach (var sectionData in foundMemberState.FoundedSectionEntityCollection)
+                {
+                    var foundedSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[sectionData.SectionType].Body), _sections[sectionData.SectionType].Parameters[0]);
+                    var expressionByWhere = AddFilterToEnumerableExpression(sectionData.SectionEntity, foundedSectionPredicate);
+                    exp = (LambdaExpression)ReplaceMember(exp, sectionData.SectionEntity!, expressionByWhere)!;
+                    _wasFilterAdded = true;
+                }
+            }
+
+            return exp;
+        }
+
+        protected override Expression VisitMember(MemberExpression node)
+        {
+            Expression result = base.VisitMember(node);
+
+            if (result is MemberExpression mem && mem.Expression is ConstantExpression)
+                return result;
+
+            if (_needReplaceMember && result == _sourceMemberToReplace)
+            {
+                return _targetMemberToReplace!;
+            }
+
+            if (_needSearchMemberByFilterType && !_wasFilterAdded)
+            {
+                if (result.Type.IsAssignableTo(_filter.Parameters[0].Type))
+                {
+                    _foundMemberState.Peek().FilterTypeFoundInMember(result);
+                }
+
+                Type? sectionType = _sections.Keys.FirstOrDefault(x => result.Type.IsAssignableTo(x));
+                if (sectionType != null)
+                {
+                    _foundMemberState.Peek().SectionTypeFoundInMember(sectionType, result);
+                }
+
+                if (result.Type.IsGenericType && result.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                {
+                    if (result.Type.GetGenericArguments()[0].IsAssignableTo(_filter.Parameters[0].Type))
+                    {
+                        _foundMemberState.Peek().FilterTypeCollectionFoundInMember(result);
+                    }
+
+                    Type? singleItemSectionType = _sections.Keys.FirstOrDefault(x => result.Type.GetGenericArguments()[0].IsAssignableTo(x));
+                    if (singleItemSectionType != null)
+                    {
+                        _foundMemberState.Peek().SectionTypeCollectionFoundInMember(singleItemSectionType, result);
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        private (LambdaExpression newLambdaExpression, FoundMemberState foundMemberState) SearchFilterTypeInLambda<T>(Expression<T> node)
+        {
+            _needSearchMemberByFilterType = true;
+            _foundMemberState.Push(new FoundMemberState());
+            var exp = (LambdaExpression)base.VisitLambda(node);
+            _needSearchMemberByFilterType = false;
+
+            return (exp, _foundMemberState.Pop());
+        }
+
+
+        private Expression ReplaceMember(Expression source, Expression searchMember, Expression newMember)
+        {
+            _needReplaceMember = true;
+            _sourceMemberToReplace = searchMember;
+            _targetMemberToReplace = newMember;
+
+            Expression expression = Visit(source);
+
+            _needReplaceMember = false;
+
+            return expression;
+        }
+
+
+        private Expression AddFilterToQueryableExpression(Expression expression, LambdaExpression filterExpression) => Expression.Call(typeof(Queryable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
+        private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression) => Expression.Call(typeof(Enumerable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace Briraria.Platform.Storage.Filters;
+
+public enum FullTextFilterConverter
+{
+    Text,
+    Classif,
+    Autocomplete
+}

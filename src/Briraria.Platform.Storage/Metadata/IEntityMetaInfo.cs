@@ -1,0 +1,6 @@
+namespace Briraria.Platform.Storage;
+
+public interface IEntityMetaInfo
+{
+    string EntityName { get; }
+};

@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Threading;
+using System.Threading.Tasks;
+using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Internal;
+using Microsoft.EntityFrameworkCore.Storage;
+using Migrator = Microsoft.EntityFrameworkCore.Migrations.Internal.Migrator;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.Migrations;
+
+public class NpgsqlMigratorEx : Migrator, ITypeManager
+{
+   private readonly ICurrentDbContext _currentContext;
+   private readonly IRawSqlCommandBuilder _rawSqlCommandBuilder;
+   private readonly IHistoryRepository _historyRepository;
+   private readonly IMigrationsSqlGenerator _migrationsSqlGenerator;
+   private readonly IRelationalCommandDiagnosticsLogger _commandLogger;
+
+   public NpgsqlMigratorEx(IMigrationsAssembly migrationsAssembly,
+                           IHistoryRepository historyRepository,
+                           IDatabaseCreator databaseCreator,
+                           IMigrationsSqlGenerator migrationsSqlGenerator,
+                           IRawSqlCommandBuilder rawSqlCommandBuilder,
+                           IMigrationCommandExecutor migrationCommandExecutor,
+                           IRelationalConnection connection,
+                           ISqlGenerationHelper sqlGenerationHelper,
+                           ICurrentDbContext currentContext,
+                           IModelRuntimeInitializer modelRuntimeInitializer,
+                           IDiagnosticsLogger<DbLoggerCategory.Migrations> logger,
+                           IRelationalCommandDiagnosticsLogger commandLogger,
+                           IDatabaseProvider databaseProvider)
+      : base(migrationsAssembly,
+             historyRepository,
+             databaseCreator,
+             migrationsSqlGenerator,
+             rawSqlCommandBuilder,
+             migrationCommandExecutor,
+             connection,
+             sqlGenerationHelper,
+             currentContext,
+             modelRuntimeInitializer,
+             logger,
+             commandLogger,
+             databaseProvider)
+   {
+      _currentContext = currentContext;
+      _historyRepository = historyRepository;
+      _migrationsSqlGenerator = migrationsSqlGenerator;
+      _rawSqlCommandBuilder = rawSqlCommandBuilder;
+      _commandLogger = commandLogger;
+   }
+
+   public override void Migrate(string? targetMigration = null)
+   {
+      base.Migrate(targetMigration);
+
+      ReloadTypes(_currentContext.Context);
+      _currentContext.Context.Seed();
+   }
+
+   public override async Task MigrateAsync(string? targetMigration = null, CancellationToken cancellationToken = default)
+   {
+      await base.MigrateAsync(targetMigration, cancellationToken);
+
+      ReloadTypes(_currentContext.Context);
+      await _currentContext.Context.SeedAsync(cancellationToken);
+   }
+
+   protected override IReadOnlyList<MigrationCommand> GenerateUpSql(Microsoft.EntityFrameworkCore.Migrations.Migration migration, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
+   {
+      return this.GenerateUpSql(migration,
+                                options,
+                                _currentContext,
+                                _rawSqlCommandBuilder,
+                                _historyRepository,
+                                _migrationsSqlGenerator,
+                                _commandLogger);
+   }
+
+   public void ReloadTypes(DbContext context)
+   {
+      var conn = (global::Npgsql.NpgsqlConnection)context.Database.GetDbConnection();
+
+      if (conn.State == ConnectionState.Closed)
+      {
+         conn.Open();
+      }
+
+      conn.ReloadTypes();
+   }
+}

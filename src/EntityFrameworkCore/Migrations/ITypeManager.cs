@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
+
+public interface ITypeManager
+{
+    public void ReloadTypes(DbContext context)
+    {
+    }
+}

@@ -1,0 +1,52 @@
+using Briraria.Platform.Storage.Comparision;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Query.ExpressionTranslators;
+
+public class ComparisonTranslator : IMethodCallTranslator
+{
+  private readonly ISqlExpressionFactory _expressionFactory;
+
+  public ComparisonTranslator(ISqlExpressionFactory expressionFactory)
+  {
+    _expressionFactory = expressionFactory;
+  }
+  public SqlExpression? Translate(SqlExpression? instance, MethodInfo method, IReadOnlyList<SqlExpression> arguments, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
+  {
+    if (method.ReturnType == typeof(bool))
+    {
+      SqlExpression? result = null;
+      SqlExpression? other = null;
+
+      if (method.Name == nameof(ComparisonExtensions.GreaterThan)
+        || method.Name == nameof(ComparisonExtensions.LessThan)
+        || method.Name == nameof(ComparisonExtensions.GreaterThanOrEqual)
+        || method.Name == nameof(ComparisonExtensions.LessThanOrEqual))
+      {
+        if (arguments.Count == 2
+          && arguments[0].Type.UnwrapNullableType() == arguments[1].Type.UnwrapNullableType())
+        {
+          result = arguments[0];
+          other = arguments[1];
+        }
+      }
+
+      if (result != null && other != null)
+      {
+        var newArgs = _expressionFactory.Upper(arguments, true);
+        if (Enum.TryParse<ExpressionType>(method.Name, out var expressionType))
+        {
+          return _expressionFactory.MakeBinary(expressionType, newArgs[0], newArgs[1], null);
+        }
+
+      }
+    }
+
+    return null;
+  }
+}

@@ -1,0 +1,22 @@
+using Briraria.Platform.Middleware;
+using Microsoft.Extensions.Caching.Memory;
+
+namespace Briraria.Platform.Storage.Middleware;
+
+public class CacheWare<T> : IMiddleware<QueryContext<T>>
+{
+    public async Task InvokeAsync(QueryContext<T> context, Briraria.Platform.Middleware.Delegate<QueryContext<T>> next)
+    {
+        string key = context.QueryType.ToString() + context.Predicate?.ToString() + context.Source.ToQueryString();
+
+        if (context.Cache != null && context.Cache.TryGetValue(key, out object value))
+        {
+            context.Result = value;
+        }
+        else
+        {
+            await next(context);
+            context.Cache?.Set(key, context.Result, new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromSeconds(3)));
+        }
+    }
+}

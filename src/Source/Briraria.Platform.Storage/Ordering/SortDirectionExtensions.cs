@@ -1,0 +1,9 @@
+namespace Briraria.Platform.Storage.Ordering;
+
+public static class SortDirectionExtensions
+{
+    public static SortDirection Invert(this SortDirection direction)
+    {
+        return direction == SortDirection.Asc ? SortDirection.Desc : SortDirection.Asc;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Briraria.Platform.Storage
+{
+    public class Reference<T>
+    {
+        public T Target { get; set; }
+    }
+}

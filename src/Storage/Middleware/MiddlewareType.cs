@@ -1,0 +1,7 @@
+namespace Briraria.Platform.Storage.Middleware;
+
+public enum MiddlewareType
+{
+    Query,
+    Mutation,
+}

@@ -1,0 +1,7 @@
+namespace Briraria.Platform.Storage.Ordering;
+
+public enum SortDirection
+{
+    Asc,
+    Desc,
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace Thinktecture.EntityFrameworkCore;
+
+public interface ITableHint
+{
+    string ToString(ISqlGenerationHelper sqlGenerationHelper);
+}

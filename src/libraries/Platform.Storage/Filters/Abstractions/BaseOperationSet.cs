@@ -1,0 +1,4 @@
+namespace Briraria.Platform.Storage.Filters.Abstractions;
+
+/// <summary>Базовый набор операций.</summary>
+public abstract class BaseOperationSet;

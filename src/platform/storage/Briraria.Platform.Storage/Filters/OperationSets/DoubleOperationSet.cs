@@ -1,0 +1,7 @@
+using Briraria.Platform.Storage.Filters.Abstractions;
+
+namespace Briraria.Platform.Storage.Filters.OperationSets;
+
+public class DoubleOperationSet : GreaterLessInOperationSet<double?, double>
+{
+}

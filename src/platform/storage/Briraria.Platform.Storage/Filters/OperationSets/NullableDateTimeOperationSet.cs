@@ -1,0 +1,10 @@
+using Briraria.Platform.Storage.Filters.Abstractions;
+using Briraria.Platform.Storage.Filters.Attributes;
+
+namespace Briraria.Platform.Storage.Filters.OperationSets;
+
+public class NullableDateTimeOperationSet : DateTimeOperationSet, IIsNullOperation
+{
+    [OperationType(OperationType.IsNull)]
+    public bool? IsNull { get; set; }
+}
