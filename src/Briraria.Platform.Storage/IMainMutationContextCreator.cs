@@ -1,8 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
-using Briraria.Collections;
 using Briraria.Platform.Common;
 using System;
-using Briraria.Security.Claims;
 using Briraria.Platform.Storage.Middleware;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,11 +1,9 @@
 using System;
-using Briraria.Collections;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Claims;
 using Briraria.Platform.Storage.Attributes;
-using Briraria.Globalization;
 using Briraria.Platform.Storage.Middleware;
 
 namespace Briraria.Platform.Storage.Blob;

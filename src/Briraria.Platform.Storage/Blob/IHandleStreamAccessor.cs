@@ -2,7 +2,6 @@ using System.IO;
 using Briraria.Platform.Common;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Primitives;
-using Briraria.Globalization;
 using Briraria.Platform.Storage.Middleware;
 
 namespace Briraria.Platform.Storage.Blob;

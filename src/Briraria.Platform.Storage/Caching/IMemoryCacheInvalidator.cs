@@ -1,5 +1,3 @@
-using Briraria.Configuration;
-using Briraria.Platform.Storage.EntityFrameworkCore.Caching;
 using System.Threading.Tasks;
 using Briraria.Platform.Storage.Middleware;
 

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;
 using LinqKit;
-using Briraria.Platform.Storage.Features.Journaling.Infrastructure;
 using Briraria.Platform.Common;
 using CancellationToken = System.Threading.CancellationToken;
 using IModelFinalizingConvention = Microsoft.EntityFrameworkCore.Metadata.Conventions.IModelFinalizingConvention;

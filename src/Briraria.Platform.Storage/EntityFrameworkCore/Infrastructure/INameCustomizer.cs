@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Briraria.Platform.Storage.Features.Journaling.Infrastructure;
 using Briraria.Platform.Common;
 using IModelFinalizingConvention = Microsoft.EntityFrameworkCore.Metadata.Conventions.IModelFinalizingConvention;
 using IReadOnlyProperty = Microsoft.EntityFrameworkCore.Metadata.IReadOnlyProperty;

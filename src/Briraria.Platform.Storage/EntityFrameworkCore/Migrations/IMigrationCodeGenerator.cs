@@ -8,8 +8,6 @@ using System.Collections.Immutable;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis;
 using Briraria.Platform.CodeGeneration;
-using Briraria.Platform.Metadata.Facets;
-using Briraria.Platform.Common.Proxy;
 using Microsoft.Extensions.Primitives;
 using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;

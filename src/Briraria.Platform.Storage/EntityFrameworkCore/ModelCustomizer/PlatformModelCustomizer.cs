@@ -1,5 +1,4 @@
 using Briraria.Platform.Metadata;
-using Briraria.Platform.Storage.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

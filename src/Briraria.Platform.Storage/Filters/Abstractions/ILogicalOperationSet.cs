@@ -1,5 +1,3 @@
-using Briraria.Platform.Serialization;
-using Briraria.Serialization;
 using Briraria.Platform.Storage.Filters.Attributes;
 
 namespace Briraria.Platform.Storage.Filters.Abstractions;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Briraria.Platform.Common.Extensions;
 using Briraria.Platform.Metadata;
-using Briraria.Platform.Middleware.Extensions;
 
 namespace Briraria.Platform.Storage.Metadata;
 

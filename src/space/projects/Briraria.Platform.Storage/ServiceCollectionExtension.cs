@@ -1,10 +1,7 @@
 using Briraria.Platform.CodeGeneration;
 using Briraria.Platform.Metadata;
-using Briraria.Platform.Storage.EntityFrameworkCore.Conventions;
-using Briraria.Platform.Storage.EntityFrameworkCore.FuzzyMatching;
 using Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Interceptors;
-using Briraria.Platform.Storage.EntityFrameworkCore.Interceptors.Extensions;
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql;
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.TvpOperations;
 using Briraria.Platform.Storage.EntityFrameworkCore.Oracle;

@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations.Exceptions;
 using Briraria.Platform.Storage.EntityFrameworkCore;
 using Briraria.Platform.Common.Extensions;
-using Briraria.Platform.Common.Extensions.EntityFrameworkCore;
 using Briraria.Platform.Migrations.Abstractions;
 
 namespace Briraria.Platform.Storage.EntityFrameworkCore.Migrations;

@@ -1,0 +1,52 @@
+using Briraria.Platform.Common.Algorithms;
+
+namespace Briraria.Platform.Middleware;
+
+/// <summary>One middleware of a pipeline, named by its type.</summary>
+public class MiddlewareUse
+{
+    /// <summary>Assembly-qualified type name; an open generic is closed by the registration.</summary>
+    public string Type { get; set; }
+
+    public bool Active { get; set; } = true;
+
+    public Type GetMiddlewareType() => System.Type.GetType(Type, throwOnError: true)!;
+}
+
+/// <summary>The ordered middleware of a pipeline, bound from configuration.</summary>
+public class MiddlewareOptions
+{
+    public List<MiddlewareUse> Uses { get; set; } = [];
+
+    /// <summary>
+    /// Joins the pipelines of several modules into one that keeps each one's relative order, each type once.
+    /// </summary>
+    public static MiddlewareOptions TopologicalJoin(IEnumerable<MiddlewareOptions> options)
+    {
+        var lists = options.Where(o => o?.Uses != null).Select(o => o.Uses).ToList();
+        var uses = new Dictionary<string, MiddlewareUse>();
+        var predecessors = new Dictionary<string, HashSet<string>>();
+        var order = new List<string>();
+
+        foreach (var list in lists)
+        {
+            string? previous = null;
+            foreach (var use in list)
+            {
+                if (!uses.ContainsKey(use.Type))
+                {
+                    uses[use.Type] = use;
+                    predecessors[use.Type] = [];
+                    order.Add(use.Type);
+                }
+                if (previous != null && previous != use.Type)
+                    predecessors[use.Type].Add(previous);
+                previous = use.Type;
+            }
+        }
+
+        var result = order.TopologicalSort(type => predecessors[type]).Select(type => uses[type]).ToList();
+
+        return new MiddlewareOptions { Uses = result };
+    }
+}
