@@ -52,13 +52,13 @@ namespace Briraria.Platform.Storage
         
         public void ApplyServices(IServiceCollection services)
         {
-            services.TryAddSingleton<ModelOptionsExtension>(_ => this);
+            services.TryAddScoped(provider => provider.GetRequiredService<IDbContextOptions>().FindExtension<ModelOptionsExtension>()!);
             
             services.TryAddSingleton<ObjectPoolProvider, DefaultObjectPoolProvider>();
             services.TryAddSingleton(serviceProvider => serviceProvider.GetRequiredService<ObjectPoolProvider>()
                 .Create(_stringBuilderPolicy));
 
-            services.TryAddScoped(typeof(Action<ModelBuilder>), _ => ModelAction);
+            services.TryAddScoped(typeof(Action<ModelBuilder>), provider => provider.GetRequiredService<ModelOptionsExtension>().ModelAction);
 
             if (ConstraintNameCustomizer != null)
             {
@@ -124,11 +124,19 @@ namespace Briraria.Platform.Storage
                 _extension.UseProviderNaming.GetValueOrDefault(),
                 _extension.ConstraintNameCustomizer?.GetHashCode() ?? 0,
                 _extension.NameCustomizer?.GetHashCode() ?? 0,
-                _extension.ModelCacheKeyGenerator?.Invoke() ?? 0
+                _extension.WindowFunctionsSupportEnabled,
+                _extension.Configuration,
+                _extension.DatabaseInitializers.Count
                 );
             
             public override bool ShouldUseSameServiceProvider(DbContextOptionsExtensionInfo other)
-                => other is ModelOptionsExtensionInfo;
+                => other is ModelOptionsExtensionInfo info
+                   && info._extension.UseProviderNaming.GetValueOrDefault() == _extension.UseProviderNaming.GetValueOrDefault()
+                   && info._extension.ConstraintNameCustomizer == _extension.ConstraintNameCustomizer
+                   && info._extension.NameCustomizer == _extension.NameCustomizer
+                   && info._extension.WindowFunctionsSupportEnabled == _extension.WindowFunctionsSupportEnabled
+                   && info._extension.Configuration == _extension.Configuration
+                   && info._extension.DatabaseInitializers.SetEquals(_extension.DatabaseInitializers);
             
             public override void PopulateDebugInfo(IDictionary<string, string> debugInfo)
             {

@@ -57,7 +57,7 @@ namespace Briraria.Platform.Storage
 
 			if (providerType == HbmProviderType.Npgsql)
 			{
-				var dataSource = serviceProvider.GetRequiredService<NpgsqlDataSource>();
+				var dataSource = serviceProvider.GetRequiredKeyedService<NpgsqlDataSource>(optionsBuilder.Options.ContextType);
 
 				return optionsBuilder
 					.UseNpgsql(dataSource, builder => builder

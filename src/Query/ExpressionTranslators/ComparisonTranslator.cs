@@ -23,10 +23,10 @@ public class ComparisonTranslator : IMethodCallTranslator
       SqlExpression? result = null;
       SqlExpression? other = null;
 
-      if (method.Name == nameof(ComparisonExtensions.GreaterThan)
-        || method.Name == nameof(ComparisonExtensions.LessThan)
-        || method.Name == nameof(ComparisonExtensions.GreaterThanOrEqual)
-        || method.Name == nameof(ComparisonExtensions.LessThanOrEqual))
+      if (method.Name == nameof(EFCompare.GreaterThan)
+        || method.Name == nameof(EFCompare.LessThan)
+        || method.Name == nameof(EFCompare.GreaterThanOrEqual)
+        || method.Name == nameof(EFCompare.LessThanOrEqual))
       {
         if (arguments.Count == 2
           && arguments[0].Type.UnwrapNullableType() == arguments[1].Type.UnwrapNullableType())

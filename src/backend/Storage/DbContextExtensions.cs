@@ -100,7 +100,7 @@ public static class DbContextExtensions
 		where TKeyRecord : class, IKeyRecord
 	{
 		var keyProperties = dbContext.GetPrimaryKeyProperties(typeof(TEntity));
-		return dbContext.FindCollectionPrivate(keyProperties, keyValues, sourceDbSet);
+		return FindCollectionPrivate(dbContext, keyProperties, keyValues, sourceDbSet);
 	}
 
 	public static IQueryable<TEntity> FindCollection<TDbContext, TEntity, TKeyRecord>(

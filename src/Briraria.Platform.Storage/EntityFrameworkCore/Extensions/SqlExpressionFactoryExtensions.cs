@@ -27,7 +27,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
             }
             else if (instance is SqlParameterExpression)
                 nullable = nullableParameter;
-            return expressionFactory.Function("UPPER", new[] { instance }, nullable, new[] { false },
+            return (SqlFunctionExpression)expressionFactory.Function("UPPER", new[] { instance }, nullable, new[] { false },
                 instance.Type, instance.TypeMapping);
         }
 
@@ -41,7 +41,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
             {
                 for (var i = 0; i < args.Length; i++)
                     if (args[i] is SqlConstantExpression constant && args[i].TypeMapping == null)
-                        args[i] = new SqlConstantExpression(Expression.Constant(constant.Value), typeMapping);
+                        args[i] = new SqlConstantExpression(constant.Value, constant.Type, typeMapping);
             }
 
             // fix the first arugument

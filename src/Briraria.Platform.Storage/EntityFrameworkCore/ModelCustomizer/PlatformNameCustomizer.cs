@@ -18,6 +18,7 @@ public class PlatformNameCustomizer : INameCustomizer
     private static readonly Dictionary<HbmProviderType, Func<char, char>> Functions = new()
     {
         {HbmProviderType.None, (char c) => c },
+        {HbmProviderType.SqlServer, (char c) => c },
         {HbmProviderType.Oracle, char.ToUpper },
         {HbmProviderType.PostgreSql, char.ToLower },
     };

@@ -25,7 +25,7 @@ public class NpgsqlDbContextOptionsExtension : DbContextOptionsExtension, IDbCon
    [SuppressMessage("ReSharper", "ReplaceWithSingleAssignment.False")]
    public override void ApplyServices(IServiceCollection services)
    {
-      services.TryAddSingleton<NpgsqlDbContextOptionsExtension>();
+      services.TryAddSingleton(this);
 
       services.AddScoped<IQueryableMethodTranslatingExpressionVisitorFactory, ThinktectureNpgsqlQueryableMethodTranslatingExpressionVisitorFactory>();
 

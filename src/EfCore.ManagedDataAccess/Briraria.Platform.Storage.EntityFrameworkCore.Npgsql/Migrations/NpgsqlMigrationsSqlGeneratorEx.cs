@@ -25,7 +25,7 @@ public class NpgsqlMigrationsSqlGeneratorEx : NpgsqlMigrationsSqlGenerator, IMig
       IModel? model = null,
       MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
    {
-      return base.Generate(operations.Concat(MigrationOperationGenerator.Generate(operations, model, HbmProviderType.Oracle)).ToList(), model, options);
+      return base.Generate(operations.Concat(MigrationOperationGenerator.Generate(operations, model, HbmProviderType.Npgsql)).ToList(), model, options);
    }
 
    public IReadOnlyList<MigrationCommand> Generate(

@@ -34,7 +34,11 @@ public class NpgsqlMigratorEx : Migrator, ITypeManager
                            IModelRuntimeInitializer modelRuntimeInitializer,
                            IDiagnosticsLogger<DbLoggerCategory.Migrations> logger,
                            IRelationalCommandDiagnosticsLogger commandLogger,
-                           IDatabaseProvider databaseProvider)
+                           IDatabaseProvider databaseProvider,
+                           IMigrationsModelDiffer migrationsModelDiffer,
+                           IDesignTimeModel designTimeModel,
+                           IDbContextOptions contextOptions,
+                           IExecutionStrategy executionStrategy)
       : base(migrationsAssembly,
              historyRepository,
              databaseCreator,
@@ -47,7 +51,11 @@ public class NpgsqlMigratorEx : Migrator, ITypeManager
              modelRuntimeInitializer,
              logger,
              commandLogger,
-             databaseProvider)
+             databaseProvider,
+             migrationsModelDiffer,
+             designTimeModel,
+             contextOptions,
+             executionStrategy)
    {
       _currentContext = currentContext;
       _historyRepository = historyRepository;

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure.Internal;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Query.Internal;
 using Thinktecture;
 
@@ -12,8 +13,9 @@ public class ThinktectureNpgsqlQueryableMethodTranslatingExpressionVisitor : Npg
    public ThinktectureNpgsqlQueryableMethodTranslatingExpressionVisitor(
       QueryableMethodTranslatingExpressionVisitorDependencies dependencies,
       RelationalQueryableMethodTranslatingExpressionVisitorDependencies relationalDependencies,
-      QueryCompilationContext queryCompilationContext)
-      : base(dependencies, relationalDependencies, queryCompilationContext)
+      QueryCompilationContext queryCompilationContext,
+      INpgsqlSingletonOptions npgsqlSingletonOptions)
+      : base(dependencies, relationalDependencies, (RelationalQueryCompilationContext)queryCompilationContext, npgsqlSingletonOptions)
    {
       _isSelectMany = false;
    }

@@ -28,7 +28,7 @@ public class SqlServerDbContextOptionsExtension : DbContextOptionsExtension
     
     public override void ApplyServices(IServiceCollection services)
     {
-        services.TryAddSingleton<SqlServerDbContextOptionsExtension>();
+        services.TryAddSingleton(this);
 
         services.AddScoped<IQueryableMethodTranslatingExpressionVisitorFactory, ThinktectureSqlServerQueryableMethodTranslatingExpressionVisitorFactory>();
 

@@ -1,3 +1,4 @@
+using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 
 using Microsoft.Data.SqlClient;
@@ -16,14 +17,14 @@ public class SqlServerMigrationsSqlGeneratorEx : Microsoft.EntityFrameworkCore.M
     {
     }
     
-    public override IReadOnlyList<MigrationCommand> Generate(IReadOnlyList<MigrationOperation> operations, IModel? model = null, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.None)
+    public override IReadOnlyList<MigrationCommand> Generate(IReadOnlyList<MigrationOperation> operations, IModel? model = null, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
     {
-        return base.Generate(operations.Concat(MigrationOperationGenerator.Generate(operations, model)).ToList(), model, options);
+        return base.Generate(operations.Concat(MigrationOperationGenerator.Generate(operations, model, HbmProviderType.SqlServer)).ToList(), model, options);
     }
 
     #region IMigrationsSqlGeneratorEx implementation
 
-    public IReadOnlyList<MigrationCommand> Generate(bool allowDestructiveChanges, IReadOnlyList<MigrationOperation> operations, IModel? model = null, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.None)
+    public IReadOnlyList<MigrationCommand> Generate(bool allowDestructiveChanges, IReadOnlyList<MigrationOperation> operations, IModel? model = null, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
     {
         return allowDestructiveChanges
             ? Generate(operations, model, options)

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Metadata;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -28,9 +29,12 @@ public class SqlServerMigratorEx : Microsoft.EntityFrameworkCore.Migrations.Inte
         IRawSqlCommandBuilder rawSqlCommandBuilder, IMigrationCommandExecutor migrationCommandExecutor,
         IRelationalConnection connection, ISqlGenerationHelper sqlGenerationHelper, ICurrentDbContext currentContext,
         IModelRuntimeInitializer modelRuntimeInitializer, IDiagnosticsLogger<DbLoggerCategory.Migrations> logger,
-        IRelationalCommandDiagnosticsLogger commandLogger, IDatabaseProvider databaseProvider)
+        IRelationalCommandDiagnosticsLogger commandLogger, IDatabaseProvider databaseProvider,
+        IMigrationsModelDiffer migrationsModelDiffer, IDesignTimeModel designTimeModel, IDbContextOptions contextOptions,
+        IExecutionStrategy executionStrategy)
         : base(migrationsAssembly, historyRepository, databaseCreator, migrationsSqlGenerator, rawSqlCommandBuilder,
-            migrationCommandExecutor, connection, sqlGenerationHelper, currentContext, modelRuntimeInitializer, logger, commandLogger, databaseProvider)
+            migrationCommandExecutor, connection, sqlGenerationHelper, currentContext, modelRuntimeInitializer, logger, commandLogger, databaseProvider,
+            migrationsModelDiffer, designTimeModel, contextOptions, executionStrategy)
     {
         _currentContext = currentContext;
         _historyRepository = historyRepository;
@@ -52,7 +56,7 @@ public class SqlServerMigratorEx : Microsoft.EntityFrameworkCore.Migrations.Inte
         await _currentContext.Context.SeedAsync(cancellationToken);
     }
 
-    protected override IReadOnlyList<MigrationCommand> GenerateUpSql(Microsoft.EntityFrameworkCore.Migrations.Migration migration, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.None)
+    protected override IReadOnlyList<MigrationCommand> GenerateUpSql(Microsoft.EntityFrameworkCore.Migrations.Migration migration, MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
     {
         return this.GenerateUpSql(migration, options, _currentContext,
             _rawSqlCommandBuilder, _historyRepository, _migrationsSqlGenerator, _commandLogger);

@@ -72,7 +72,7 @@ public static class ServiceCollectionExtension
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,
                 npgsqlDataSourceBuilder =>
-                    npgsqlDataSourceBuilder.Build(interfaceType, implementationType, modelAction));
+                    npgsqlDataSourceBuilder.Build(interfaceType, implementationType, modelAction), serviceKey: implementationType);
 
         Action<IServiceProvider, DbContextOptionsBuilder> newOptionsAction =
             GetOptionsAction(providerType, connectionString, modelAction) + optionsAction;
@@ -133,7 +133,7 @@ public static class ServiceCollectionExtension
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,
                 npgsqlDataSourceBuilder =>
-                    npgsqlDataSourceBuilder.Build(interfaceType, implementationType, modelAction));
+                    npgsqlDataSourceBuilder.Build(interfaceType, implementationType, modelAction), serviceKey: implementationType);
 
         Action<IServiceProvider, DbContextOptionsBuilder> newOptionsAction =
             GetOptionsAction(providerType, connectionString, modelAction) + optionsAction;

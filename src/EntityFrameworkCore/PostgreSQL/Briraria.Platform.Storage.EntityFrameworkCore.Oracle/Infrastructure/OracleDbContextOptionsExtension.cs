@@ -26,7 +26,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Infrastructure
 
         public override void ApplyServices(IServiceCollection services)
         {
-            services.TryAddSingleton<OracleDbContextOptionsExtension>();
+            services.TryAddSingleton(this);
 
             // QueryableMethod to SqlExpression conversion
             services.AddScoped<IQueryableMethodTranslatingExpressionVisitorFactory, ThinktectureOracleQueryableMethodTranslatingExpressionVisitorFactory>();

@@ -22,10 +22,15 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure
 
         public override int GetServiceProviderHashCode()
         {
-            return HashCode.Combine(_extension is OracleDbContextOptionsExtension, _extension is NpgsqlDbContextOptionsExtension, _extension is SqlServerDbContextOptionsExtension);
+            return HashCode.Combine(_extension is OracleDbContextOptionsExtension, _extension is NpgsqlDbContextOptionsExtension, _extension is SqlServerDbContextOptionsExtension, Flags(_extension));
         }
 
-        public override bool ShouldUseSameServiceProvider(DbContextOptionsExtensionInfo other) => other is DbContextOptionsExtensionInfoEx;
+        public override bool ShouldUseSameServiceProvider(DbContextOptionsExtensionInfo other) =>
+            other is DbContextOptionsExtensionInfoEx info && info._extension.GetType() == _extension.GetType() && Flags(info._extension) == Flags(_extension);
+
+        private static (bool, bool, bool, bool, object?) Flags(DbContextOptionsExtension e) =>
+            (e.StringComparerSupport, e.TvpOperationsSupport, e.MigrationsSupport, e.WindowFunctionsSupportEnabled,
+             (e as SqlServerDbContextOptionsExtension)?.TvpType ?? (object?)(e as OracleDbContextOptionsExtension)?.TvpType);
 
         public override void PopulateDebugInfo(IDictionary<string, string> debugInfo)
         {

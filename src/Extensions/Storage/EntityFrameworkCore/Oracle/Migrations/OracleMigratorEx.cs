@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Metadata;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 
 using Microsoft.EntityFrameworkCore;
@@ -35,7 +36,11 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations
                             IModelRuntimeInitializer modelRuntimeInitializer,
                             IDiagnosticsLogger<DbLoggerCategory.Migrations> logger,
                             IRelationalCommandDiagnosticsLogger commandLogger,
-                            IDatabaseProvider databaseProvider)
+                            IDatabaseProvider databaseProvider,
+                            IMigrationsModelDiffer migrationsModelDiffer,
+                            IDesignTimeModel designTimeModel,
+                            IDbContextOptions contextOptions,
+                            IExecutionStrategy executionStrategy)
       : base(migrationsAssembly,
              historyRepository,
              databaseCreator,
@@ -48,7 +53,11 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations
              modelRuntimeInitializer,
              logger,
              commandLogger,
-             databaseProvider)
+             databaseProvider,
+             migrationsModelDiffer,
+             designTimeModel,
+             contextOptions,
+             executionStrategy)
     {
       _currentContext = currentContext;
       _commandLogger = commandLogger;

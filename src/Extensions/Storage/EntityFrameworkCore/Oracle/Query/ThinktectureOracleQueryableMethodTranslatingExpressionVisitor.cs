@@ -13,7 +13,7 @@ public class ThinktectureOracleQueryableMethodTranslatingExpressionVisitor : Ora
   public ThinktectureOracleQueryableMethodTranslatingExpressionVisitor(QueryableMethodTranslatingExpressionVisitorDependencies dependencies,
                                                                         RelationalQueryableMethodTranslatingExpressionVisitorDependencies relationalDependencies,
                                                                         QueryCompilationContext queryCompilationContext)
-    : base(dependencies, relationalDependencies, queryCompilationContext)
+    : base(dependencies, relationalDependencies, (OracleQueryCompilationContext)queryCompilationContext)
   {
     _isSelectMany = false;
   }

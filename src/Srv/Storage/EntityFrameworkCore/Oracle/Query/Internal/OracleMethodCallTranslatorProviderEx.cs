@@ -11,7 +11,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Query.Internal
   /// </summary>
   public class OracleMethodCallTranslatorProviderEx : OracleMethodCallTranslatorProvider
   {
-    public OracleMethodCallTranslatorProviderEx(RelationalMethodCallTranslatorProviderDependencies dependencies) : base(dependencies)
+    public OracleMethodCallTranslatorProviderEx(RelationalMethodCallTranslatorProviderDependencies dependencies, IOracleOptions options) : base(dependencies, options)
     {
       var sqlExpressionFactory = dependencies.SqlExpressionFactory;
 
