@@ -5,6 +5,7 @@ using Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,13 +53,13 @@ namespace Briraria.Platform.Storage
         
         public void ApplyServices(IServiceCollection services)
         {
-            services.TryAddScoped(provider => provider.GetRequiredService<IDbContextOptions>().FindExtension<ModelOptionsExtension>()!);
+            services.TryAddScoped(provider => provider.GetService<IDbContextServices>()?.ContextOptions?.FindExtension<ModelOptionsExtension>()!);
             
             services.TryAddSingleton<ObjectPoolProvider, DefaultObjectPoolProvider>();
             services.TryAddSingleton(serviceProvider => serviceProvider.GetRequiredService<ObjectPoolProvider>()
                 .Create(_stringBuilderPolicy));
 
-            services.TryAddScoped(typeof(Action<ModelBuilder>), provider => provider.GetRequiredService<ModelOptionsExtension>().ModelAction);
+            services.TryAddScoped(typeof(Action<ModelBuilder>), provider => provider.GetService<ModelOptionsExtension>()?.ModelAction!);
 
             if (ConstraintNameCustomizer != null)
             {

@@ -13,9 +13,10 @@ public static class ProviderNamingExtensions
     public static bool GetUseProviderNaming(this IMutableModel model) =>
         model.FindAnnotation(UseProviderNaming)?.Value as bool? ?? false;
 
-    /// <summary>The entity's own setting, else the model's.</summary>
+    /// <summary>The entity's own setting, else the model's; on when neither says (the model's naming is on).</summary>
     public static bool GetUseProviderNaming(this IMutableEntityType entityType) =>
-        entityType.FindAnnotation(UseProviderNaming)?.Value as bool? ?? entityType.Model.GetUseProviderNaming();
+        entityType.FindAnnotation(UseProviderNaming)?.Value as bool?
+        ?? entityType.Model.FindAnnotation(UseProviderNaming)?.Value as bool? ?? true;
 
     /// <summary>The property's own setting, else its entity's.</summary>
     public static bool GetUseProviderNaming(this IMutableProperty property) =>

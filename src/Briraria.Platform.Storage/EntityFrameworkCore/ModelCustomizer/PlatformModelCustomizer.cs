@@ -25,7 +25,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure
         public override void Customize(ModelBuilder modelBuilder, DbContext context)
         {
             base.Customize(modelBuilder, context);
-            _action?.Invoke(modelBuilder);
+            (context.GetModelOptionsExtension()?.ModelAction ?? _action)?.Invoke(modelBuilder);
             _constraintNameCustomizer?.Customize(modelBuilder, context);
             _nameCustomizer?.Customize(modelBuilder, context);
 

@@ -68,6 +68,7 @@ public static class ServiceCollectionExtension
         ServiceLifetime optionsLifetime = ServiceLifetime.Scoped)
     {
         AddInterceptors(serviceCollection);
+        serviceCollection.TryAddScoped(typeof(Reference<>));
 
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,
@@ -129,6 +130,7 @@ public static class ServiceCollectionExtension
         Action<ModelBuilder>? modelAction = null, int poolSize = 128)
     {
         AddInterceptors(serviceCollection);
+        serviceCollection.TryAddScoped(typeof(Reference<>));
 
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,

@@ -1,0 +1,83 @@
+using Briraria.Platform.Metadata;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Briraria.Platform.Storage.Tests;
+
+public interface IShopDb : IDbContext
+{
+    DbSet<Customer> Customers { get; }
+    DbSet<Order> Orders { get; }
+}
+
+public class ShopDb : DbContext, IShopDb
+{
+    public ShopDb(DbContextOptions<ShopDb> options) : base(options) { }
+
+    protected ShopDb(DbContextOptions options) : base(options) { }
+
+    public DbSet<Customer> Customers => Set<Customer>();
+    public DbSet<Order> Orders => Set<Order>();
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<Customer>().HasIndex(c => c.Name);
+        modelBuilder.Entity<Customer>().Property(c => c.Name).HasMaxLength(20);
+    }
+}
+
+/// <summary>A second context type with the same model, for tests that need two registrations.</summary>
+public class OtherShopDb(DbContextOptions<OtherShopDb> options) : ShopDb(options);
+
+public class Customer
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = "";
+    public string? City { get; set; }
+    public List<Order> Orders { get; set; } = [];
+}
+
+public class Order
+{
+    public long Id { get; set; }
+    public long CustomerId { get; set; }
+    public Customer? Customer { get; set; }
+    public string Item { get; set; } = "";
+    public decimal Price { get; set; }
+}
+
+/// <summary>Registers contexts the way a host does and gives each test a fresh database.</summary>
+public static class Host
+{
+    public static ServiceProvider Start(Action<IServiceCollection> register)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddOptions();
+        register(services);
+        return services.BuildServiceProvider();
+    }
+
+    public static ServiceProvider StartShop(string database, Action<IServiceProvider, DbContextOptionsBuilder>? options = null,
+        Action<ModelBuilder>? model = null) =>
+        Start(s => s.AddDbContext(HbmProviderType.PostgreSQL, TestDatabase.ConnectionString(database), typeof(IShopDb),
+            typeof(ShopDb), options, model));
+
+    public static async Task<T> Recreate<T>(this IServiceProvider provider) where T : IDbContext
+    {
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<T>();
+        await db.Database.EnsureDeletedAsync();
+        await db.Database.EnsureCreatedAsync();
+        return db;
+    }
+
+    public static async Task Seed(this IShopDb db)
+    {
+        db.Customers.AddRange(
+            new Customer { Name = "Ada", City = "London", Orders = [new Order { Item = "Engine", Price = 10 }, new Order { Item = "Cards", Price = 2 }] },
+            new Customer { Name = "grace", City = "New York", Orders = [new Order { Item = "Compiler", Price = 5 }] },
+            new Customer { Name = "Alan", City = null });
+        await db.SaveChangesAsync();
+        db.ChangeTracker.Clear();
+    }
+}
