@@ -1,4 +1,5 @@
 using Briraria.Platform.Metadata;
+using Briraria.Platform.Storage.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -23,17 +24,28 @@ public class ShopDb : DbContext, IShopDb
     {
         modelBuilder.Entity<Customer>().HasIndex(c => c.Name);
         modelBuilder.Entity<Customer>().Property(c => c.Name).HasMaxLength(20);
+        modelBuilder.Entity<Customer>().Property(c => c.Code).CaseSensitive();
+        modelBuilder.Entity<Customer>().Property(c => c.Tag).UpperPropertyRef(nameof(Customer.TagUpper));
+        modelBuilder.Model.SetAnnotation(typeof(ICustomer).FullName!, typeof(Customer).FullName);
     }
 }
 
 /// <summary>A second context type with the same model, for tests that need two registrations.</summary>
 public class OtherShopDb(DbContextOptions<OtherShopDb> options) : ShopDb(options);
 
-public class Customer
+public interface ICustomer
+{
+    string Name { get; }
+}
+
+public class Customer : ICustomer
 {
     public long Id { get; set; }
     public string Name { get; set; } = "";
     public string? City { get; set; }
+    public string? Code { get; set; }
+    public string? Tag { get; set; }
+    public string? TagUpper { get; set; }
     public List<Order> Orders { get; set; } = [];
 }
 
@@ -74,8 +86,8 @@ public static class Host
     public static async Task Seed(this IShopDb db)
     {
         db.Customers.AddRange(
-            new Customer { Name = "Ada", City = "London", Orders = [new Order { Item = "Engine", Price = 10 }, new Order { Item = "Cards", Price = 2 }] },
-            new Customer { Name = "grace", City = "New York", Orders = [new Order { Item = "Compiler", Price = 5 }] },
+            new Customer { Name = "Ada", City = "London", Code = "Ab", Tag = "x", TagUpper = "MARKED", Orders = [new Order { Item = "Engine", Price = 10 }, new Order { Item = "Cards", Price = 2 }] },
+            new Customer { Name = "grace", City = "New York", Code = "AB", Tag = "Marked", TagUpper = "OTHER", Orders = [new Order { Item = "Compiler", Price = 5 }] },
             new Customer { Name = "Alan", City = null });
         await db.SaveChangesAsync();
         db.ChangeTracker.Clear();

@@ -66,6 +66,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Query
                 return null;
             }
 
+            if (selectorExpression is LambdaExpression)
+                predicateOrMemberExpression = new MemberVisitor(_context!, _classTypeProvider).Visit(predicateOrMemberExpression);
+
             try
             {
                 return (Expression)typeof(ContainsMethodVisitor)
@@ -157,6 +160,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Query
         protected virtual Expression? GetSelectorExpression(MemberExpression propertyExpression)
         {
             var originalPropertyExpression = propertyExpression;
+            if (propertyExpression.Expression is null) return null;
             if (Nullable.GetUnderlyingType(propertyExpression.Expression.Type) != null)
             {
                 var stack = new Stack<MemberExpression>();

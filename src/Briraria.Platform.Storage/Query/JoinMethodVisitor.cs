@@ -46,9 +46,10 @@ public class JoinMethodVisitor : ExpressionVisitor
       innerKeySelectorCollector.Visit(innerKeySelector);
 
       var stringProperties = outerKeySelectorCollector.StringProperties.Zip(innerKeySelectorCollector.StringProperties).ToArray();
+      var sources = node.Arguments.Take(2).Select(Visit).ToList(); // the sources' own columns stay as they are
       _stringProperties.Push(stringProperties);
 
-      var expression = base.VisitMethodCall(node);
+      var expression = node.Update(node.Object, sources.Concat(node.Arguments.Skip(2).Select(Visit)));
 
       _stringProperties.Pop();
 

@@ -36,7 +36,7 @@ public class StringMethodVisitor : ExpressionVisitor
         }
         else if (node.Object != calledNode.Object && node.Arguments.SequenceEqual(calledNode.Arguments))
         {
-          return calledNode.Update(calledNode.Object, node.Arguments.Select(e => Expression.Call(e, ToUpper)));
+          return calledNode.Update(calledNode.Object, node.Arguments.Select(e => e.Type == typeof(string) ? Expression.Call(e, ToUpper) : e));
         }
       }
     }

@@ -50,7 +50,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
             {
                 var stringProperty = args[0].GetStringColumnExpression().GetProperty(out var changedColumn);
                 if (stringProperty != null)
-                    if (changedColumn != null)
+                    if (changedColumn != null && args[0] is ColumnExpression)
                         caseInSensitiveArg1 = changedColumn;
                     else if (!stringProperty.IsCaseSensitive())
                         caseInSensitiveArg1 = expressionFactory.Upper(args[0], nullableParameter);
@@ -68,7 +68,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
             {
                 var stringProperty = args[1].GetStringColumnExpression().GetProperty(out var changedColumn);
                 if (stringProperty != null)
-                    if (changedColumn != null)
+                    if (changedColumn != null && args[1] is ColumnExpression)
                         caseInSensitiveArg2 = changedColumn;
                     else if (!stringProperty.IsCaseSensitive())
                         caseInSensitiveArg2 = expressionFactory.Upper(args[1], nullableParameter);
