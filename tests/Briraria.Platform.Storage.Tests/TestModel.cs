@@ -56,7 +56,16 @@ public class Order
     public Customer? Customer { get; set; }
     public string Item { get; set; } = "";
     public decimal Price { get; set; }
+    public bool Paid { get; set; }
+    public DateTime? PlacedAt { get; set; }
+    public TimeSpan? Duration { get; set; }
+    public Guid Ref { get; set; }
+    public OrderKind Kind { get; set; }
+    public double Weight { get; set; }
+    public byte[]? Data { get; set; }
 }
+
+public enum OrderKind { Retail, Wholesale }
 
 /// <summary>Registers contexts the way a host does and gives each test a fresh database.</summary>
 public static class Host
@@ -86,8 +95,10 @@ public static class Host
     public static async Task Seed(this IShopDb db)
     {
         db.Customers.AddRange(
-            new Customer { Name = "Ada", City = "London", Code = "Ab", Tag = "x", TagUpper = "MARKED", Orders = [new Order { Item = "Engine", Price = 10 }, new Order { Item = "Cards", Price = 2 }] },
-            new Customer { Name = "grace", City = "New York", Code = "AB", Tag = "Marked", TagUpper = "OTHER", Orders = [new Order { Item = "Compiler", Price = 5 }] },
+            new Customer { Name = "Ada", City = "London", Code = "Ab", Tag = "x", TagUpper = "MARKED", Orders = [
+                new Order { Item = "Engine", Price = 10, Paid = true, PlacedAt = new DateTime(2024, 1, 2, 0, 0, 0, DateTimeKind.Utc), Duration = TimeSpan.FromHours(2), Ref = Guid.Parse("11111111-1111-1111-1111-111111111111"), Kind = OrderKind.Wholesale, Weight = 1.5, Data = [1, 2] },
+                new Order { Item = "Cards", Price = 2, Weight = 0.1 }] },
+            new Customer { Name = "grace", City = "New York", Code = "AB", Tag = "Marked", TagUpper = "OTHER", Orders = [new Order { Item = "Compiler", Price = 5, Paid = true, PlacedAt = new DateTime(2025, 6, 1, 0, 0, 0, DateTimeKind.Utc), Weight = 3 }] },
             new Customer { Name = "Alan", City = null });
         await db.SaveChangesAsync();
         db.ChangeTracker.Clear();

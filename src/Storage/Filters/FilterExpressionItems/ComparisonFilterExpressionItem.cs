@@ -125,7 +125,7 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 				return null;
 			}
 
-			var recordSet = (RawComparisonFilterItem.AllFullTextResultHit ?? data.BatchHits).GetIKeyRecords(RawComparisonFilterItem.EntityTypePrimaryKeyProperties, strict: false, enforceStrictValueSet: false);
+			var recordSet = (RawComparisonFilterItem.AllFullTextResultHit ?? data.BatchHits).GetIKeyRecords(RawComparisonFilterItem.EntityTypePrimaryKeyProperties);
 
 			var containerExpression = IsFTGroup ? fullTextMemberOrParent : ((MemberExpression)fullTextMemberOrParent).Expression!;
 

@@ -25,7 +25,7 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 			var entityParameter = Expression.Parameter(EntityType, ParameterName);
 
 			var methodName = OperationType.ToExistanceMethodName();
-			var filter = FilterItem?.ToExpression(entityParameter);
+			var filter = FilterItem?.ToExpression(entityParameter) ?? (methodName == nameof(Enumerable.All) ? Expression.Constant(true) : null);
 			Expression mainExpression;
 
 			if (filter == null)

@@ -168,18 +168,18 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
 
                 switch (filterProperty.Name)
                 {
-                    case nameof(XToOneOperationSet.Matches) when getLambdaExpressionForLinkedQueryable != null:
+                    case nameof(OperationSets.XToOneOperationSet<QueryFilter>.Matches) when getLambdaExpressionForLinkedQueryable != null:
                         AndItems.Add(new ExistanceFilterItem((QueryFilter)filterValue,
                             linkedEntityType, OperationType.Any, entityProperty, this, CollectionDeepnessLevel+1,
                             getLambdaExpressionForLinkedQueryable));
                         continue;
-                    case nameof(XToOneOperationSet.Matches):
+                    case nameof(OperationSets.XToOneOperationSet<QueryFilter>.Matches):
                         AndItems.Add(new QueryFilterItem((QueryFilter)filterValue,
                             linkedEntityType, entityProperty, this, CollectionDeepnessLevel));
                         continue;
                     case nameof(XToOneOperationSet.IsNull) when getLambdaExpressionForLinkedQueryable != null && filterValue.Equals(true):
                         AndItems.Add(new ExistanceFilterItem(null,
-                            linkedEntityType, OperationType.All, entityProperty, this, CollectionDeepnessLevel+1,
+                            linkedEntityType, OperationType.None, entityProperty, this, CollectionDeepnessLevel+1,
                             getLambdaExpressionForLinkedQueryable));
                         continue;
                     case nameof(XToOneOperationSet.IsNull) when getLambdaExpressionForLinkedQueryable != null:
@@ -242,14 +242,14 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
                     AndItems.Add(new QueryFilterItem(queryFilter, targetType,
                         entityProp, this, CollectionDeepnessLevel));
                 }
-                else if (typeProperty.Name == nameof(QueryFilter.And))
+                else if (typeProperty.Name == FilterConstants.And)
                 {
                     foreach (var andFilterInner in (IEnumerable<QueryFilter>)filterProperty)
                     {
                         AndItems.Add(CreateForInnerLogicalItem(andFilterInner, CollectionDeepnessLevel));
                     }
                 }
-                else if (typeProperty.Name == nameof(QueryFilter.Or))
+                else if (typeProperty.Name == FilterConstants.Or)
                 {
                     foreach (var orFilterInner in (IEnumerable<QueryFilter>)filterProperty)
                     {
