@@ -5,7 +5,9 @@ using Briraria.Platform.Storage.Filters.Abstractions;
 using Briraria.Platform.Storage.Filters.Attributes;
 using Briraria.Platform.Storage.Filters.OperationSets;
 using System.Linq.Expressions;
+using Briraria.Platform.Storage.FullText;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -140,5 +142,21 @@ public class FilterTests : IAsyncLifetime
         Assert.Equal(["Compiler"], await Orders(new() { Owner = new() { Matches = new() { City = new() { EndsWith = new("YORK") } } } }));
         Assert.Equal(["Cards", "Compiler", "Engine"], await Orders(new() { Owner = new() { IsNull = false } }));
         Assert.Empty(await Orders(new() { Owner = new() { IsNull = true } }));
+    }
+
+    [Fact]
+    public void Full_text_options_are_bound_from_configuration()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Search:FullTextSearchSize"] = "25",
+            ["Search:UseCaching"] = "true",
+        }).Build();
+        var services = new ServiceCollection();
+
+        var option = services.AddFullTextConfiguration(configuration, "Search");
+
+        Assert.Equal((25, true, 10000), (option.FullTextSearchSize, option.UseCaching, option.FullTextDbBatchSize));
+        Assert.Same(option, services.BuildServiceProvider().GetRequiredService<FullTextOption>());
     }
 }

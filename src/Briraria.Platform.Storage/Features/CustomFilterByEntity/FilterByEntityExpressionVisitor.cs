@@ -105,7 +105,11 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
             foreach (Expression argument in node.Arguments.Reverse())
             {
+                var wasFilterAdded = _wasFilterAdded;
                 arguments.Add(Visit(argument));
+                // a second source (Concat, Union, Join …) does not filter the first one
+                if (argument != node.Arguments[0] && typeof(IQueryable).IsAssignableFrom(argument.Type))
+                    _wasFilterAdded = wasFilterAdded;
             }
 
             arguments.Reverse();
@@ -217,14 +221,17 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     _foundMemberState.Peek().SectionTypeFoundInMember(sectionType, result);
                 }
 
-                if (result.Type.IsGenericType && result.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                var enumerableType = result.Type.IsGenericType && result.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
+                    ? result.Type
+                    : result.Type == typeof(string) ? null : result.Type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+                if (enumerableType != null)
                 {
-                    if (result.Type.GetGenericArguments()[0].IsAssignableTo(_filter.Parameters[0].Type))
+                    if (enumerableType.GetGenericArguments()[0].IsAssignableTo(_filter.Parameters[0].Type))
                     {
                         _foundMemberState.Peek().FilterTypeCollectionFoundInMember(result);
                     }
 
-                    Type? singleItemSectionType = _sections.Keys.FirstOrDefault(x => result.Type.GetGenericArguments()[0].IsAssignableTo(x));
+                    Type? singleItemSectionType = _sections.Keys.FirstOrDefault(x => enumerableType.GetGenericArguments()[0].IsAssignableTo(x));
                     if (singleItemSectionType != null)
                     {
                         _foundMemberState.Peek().SectionTypeCollectionFoundInMember(singleItemSectionType, result);
@@ -261,7 +268,12 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
 
         private Expression AddFilterToQueryableExpression(Expression expression, LambdaExpression filterExpression) => Expression.Call(typeof(Queryable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
-        private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression) => Expression.Call(typeof(Enumerable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
+        private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression)
+        {
+            var where = Expression.Call(typeof(Enumerable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
+            // a List<T>/ICollection<T> navigation keeps its type, so that its members (Count) still apply
+            return expression.Type.IsAssignableFrom(where.Type) ? where : Expression.Call(typeof(Enumerable), "ToList", new[] { filterExpression.Parameters[0].Type }, where);
+        }
 
     }
 }

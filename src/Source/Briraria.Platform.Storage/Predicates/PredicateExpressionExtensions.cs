@@ -26,7 +26,7 @@ public static class PredicateExpressionExtensions
 
         return Expression.Lambda<Func<T, bool>>(
             ParameterReplacer.ReplaceParameter<Func<T, bool>>(
-                Expression.Lambda<Func<T, bool>>(predicate.Body, parameter),
+                Expression.Lambda<Func<T, bool>>(predicate.Body.ReplaceParameterRaw(predicate.Parameters[0], parameter), parameter),
                 predicate.Parameters[1],
                 body)
             .Body, parameter);
