@@ -1,5 +1,6 @@
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.Extensions;
+using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -27,6 +28,7 @@ public class ShopDb : DbContext, IShopDb
         modelBuilder.Entity<Customer>().Property(c => c.Code).CaseSensitive();
         modelBuilder.Entity<Customer>().Property(c => c.Tag).UpperPropertyRef(nameof(Customer.TagUpper));
         modelBuilder.Model.SetAnnotation(typeof(ICustomer).FullName!, typeof(Customer).FullName);
+        modelBuilder.ConfigureTvp<long>().ConfigureTvp<long, long>().ConfigureTvp<Guid>().ConfigureTvp<long, double>();
     }
 }
 
@@ -38,8 +40,12 @@ public interface ICustomer
     string Name { get; }
 }
 
-public class Customer : ICustomer
+public class Customer : ICustomer, IKeyedEntity
 {
+    object[] IKeyedEntity.KeyValues => [Id];
+    object IKeyedEntity.this[string name] { get => GetType().GetProperty(name)!.GetValue(this)!; set => GetType().GetProperty(name)!.SetValue(this, value); }
+    Type IKeyedEntity.GetMainInterface() => typeof(ICustomer);
+
     public long Id { get; set; }
     public string Name { get; set; } = "";
     public string? City { get; set; }
@@ -89,6 +95,13 @@ public static class Host
         var db = provider.CreateScope().ServiceProvider.GetRequiredService<T>();
         await db.Database.EnsureDeletedAsync();
         await db.Database.EnsureCreatedAsync();
+        if (db.Database.IsNpgsql())
+        {
+            await db.Database.ExecuteSqlRawAsync(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Sql", "npgsql-tvp-types.sql")));
+            await db.Database.OpenConnectionAsync();
+            await ((Npgsql.NpgsqlConnection)db.Database.GetDbConnection()).ReloadTypesAsync();
+            await db.Database.CloseConnectionAsync();
+        }
         return db;
     }
 

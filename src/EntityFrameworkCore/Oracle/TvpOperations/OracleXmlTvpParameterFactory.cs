@@ -62,6 +62,12 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
                     case float floatValue:
                         value = floatValue.ToString(numberFormat);
                         break;
+                    case bool boolValue:
+                        value = boolValue ? 1 : 0;
+                        break;
+                    case byte[] bytes:
+                        value = Convert.ToHexString(bytes);
+                        break;
                 }
                 values.Add(value);
             }

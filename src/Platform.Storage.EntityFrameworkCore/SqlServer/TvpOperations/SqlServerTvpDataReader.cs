@@ -141,7 +141,7 @@ public class SqlServerTvpDataReader<T> : DbDataReader where T : class, IKeyRecor
     }
 
     /// <inheritdoc />
-    public override bool IsDBNull(int ordinal) => GetValue(ordinal) == DBNull.Value;
+    public override bool IsDBNull(int ordinal) => GetValue(ordinal) is null or DBNull;
 
     /// <inheritdoc />
     public override bool NextResult() => false;
@@ -195,7 +195,7 @@ public class SqlServerTvpDataReader<T> : DbDataReader where T : class, IKeyRecor
             {
                 if (!dataTable.Columns.Contains(property.PropertyName))
                 {
-                    dataTable.Columns.Add(property.PropertyName, property.PropertyType).AllowDBNull = true;
+                    dataTable.Columns.Add(property.PropertyName, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).AllowDBNull = true;
                 }
             }
 

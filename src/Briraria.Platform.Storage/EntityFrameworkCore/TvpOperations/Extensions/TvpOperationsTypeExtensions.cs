@@ -15,7 +15,7 @@ public static class TvpOperationsTypeExtensions
             var generics = type.GetGenericArguments();
             for (var i = 0; i < generics.Length; i++)
             {
-                var argumentType = generics[i];
+                var argumentType = Nullable.GetUnderlyingType(generics[i]) ?? generics[i];
                 if (BuiltInTypeNames.TryGetValue(argumentType, out var name))
                 {
                     builder.Append(name);
