@@ -4,6 +4,9 @@ using Briraria.Platform.Storage.Filters;
 using Briraria.Platform.Storage.Filters.Abstractions;
 using Briraria.Platform.Storage.Filters.Attributes;
 using Briraria.Platform.Storage.Filters.OperationSets;
+using Briraria.Platform.Storage.Filters.FilterItems;
+using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
+using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations.Extensions;
 using System.Linq.Expressions;
 using Briraria.Platform.Storage.FullText;
 using Microsoft.EntityFrameworkCore;
@@ -13,6 +16,7 @@ using Xunit;
 
 namespace Briraria.Platform.Storage.Tests;
 
+[Filters.Attributes.PrimaryKey(typeof(IShopDb), nameof(Links.CustomersByKeys), typeof(Links), nameof(Customer.Id))]
 public class CustomerFilter : QueryFilter<Customer>
 {
     [PropertyOwner(typeof(Customer))] public LongOperationSet? Id { get; set; }
@@ -46,6 +50,12 @@ public static class Links
 {
     public static LambdaExpression CustomerOrders(IDbContext db) =>
         (Expression<Func<Customer, IEnumerable<Order>>>)(c => ((IShopDb)db).Orders.Where(o => o.CustomerId == c.Id));
+
+    public static LambdaExpression CustomersByKeys(IDbContext db, IEnumerable<IKeyRecord> keys)
+    {
+        var keyQuery = db.AsQueryable(keys.Cast<KeyRecord<long>>());
+        return (Expression<Func<Customer, bool>>)(c => keyQuery.Any(k => k.Item1 == c.Id));
+    }
 
     public static LambdaExpression OrderOwner(IDbContext db) =>
         (Expression<Func<Order, IEnumerable<Customer>>>)(o => ((IShopDb)db).Customers.Where(c => c.Id == o.CustomerId));
@@ -158,5 +168,33 @@ public class FilterTests : IAsyncLifetime
 
         Assert.Equal((25, true, 10000), (option.FullTextSearchSize, option.UseCaching, option.FullTextDbBatchSize));
         Assert.Same(option, services.BuildServiceProvider().GetRequiredService<FullTextOption>());
+    }
+
+    [Fact]
+    public async Task Full_text_condition_keeps_the_hits_that_the_caller_supplies()
+    {
+        var filterItem = new QueryFilterItem(new CustomerFilter { Name = new() { FullText = new("engine inventor") } }, typeof(Customer));
+        var fullText = filterItem.CurrentAndChildrenDeep.OfType<ComparisonFilterItem>().Single(i => i.IsFullText);
+        fullText.FullTextData = new FullTextData { BatchHits = [new() { PrimaryKeyValue = 1L, Score = 2 }, new() { PrimaryKeyValue = 3L, Score = 1 }] };
+
+        var names = await _db.Customers.Where(filterItem, _scope.ServiceProvider).OrderBy(c => c.Name).Select(c => c.Name).ToListAsync();
+
+        Assert.Equal(["Ada", "Alan"], names);
+    }
+
+    [Theory]
+    [InlineData(Briraria.Platform.Metadata.HbmProviderType.SqlServer, "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true")]
+    [InlineData(Briraria.Platform.Metadata.HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none")]
+    public void Other_providers_give_the_filter_sql(Briraria.Platform.Metadata.HbmProviderType providerType, string connectionString)
+    {
+        using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb)));
+        using var scope = provider.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<IShopDb>();
+
+        var sql = db.Customers.Where(new CustomerFilter { City = new() { IsNull = true }, Orders = new() { Any = new() { Price = new() { Greater = new(1m) } } } },
+            scope.ServiceProvider).ToQueryString();
+
+        Assert.Contains("EXISTS", sql);
+        Assert.Contains("IS NULL", sql);
     }
 }
