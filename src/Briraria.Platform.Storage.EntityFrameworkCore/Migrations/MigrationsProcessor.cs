@@ -128,7 +128,7 @@ public abstract class MigrationsProcessor : MigrationsWriter
         }
         else
         {
-            oldModel = dependencies.SnapshotModelProcessor.Process(oldModel);
+            oldModel = dependencies.SnapshotModelProcessor.Process(oldModel) ?? oldModel;
             var migrationsModelDiffer = (MigrationsModelDifferEx)dependencies.MigrationsModelDiffer;
             migrationsModelDiffer.UseDatabaseModel = migrationContext.UseDatabaseModel;
             var operations = migrationsModelDiffer

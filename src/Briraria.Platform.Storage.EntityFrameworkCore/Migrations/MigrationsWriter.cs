@@ -100,29 +100,8 @@ public abstract class MigrationsWriter
 
         var migrator = db.GetService<IMigrator>();
 
-        var commandLists = (IEnumerable<Func<IReadOnlyList<MigrationCommand>>>)typeof(Migrator)
-            .GetMethod("GetMigrationCommandLists", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(migrator, new object?[] { appliedMigrations, null })!;
-
-        foreach (var commandList in commandLists)
-        {
-            var migrationCommands = commandList();
-            foreach (var migrationCommand in migrationCommands)
-            {
-                if (db.Database.IsOracle())
-                {
-                    await WriteScriptAsync(migrationContext, "\n", cancellationToken);
-                    await WriteScriptAsync(migrationContext, migrationCommand.CommandText, cancellationToken);
-                    await WriteScriptAsync(migrationContext, "\n", cancellationToken);
-                }
-                else
-                {
-                    await WriteScriptAsync(migrationContext, migrationCommand.CommandText, cancellationToken);
-                }
-            }
-            
-            await WriteScriptAsync(migrationContext, "\n", cancellationToken);
-        }
+        await WriteScriptAsync(migrationContext, migrator.GenerateScript(appliedMigrations.LastOrDefault()?.MigrationId, null), cancellationToken);
+        await WriteScriptAsync(migrationContext, "\n", cancellationToken);
     }
     
     protected virtual async Task CreateDatabaseAsync(

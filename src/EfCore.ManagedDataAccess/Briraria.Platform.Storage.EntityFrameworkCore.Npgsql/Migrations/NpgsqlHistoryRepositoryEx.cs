@@ -102,6 +102,8 @@ public class NpgsqlHistoryRepositoryEx : NpgsqlHistoryRepository, IHistoryReposi
       {
          var command = Dependencies.RawSqlCommandBuilder.Build(GetAppliedMigrationsSql);
 
+         try
+         {
          using (var reader = command.ExecuteReader(new RelationalCommandParameterObject(Dependencies.Connection, null, null, Dependencies.CurrentContext.Context, Dependencies.CommandLogger)))
          {
             while (reader.Read())
@@ -112,6 +114,10 @@ public class NpgsqlHistoryRepositoryEx : NpgsqlHistoryRepository, IHistoryReposi
 
                rows.Add(new HistoryRowEx(migrationId, productVersion, snapshot));
             }
+         }
+         }
+         catch (global::Npgsql.PostgresException e) when (IsMissing(e))
+         {
          }
       }
 
@@ -127,6 +133,8 @@ public class NpgsqlHistoryRepositoryEx : NpgsqlHistoryRepository, IHistoryReposi
       {
          var command = Dependencies.RawSqlCommandBuilder.Build(GetAppliedMigrationsSql);
 
+         try
+         {
          await using (var reader = await command.ExecuteReaderAsync(new RelationalCommandParameterObject(Dependencies.Connection, null, null, Dependencies.CurrentContext.Context, Dependencies.CommandLogger), cancellationToken).ConfigureAwait(false))
          {
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -138,8 +146,16 @@ public class NpgsqlHistoryRepositoryEx : NpgsqlHistoryRepository, IHistoryReposi
                rows.Add(new HistoryRowEx(migrationId, productVersion, snapshot));
             }
          }
+         }
+         catch (global::Npgsql.PostgresException e) when (IsMissing(e))
+         {
+         }
       }
 
       return rows;
    }
+
+   // Npgsql 10 reports the history table as existing and learns otherwise from the query: no database or no table yet.
+   private static bool IsMissing(global::Npgsql.PostgresException e) =>
+      e.SqlState is global::Npgsql.PostgresErrorCodes.UndefinedTable or global::Npgsql.PostgresErrorCodes.InvalidCatalogName;
 }

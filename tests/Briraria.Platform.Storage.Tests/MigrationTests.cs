@@ -1,0 +1,82 @@
+using Briraria.Platform.Migrations.Abstractions;
+using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+
+namespace Briraria.Platform.Storage.Tests;
+
+/// <summary>J10-J15: automatic and EF migrations, seeding, reverse engineering, database objects.</summary>
+public class MigrationTests
+{
+    /// <summary>A context over <paramref name="database"/> whose model is the given version (its own model cache key).</summary>
+    private static IShopDb Version(string database, string version, Action<ModelBuilder>? model = null) =>
+        Host.StartShop(database, (_, o) => o.UseModelCacheKeyGenerator(() => version), model)
+            .CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
+
+    private static async Task<IShopDb> Empty(string database, string version, Action<ModelBuilder>? model = null)
+    {
+        var db = Version(database, version, model);
+        await db.Database.EnsureDeletedAsync();
+        return db;
+    }
+
+    private static async Task<List<string>> Columns(string database, string table)
+    {
+        await using var connection = new NpgsqlConnection(TestDatabase.ConnectionString(database));
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand($"select column_name from information_schema.columns where table_name = '{table}' order by 1", connection);
+        var result = new List<string>();
+        await using var reader = await command.ExecuteReaderAsync();
+        while (await reader.ReadAsync()) result.Add(reader.GetString(0));
+        return result;
+    }
+
+    [Fact]
+    public async Task Automatic_migration_creates_changes_and_skips()
+    {
+        var db = await Empty("migrate_auto", "without code", m => m.Entity<Customer>().Ignore(c => c.Code));
+        var executor = db.GetService<IMigrationsExecutor>();
+
+        Assert.Equal(MigrationResult.CreatedNow, await executor.MigrateAsync((DbContext)db, (false, false, null!)));
+        Assert.DoesNotContain("Code", await Columns("migrate_auto", "Customers"));
+
+        var changed = Version("migrate_auto", "with code");
+        Assert.Equal(MigrationResult.ExecutedNow, await changed.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)changed, (false, false, null!)));
+        Assert.Contains("Code", await Columns("migrate_auto", "Customers"));
+        Assert.Equal(MigrationResult.SkipCurrent, await changed.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)changed, (false, false, null!)));
+    }
+
+    [Fact]
+    public async Task Destructive_changes_need_consent_and_scripts_are_written()
+    {
+        var db = await Empty("migrate_destructive", "with code");
+        await db.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)db, (false, false, null!));
+        var dropped = Version("migrate_destructive", "without code", m => m.Entity<Customer>().Ignore(c => c.Code));
+        var script = Path.Combine(Path.GetTempPath(), "migrate_destructive.sql");
+
+        Assert.Equal(MigrationResult.ExecutedNow, await dropped.GetService<IMigrationsChecker>().CheckMigrationsAsync((DbContext)dropped, (false, true, script)));
+        Assert.Contains("DROP COLUMN \"Code\"", File.ReadAllText(script));
+        Assert.Contains("Code", await Columns("migrate_destructive", "Customers"));
+        Assert.Equal(MigrationResult.SkipCurrent, await dropped.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)dropped, (false, false, null!)));
+        Assert.Contains("Code", await Columns("migrate_destructive", "Customers"));
+        Assert.Equal(MigrationResult.ExecutedNow, await dropped.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)dropped, (false, true, null!)));
+        Assert.DoesNotContain("Code", await Columns("migrate_destructive", "Customers"));
+    }
+
+    [Fact]
+    public async Task Database_model_is_compared_with_the_live_schema()
+    {
+        var db = await Empty("migrate_live", "with code");
+        await db.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)db, (false, false, null!));
+        await db.Database.ExecuteSqlRawAsync("alter table \"Customers\" drop column \"City\"");
+
+        var live = db.GetDatabaseModel(false);
+        Assert.Null(live.GetEntityTypes().Single(e => e.GetTableName() == "Customers").FindProperty("City"));
+        Assert.Equal(MigrationResult.ExecutedNow, await db.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)db, (true, false, null!)));
+        Assert.Contains("City", await Columns("migrate_live", "Customers"));
+        Assert.Contains("Snapshot", await Columns("migrate_live", "__EFMigrationsHistory"));
+    }
+}
