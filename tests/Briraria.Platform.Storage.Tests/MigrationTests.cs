@@ -79,4 +79,22 @@ public class MigrationTests
         Assert.Contains("City", await Columns("migrate_live", "Customers"));
         Assert.Contains("Snapshot", await Columns("migrate_live", "__EFMigrationsHistory"));
     }
+
+    [Fact]
+    public async Task Static_migration_stores_its_snapshot_and_seeds()
+    {
+        await using var provider = Host.Start(s => s.AddDbContext(Briraria.Platform.Metadata.HbmProviderType.PostgreSQL,
+            TestDatabase.ConnectionString("migrate_static"), typeof(MigratedShopDb), typeof(MigratedShopDb), (_, o) => o.UseDatabaseInitializer<NotesInitializer>()));
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<MigratedShopDb>();
+        await db.Database.EnsureDeletedAsync();
+
+        await db.Database.MigrateAsync();
+
+        Assert.Equal(["seeded"], await db.Database.SqlQueryRaw<string>("select \"Text\" as \"Value\" from \"Notes\"").ToListAsync());
+        var snapshot = await db.Database.SqlQueryRaw<byte[]>("select \"Snapshot\" as \"Value\" from \"__EFMigrationsHistory\"").SingleAsync();
+        Assert.Contains("MigratedShopDbModelSnapshot", snapshot.DecompressSnapshotSource());
+        await db.Database.ExecuteSqlRawAsync("delete from \"Notes\"");
+        Briraria.Platform.Storage.EntityFrameworkCore.Migrations.DbContextExtensions.Seed(db);
+        Assert.Equal(1, await db.Database.SqlQueryRaw<int>("select count(*)::int as \"Value\" from \"Notes\"").SingleAsync());
+    }
 }
