@@ -2,6 +2,7 @@ using Briraria.Platform.Migrations.Abstractions;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
@@ -96,5 +97,51 @@ public class MigrationTests
         await db.Database.ExecuteSqlRawAsync("delete from \"Notes\"");
         Briraria.Platform.Storage.EntityFrameworkCore.Migrations.DbContextExtensions.Seed(db);
         Assert.Equal(1, await db.Database.SqlQueryRaw<int>("select count(*)::int as \"Value\" from \"Notes\"").SingleAsync());
+    }
+
+    [Fact]
+    public async Task Migration_code_is_generated_and_compiled_into_an_assembly()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "backend_migration_code") + Path.DirectorySeparatorChar;
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        var assemblyPath = Path.Combine(Path.GetTempPath(), "backend_migrations.dll");
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["MigrationOptions:Name"] = "Shop",
+            ["MigrationOptions:CodeFolder"] = folder,
+            ["MigrationOptions:SubNamespace"] = "Generated",
+            ["MigrationOptions:AssemblyName"] = "BackendMigrations",
+            ["MigrationOptions:AssemblyPath"] = assemblyPath,
+        }).Build();
+        await using var provider = Host.Start(s => s.AddSingleton<IConfiguration>(configuration)
+            .AddDbContext(Briraria.Platform.Metadata.HbmProviderType.PostgreSQL, TestDatabase.ConnectionString("migrate_code"), typeof(IShopDb), typeof(ShopDb)));
+        using var scope = provider.CreateScope();
+        var db = (DbContext)scope.ServiceProvider.GetRequiredService<IShopDb>();
+
+        await scope.ServiceProvider.GetRequiredService<IMigrationCodeGenerator>().GenerateMigrationCodeAsync(db, default);
+        await scope.ServiceProvider.GetRequiredService<IMigrationAssemblyCompiler>().CompileMigrationAssemblyAsync(db);
+
+        Assert.Contains(Directory.GetFiles(folder), f => f.EndsWith("_Shop1.cs"));
+        var migration = System.Reflection.Assembly.LoadFile(assemblyPath).GetTypes().Single(t => t.IsSubclassOf(typeof(Microsoft.EntityFrameworkCore.Migrations.Migration)));
+        Assert.Equal("Shop1", migration.Name);
+    }
+
+    [Theory]
+    [InlineData(Briraria.Platform.Metadata.HbmProviderType.SqlServer, "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true")]
+    [InlineData(Briraria.Platform.Metadata.HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none")]
+    public void Other_providers_script_history_with_snapshots(Briraria.Platform.Metadata.HbmProviderType providerType, string connectionString)
+    {
+        using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(MigratedShopDb), typeof(MigratedShopDb)));
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<MigratedShopDb>();
+        var history = db.GetService<Microsoft.EntityFrameworkCore.Migrations.IHistoryRepository>();
+
+        var script = db.GetService<Microsoft.EntityFrameworkCore.Migrations.IMigrator>().GenerateScript();
+
+        Assert.Contains("Snapshot", history.GetCreateScript());
+        Assert.Contains("CREATE TABLE \"Notes\"", script);
+        Assert.Contains("20240101000000_Notes", script);
+        var snapshot = "snapshot".CompressSnapshotSource();
+        Assert.Contains(Convert.ToHexString(snapshot), history.GetInsertScript(new HistoryRowEx("1_x", "10", snapshot)), StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("HEXTORAW('HEXTORAW", script);
     }
 }

@@ -60,7 +60,7 @@ public class MigrationAssemblyCompiler : IMigrationAssemblyCompiler
             MetadataReference.CreateFromFile(typeof(System.Action).GetTypeInfo().Assembly.Location),
             MetadataReference.CreateFromFile(typeof(AssemblyTargetedPatchBandAttribute).GetTypeInfo().Assembly.Location),
             MetadataReference.CreateFromFile(typeof(System.Linq.Expressions.BinaryExpression).GetTypeInfo().Assembly.Location),
-            MetadataReference.CreateFromFile(AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "netstandard").Location),
+            MetadataReference.CreateFromFile(Assembly.Load(new AssemblyName("netstandard")).Location),
             MetadataReference.CreateFromFile(typeof(Briraria.Platform.Metadata.HbmProviderType).GetTypeInfo().Assembly.Location),
             MetadataReference.CreateFromFile(context.GetType().GetTypeInfo().Assembly.Location),
             MetadataReference.CreateFromFile(providerAssembly.Location),

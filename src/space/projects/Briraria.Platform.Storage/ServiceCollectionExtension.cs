@@ -2,6 +2,7 @@ using Briraria.Platform.CodeGeneration;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Interceptors;
+using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql;
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.TvpOperations;
 using Briraria.Platform.Storage.EntityFrameworkCore.Oracle;
@@ -68,7 +69,7 @@ public static class ServiceCollectionExtension
         ServiceLifetime optionsLifetime = ServiceLifetime.Scoped)
     {
         AddInterceptors(serviceCollection);
-        serviceCollection.TryAddScoped(typeof(Reference<>));
+        AddServices(serviceCollection);
 
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,
@@ -130,7 +131,7 @@ public static class ServiceCollectionExtension
         Action<ModelBuilder>? modelAction = null, int poolSize = 128)
     {
         AddInterceptors(serviceCollection);
-        serviceCollection.TryAddScoped(typeof(Reference<>));
+        AddServices(serviceCollection);
 
         if (providerType == HbmProviderType.PostgreSQL)
             serviceCollection.AddNpgsqlDataSource(connectionString,
@@ -218,6 +219,14 @@ public static class ServiceCollectionExtension
                 optionsAction, modelAction, options.ContextLifetime, options.OptionsLifetime);
 
         return serviceCollection;
+    }
+
+    private static void AddServices(IServiceCollection serviceCollection)
+    {
+        serviceCollection.TryAddScoped(typeof(Reference<>));
+        serviceCollection.TryAddScoped<IMigrationNameGenerator, MigrationNameGenerator>();
+        serviceCollection.TryAddScoped<IMigrationCodeGenerator, MigrationCodeGenerator>();
+        serviceCollection.TryAddScoped<IMigrationAssemblyCompiler, MigrationAssemblyCompiler>();
     }
 
     private static void AddInterceptors(IServiceCollection serviceCollection)

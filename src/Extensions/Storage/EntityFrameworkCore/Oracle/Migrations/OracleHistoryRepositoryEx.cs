@@ -67,7 +67,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations
       var stringTypeMapping = Dependencies.TypeMappingSource.GetMapping(typeof(string));
       var byteArrayTypeMapping = Dependencies.TypeMappingSource.GetMapping(typeof(byte[]));
 
-      string snapshotLiteral = byteArrayTypeMapping.GenerateSqlLiteral(row.Snapshot).Replace("'", "");
+      string snapshotLiteral = Convert.ToHexString(row.Snapshot ?? []);
       IEnumerable<string> snapshotLiteralParts = snapshotLiteral.Split(2000).Select(s => "DBMS_LOB.APPEND(snapshot, HEXTORAW('" + s + "'));");
       string snapshotLiteralPartsSql = String.Join("\n", snapshotLiteralParts);
 
