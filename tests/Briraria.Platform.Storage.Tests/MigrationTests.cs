@@ -1,5 +1,6 @@
 using Briraria.Platform.Migrations.Abstractions;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
+using Briraria.Platform.Storage.Metadata;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
@@ -143,5 +144,17 @@ public class MigrationTests
         var snapshot = "snapshot".CompressSnapshotSource();
         Assert.Contains(Convert.ToHexString(snapshot), history.GetInsertScript(new HistoryRowEx("1_x", "10", snapshot)), StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("HEXTORAW('HEXTORAW", script);
+    }
+
+    [Fact]
+    public async Task Database_objects_stay_in_the_model_and_migrations_still_run()
+    {
+        var db = await Empty("migrate_objects", "with object", m => m.HasDatabaseObject("customer_names")
+            .HasDialectScope(new(Briraria.Platform.Metadata.HbmProviderType.PostgreSQL, "create view customer_names as select 1", "drop view customer_names")));
+
+        Assert.Equal(MigrationResult.CreatedNow, await db.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)db, (false, false, null!)));
+        var databaseObject = Assert.Single(db.Model.GetDatabaseObjects());
+        Assert.Equal("customer_names", databaseObject.Name);
+        Assert.Same(databaseObject, db.Model.FindDatabaseObject("customer_names"));
     }
 }

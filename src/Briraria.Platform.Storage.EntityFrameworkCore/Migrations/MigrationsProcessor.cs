@@ -191,6 +191,7 @@ public abstract class MigrationsProcessor : MigrationsWriter
                     verbose => logger?.Logger.LogTrace(verbose))),
             null);
 
-        return designTimeServices.Build(context).GetRequiredService<MigrationsScaffolderDependencies>();
+        return designTimeServices.CreateServiceCollection(context).AddSingleton<ICSharpHelper, CSharpHelperEx>()
+            .BuildServiceProvider().GetRequiredService<MigrationsScaffolderDependencies>();
     }
 }

@@ -36,6 +36,7 @@ public class MigrationCodeGenerator : IMigrationCodeGenerator
         var providerAttribute = providerAssembly.GetCustomAttribute<DesignTimeProviderServicesAttribute>()!;
         ((IDesignTimeServices)Activator.CreateInstance(providerAssembly.GetType(providerAttribute.TypeName, throwOnError: true)!)!)
             .ConfigureDesignTimeServices(services);
+        services.AddSingleton<ICSharpHelper, CSharpHelperEx>();
 
         var scaffolder = services.BuildServiceProvider().GetRequiredService<MigrationsScaffolder>();
         var migrationName = _migrationNameGenerator.GenerateUniqueMigrationName(context, migrationOptions.Name);

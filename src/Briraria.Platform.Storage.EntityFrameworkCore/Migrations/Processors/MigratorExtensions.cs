@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.EntityFrameworkCore.Design.Internal;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -41,7 +42,8 @@ internal static class MigratorExtensions
             currentContext.Context.GetService<IMigrationsAssembly>().Assembly,
             Assembly.GetEntryAssembly()!,
             new OperationReporter(null),
-            null).Build(currentContext.Context).GetRequiredService<MigrationsScaffolderDependencies>();
+            null).CreateServiceCollection(currentContext.Context).AddSingleton<ICSharpHelper, CSharpHelperEx>()
+            .BuildServiceProvider().GetRequiredService<MigrationsScaffolderDependencies>();
 
         var migrationsNamespace = migration.GetType().Namespace;
         var modelSnapshotName = $"{currentContext.Context.GetType().Name}ModelSnapshot";
