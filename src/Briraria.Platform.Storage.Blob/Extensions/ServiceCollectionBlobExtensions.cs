@@ -15,6 +15,7 @@ namespace Briraria.Platform.Storage.Extensions
       [ExcludeFromCodeCoverage]
       public static void AddDefaultBlobServices(this IServiceCollection services)
       {
+         services.AddDataProtection();
          services.TryAddSingleton<BlobApiJsonWebToken>();
          services.TryAddSingleton<IBlobApiProcessorFactory, BlobApiProcessorFactory>();
          services.TryAddSingleton<IBlobApi, BlobApi>();

@@ -1,4 +1,5 @@
 using Briraria.Platform.Middleware;
+using Microsoft.EntityFrameworkCore;
 using Briraria.Platform.Storage.Caching;
 using Microsoft.Extensions.DependencyInjection;
 
