@@ -19,29 +19,30 @@ public class MiddlewareOptions
     public List<MiddlewareUse> Uses { get; set; } = [];
 
     /// <summary>
-    /// Joins the pipelines of several modules into one that keeps each one's relative order, each type once.
+    /// Joins the pipelines of several modules into one that keeps each one's relative order, each middleware type once.
     /// </summary>
     public static MiddlewareOptions TopologicalJoin(IEnumerable<MiddlewareOptions> options)
     {
         var lists = options.Where(o => o?.Uses != null).Select(o => o.Uses).ToList();
-        var uses = new Dictionary<string, MiddlewareUse>();
-        var predecessors = new Dictionary<string, HashSet<string>>();
-        var order = new List<string>();
+        var uses = new Dictionary<Type, MiddlewareUse>();
+        var predecessors = new Dictionary<Type, HashSet<Type>>();
+        var order = new List<Type>();
 
         foreach (var list in lists)
         {
-            string? previous = null;
+            Type? previous = null;
             foreach (var use in list)
             {
-                if (!uses.ContainsKey(use.Type))
+                var type = use.GetMiddlewareType();
+                if (!uses.ContainsKey(type))
                 {
-                    uses[use.Type] = use;
-                    predecessors[use.Type] = [];
-                    order.Add(use.Type);
+                    uses[type] = use;
+                    predecessors[type] = [];
+                    order.Add(type);
                 }
-                if (previous != null && previous != use.Type)
-                    predecessors[use.Type].Add(previous);
-                previous = use.Type;
+                if (previous != null && previous != type)
+                    predecessors[type].Add(previous);
+                previous = type;
             }
         }
 

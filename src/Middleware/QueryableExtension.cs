@@ -119,7 +119,7 @@ namespace Briraria.Platform.Storage.Middleware
 
             await queryDelegate(context);
 
-            return ((List<TKey>) context.Result).Cast<TKey>();
+            return ((IEnumerable<object>) context.Result).Cast<TKey>();
         }
 
         public static async Task<TSource> FirstAsync<TSource>(this IQueryable<TSource> source, IServiceProvider provider, QueryContext<TSource> context)
@@ -274,7 +274,7 @@ namespace Briraria.Platform.Storage.Middleware
 
             await queryDelegate(context);
 
-            return ((List<TNew>) context.Result).Cast<TNew>().ToList();
+            return ((IEnumerable<object>) context.Result).Cast<TNew>().ToList();
         }
     }
 }

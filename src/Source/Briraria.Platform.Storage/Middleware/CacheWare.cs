@@ -1,4 +1,5 @@
 using Briraria.Platform.Middleware;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 
 namespace Briraria.Platform.Storage.Middleware;
@@ -7,7 +8,8 @@ public class CacheWare<T> : IMiddleware<QueryContext<T>>
 {
     public async Task InvokeAsync(QueryContext<T> context, Briraria.Platform.Middleware.Delegate<QueryContext<T>> next)
     {
-        string key = context.QueryType.ToString() + context.Predicate?.ToString() + context.Source.ToQueryString();
+        string key = context.QueryType.ToString() + context.Predicate?.ToString()
+            + (context.TransformQueryable?.Invoke(context.Source) ?? (IQueryable)context.Source).ToQueryString();
 
         if (context.Cache != null && context.Cache.TryGetValue(key, out object value))
         {
