@@ -52,6 +52,10 @@ public class Customer : ICustomer, IKeyedEntity
     public string? Code { get; set; }
     public string? Tag { get; set; }
     public string? TagUpper { get; set; }
+    public byte[]? Photo { get; set; }
+    public string? Notes { get; set; }
+    public Blob.BlobHandle PhotoHandle => new(nameof(Photo), typeof(ICustomer), nameof(Photo), typeof(ICustomer), nameof(Photo), this);
+    public Blob.ClobHandle NotesHandle => new(nameof(Notes), typeof(ICustomer), nameof(Notes), typeof(ICustomer), nameof(Notes), this);
     public List<Order> Orders { get; set; } = [];
 }
 

@@ -113,7 +113,7 @@ public class BlobApiJsonWebToken
             _logger.LogWarning(ex.Message);
             return null;
         }
-        catch (ArgumentNullException ex)
+        catch (ArgumentException ex) // also a malformed token
         {
             _logger.LogWarning(ex.Message);
             return null;

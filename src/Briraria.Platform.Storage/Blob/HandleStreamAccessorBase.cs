@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Briraria.Platform.Storage.Middleware;
+using Microsoft.EntityFrameworkCore;
 
 namespace Briraria.Platform.Storage.Blob
 {
@@ -20,6 +21,8 @@ namespace Briraria.Platform.Storage.Blob
         public async Task<Stream> GetStreamAsync(Handle handle, IMiddlewareContext contextBase)
         {
             var blobInfo = await _businessBlobApis.GetBlobInfoAsync(handle, contextBase);
+            if (blobInfo.Uri is BlobUris.DbUri dbUri)
+                dbUri.Connection ??= contextBase.Db.Database.GetDbConnection();
             return await _blobApi.LoadAsync(blobInfo.Uri, contextBase.CancellationToken);
         }
     }

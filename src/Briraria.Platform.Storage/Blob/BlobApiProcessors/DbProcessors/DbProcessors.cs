@@ -28,8 +28,10 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
 
     public override async Task<Stream> LoadAsync(DbUri uri, CancellationToken cancellationToken)
     {
+        var opened = await OpenAsync(uri, cancellationToken);
         await using var command = CreateCommand(uri, LoadSql(uri));
         var value = await command.ExecuteScalarAsync(cancellationToken);
+        if (opened) await uri.Connection.CloseAsync();
         return new MemoryStream(value switch
         {
             byte[] bytes => bytes,
@@ -47,7 +49,17 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
         data.ParameterName = Parameter("data");
         data.Value = uri.BlobType == BlobType.Blob ? buffer.ToArray() : Encoding.UTF8.GetString(buffer.ToArray());
         command.Parameters.Add(data);
+        var opened = await OpenAsync(uri, cancellationToken);
         await command.ExecuteNonQueryAsync(cancellationToken);
+        if (opened) await uri.Connection.CloseAsync();
+    }
+
+    /// <summary>Opens the URI's connection when it is closed; true when it was opened here.</summary>
+    private static async Task<bool> OpenAsync(DbUri uri, CancellationToken cancellationToken)
+    {
+        if (uri.Connection.State == System.Data.ConnectionState.Open) return false;
+        await uri.Connection.OpenAsync(cancellationToken);
+        return true;
     }
 
     private DbCommand CreateCommand(DbUri uri, string sql)
