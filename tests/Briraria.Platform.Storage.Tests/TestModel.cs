@@ -26,6 +26,7 @@ public class ShopDb : DbContext, IShopDb
         modelBuilder.Entity<Customer>().HasIndex(c => c.Name);
         modelBuilder.Entity<Customer>().Property(c => c.Name).HasMaxLength(20);
         modelBuilder.Entity<Customer>().Property(c => c.Code).CaseSensitive();
+        modelBuilder.Entity<Order>().Property(o => o.Price).HasPrecision(10, 2);
         modelBuilder.Entity<Customer>().Property(c => c.Tag).UpperPropertyRef(nameof(Customer.TagUpper));
         modelBuilder.Model.SetAnnotation(typeof(ICustomer).FullName!, typeof(Customer).FullName);
         modelBuilder.ConfigureTvp<long>().ConfigureTvp<long, long>().ConfigureTvp<Guid>().ConfigureTvp<long, double>();

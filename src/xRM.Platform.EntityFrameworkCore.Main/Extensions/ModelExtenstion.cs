@@ -88,7 +88,7 @@ namespace Briraria.Platform.Storage
 
                 foreach (var index in entityType.GetIndexes().Where(i => i.IsUnique))
                 {
-                    if (string.Equals(index.Name, constraintName, StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(index.GetDatabaseName(), constraintName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         return index.ToDebugString();
                     }

@@ -23,8 +23,8 @@ public static class StorageExceptionFactory
     {
         switch (ex)
         {
-            case StorageException storageException:
-                return storageException;
+            case IStorageException:
+                return ex;
             case SocketException socketException:
                 return socketException.AsStorageException();
             case SqlException sqlException:
@@ -245,8 +245,8 @@ public static class StorageExceptionFactory
 
     private static string GetConstraintFromMessage(this SqlException ex)
     {
-        var r = new Regex("\"([^\"]*)\"");
-        return r.Matches(ex.Message).FirstOrDefault()?.ToString().Trim('\"');
+        var r = new Regex("(?:constraint|index) [\"']([^\"']*)[\"']");
+        return r.Match(ex.Message).Groups[1] is { Success: true } name ? name.Value : null;
     }
 
     private static string GetConstraintFromMessage(this PostgresException ex)
@@ -256,7 +256,7 @@ public static class StorageExceptionFactory
 
     private static string GetConstraintFromMessage(this OracleException ex)
     {
-        var r = new Regex("\\(.*\\)");
+        var r = new Regex("\\([^)]*\\)");
         var match = r.Matches(ex.Message).FirstOrDefault()?.ToString();
         return match?.Replace("(", "").Replace(")", "").Split('.').LastOrDefault();
     }
