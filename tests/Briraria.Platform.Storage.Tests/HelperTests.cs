@@ -18,7 +18,8 @@ public class HelperTests
     [Fact]
     public async Task Context_helpers_answer_for_a_registered_context()
     {
-        await using var provider = Host.StartShop("helpers");
+        // the "ConnectionString" annotation lives in the model, cached per context type: a model of its own
+        await using var provider = Host.StartShop("helpers", (_, o) => o.UseModelCacheKeyGenerator(() => "helpers"));
         var db = await provider.Recreate<IShopDb>();
         await db.Seed();
 
