@@ -98,6 +98,22 @@ public class StartTests
     }
 
     [Fact]
+    public async Task Option_builders_take_effect_in_the_context()
+    {
+        await using var connection = new NpgsqlConnection(TestDatabase.ConnectionString("start_options_other"));
+        await using var provider = Host.StartShop("start_options", (_, o) => o
+            .UseNameCustomizer<PrefixNameCustomizer>()
+            .UseServicesAction(s => s.AddSingleton(new Uri("urn:added-by-services-action")))
+            .UseConnection(connection));
+        var db = await provider.Recreate<IShopDb>();
+
+        Assert.Equal("shop_Customers", db.GetTableName(typeof(Customer)));
+        Assert.Equal("urn:added-by-services-action", db.GetService<Uri>().OriginalString);
+        Assert.Same(connection, db.Database.GetDbConnection());
+        Assert.Equal(0, await db.Customers.CountAsync());
+    }
+
+    [Fact]
     public async Task Sensitive_log_interceptor_writes_parameters_and_rows()
     {
         var log = new ListLoggerProvider();
@@ -144,6 +160,18 @@ public class StartTests
         db.Customers.Add(new Customer { Id = 1, Name = "Ada" });
         await Assert.ThrowsAsync<UniqueKeyConstraintException>(() => db.SaveChangesAsync());
     }
+}
+
+/// <summary>A host's name customizer: prefixes the tables.</summary>
+public class PrefixNameCustomizer : Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure.INameCustomizer
+{
+    public void Customize(ModelBuilder modelBuilder, DbContext context)
+    {
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.GetTableName() is "Customers" or "Orders"))
+            entityType.SetTableName(Customize(HbmProviderType.PostgreSQL, entityType.GetTableName()!));
+    }
+
+    public string Customize(HbmProviderType providerType, string name) => "shop_" + name;
 }
 
 /// <summary>Collects what the library logs.</summary>
