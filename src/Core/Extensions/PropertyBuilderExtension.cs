@@ -39,8 +39,17 @@ namespace Briraria.Platform.Storage
 
             if (columnType == null)
             {
+                // the providers know the storage types only: currency, ANSI strings, ids and time spans map onto them
+                var storageType = dataType switch
+                {
+                    DataType.Currency => DataType.Decimal,
+                    DataType.AnsiString => DataType.String,
+                    DataType.TimeAsTimeSpan => DataType.TimeSpan,
+                    DataType.Id => DataType.Int64,
+                    _ => dataType
+                };
                 columnType = GetColumnProvider(providerType)
-                    .GetColumnType(dataType, version, length, precision, scale, fixedLength, unicode, timezone, accuracy);
+                    .GetColumnType(storageType, version, length, precision, scale, fixedLength, unicode && dataType != DataType.AnsiString, timezone, accuracy);
                 propertyBuilder.HasMaxLength(dataType, version, length);
             }
             else if (providerType == HbmProviderType.Npgsql)
