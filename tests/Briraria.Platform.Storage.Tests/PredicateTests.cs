@@ -37,6 +37,21 @@ public class PredicateTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Predicate_keeps_its_meaning_in_all_key_selectors_sections_and_interfaces()
+    {
+        Assert.Equal(["Ada", "Alan", "grace"], await _db.Customers.Where(c => c.Orders.All(o => o.Price > 3)).OrderBy(c => c.Name).Select(c => c.Name).AddFilterByPredicates(_paidOnly).ToListAsync());
+        Assert.Equal(["Compiler", "Engine"], await _db.Orders.OrderBy(o => o.Price > 6).Select(o => o.Item).AddFilterByPredicates(_paidOnly).ToListAsync());
+
+        var withCity = new FilterPredicateProviderBuilder();
+        withCity.AddPredicate<Customer>(c => c.City != null).AddSection<Order>(o => o.Customer!);
+        Assert.Equal(["Ada:2", "grace:1"], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Name + ":" + c.Orders.Count).AddFilterByPredicates(withCity.Build()).ToListAsync());
+
+        var byInterface = new FilterPredicateProviderBuilder();
+        byInterface.AddPredicate<ICustomer>(c => c.Name != "Alan");
+        Assert.Equal(["Ada", "grace"], await _db.Customers.AddFilterByPredicates(byInterface.Build()).OrderBy(c => c.Name).Select(c => c.Name).ToListAsync());
+    }
+
+    [Fact]
     public async Task Root_query_and_paging_are_rewritten()
     {
         var paged = _db.Orders.OrderBy(o => o.Item).Skip(1).Take(5);

@@ -13,6 +13,8 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
         private readonly LambdaExpression _filter;
         private bool _skipQueryRoot;
         private bool _wasFilterAdded;
+        // the lambdas that are predicates (Func<…, bool> in the method's definition); true for those of All
+        private readonly Dictionary<Expression, bool> _predicates = new();
         private class FoundMemberState
         {
             public bool FilterTypeWasFoundInMember { get; private set; }
@@ -103,6 +105,14 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                 @object = Visit(@object);
             }
 
+            var parameters = (node.Method.IsGenericMethod ? node.Method.GetGenericMethodDefinition() : node.Method).GetParameters();
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                var type = parameters[i].ParameterType.IsGenericType && parameters[i].ParameterType.GetGenericTypeDefinition() == typeof(Expression<>) ? parameters[i].ParameterType.GetGenericArguments()[0] : parameters[i].ParameterType;
+                if (typeof(Delegate).IsAssignableFrom(type) && type.GetMethod("Invoke")!.ReturnType == typeof(bool))
+                    _predicates[node.Arguments[i] is UnaryExpression { NodeType: ExpressionType.Quote } quote ? quote.Operand : node.Arguments[i]] = node.Method.Name == nameof(Enumerable.All);
+            }
+
             foreach (Expression argument in node.Arguments.Reverse())
             {
                 var wasFilterAdded = _wasFilterAdded;
@@ -120,8 +130,11 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
         {
             LambdaExpression exp;
             FoundMemberState foundMemberState;
+            bool isPredicate = _predicates.TryGetValue(node, out bool ofAll);
+            // All is judged over the rows the filter lets through, the other predicates take only those rows
+            Expression Join(Expression body, Expression filter) => ofAll ? Expression.OrElse(Expression.Not(filter), body) : Expression.AndAlso(body, filter);
 
-            if (node.Body.Type == typeof(bool))
+            if (isPredicate)
             {
                 ParameterExpression? filterParameterOfLambda = node.Parameters.FirstOrDefault(p => p.Type.IsAssignableTo(_filter.Parameters[0].Type));
                 if (filterParameterOfLambda != null)
@@ -129,7 +142,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], filterParameterOfLambda);
 
                     _wasFilterAdded = true;
-                    return System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                    return System.Linq.Expressions.Expression.Lambda(Join(node.Body, replacedForCurrentParameterFilter), node.Parameters);
                 }
 
                 ParameterExpression? sectionParameterOfLambda = node.Parameters.FirstOrDefault(p => _sections.Keys.Any(k => p.Type.IsAssignableTo(k)));
@@ -140,7 +153,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(replacedForCurrentParameterFilter, sectionExpression.Parameters[0], sectionParameterOfLambda);
 
                     _wasFilterAdded = true;
-                    return System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                    return System.Linq.Expressions.Expression.Lambda(Join(node.Body, replacedForCurrentParameterFilter), node.Parameters);
                 }
             }
 
@@ -153,12 +166,12 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
 
 
-            if (node.Body.Type == typeof(bool))
+            if (isPredicate)
             {
                 if (foundMemberState.FilterTypeWasFoundInMember)
                 {
                     var replacedExp = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundMemberState.FoundedFilteredEntity!);
-                    exp = System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(exp.Body, replacedExp), exp.Parameters);
+                    exp = System.Linq.Expressions.Expression.Lambda(Join(exp.Body, replacedExp), exp.Parameters);
 
                     _wasFilterAdded = true;
                 }
@@ -169,7 +182,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     var foundedSectionPredicate = _sections[sectionData.SectionType];
                     var replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundedSectionPredicate.Body);
                     replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(replacedParameterInSectionExpression, foundedSectionPredicate.Parameters[0], sectionData.SectionEntity);
-                    exp = System.Linq.Expressions.Expression.Lambda(Expression.AndAlso(exp.Body, replacedParameterInSectionExpression), exp.Parameters);
+                    exp = System.Linq.Expressions.Expression.Lambda(Join(exp.Body, replacedParameterInSectionExpression), exp.Parameters);
 
                     _wasFilterAdded = true;
                 }
@@ -179,7 +192,6 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             {
                 var expressionByWhere = AddFilterToEnumerableExpression(foundMemberState.FoundedFilteredEntityCollection!, _filter);
                 exp = (LambdaExpression)ReplaceMember(exp, foundMemberState.FoundedFilteredEntityCollection!, expressionByWhere)!;
-                _wasFilterAdded = true;
             }
 
             if (foundMemberState.SectionTypeCollectionWasFoundInMember)
@@ -189,7 +201,6 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     var foundedSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[sectionData.SectionType].Body), _sections[sectionData.SectionType].Parameters[0]);
                     var expressionByWhere = AddFilterToEnumerableExpression(sectionData.SectionEntity, foundedSectionPredicate);
                     exp = (LambdaExpression)ReplaceMember(exp, sectionData.SectionEntity!, expressionByWhere)!;
-                    _wasFilterAdded = true;
                 }
             }
 
@@ -267,7 +278,12 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
         }
 
 
-        private Expression AddFilterToQueryableExpression(Expression expression, LambdaExpression filterExpression) => Expression.Call(typeof(Queryable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
+        private Expression AddFilterToQueryableExpression(Expression expression, LambdaExpression filterExpression)
+        {
+            // the filter may be written for an interface or base type of the query's element
+            var parameter = Expression.Parameter(expression.Type.GetGenericArguments()[0], filterExpression.Parameters[0].Name);
+            return Expression.Call(typeof(Queryable), "Where", new[] { parameter.Type }, expression, Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(filterExpression.Body, filterExpression.Parameters[0], parameter), parameter));
+        }
         private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression)
         {
             var where = Expression.Call(typeof(Enumerable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
