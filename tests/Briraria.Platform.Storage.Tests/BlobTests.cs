@@ -17,6 +17,8 @@ public class ShopBlobApi : BaseDefaultBusinessBlobApi
     {
         AddSupportedTypeAndPath(typeof(ICustomer), nameof(Customer.Photo));
         AddSupportedTypeAndPath(typeof(ICustomer), nameof(Customer.Notes));
+        AddSupportedTypeAndPath(typeof(ICustomer), nameof(Customer.Profile));
+        AddSupportedTypeAndPath(typeof(ICustomer), nameof(Customer.Card));
     }
 }
 
@@ -59,6 +61,36 @@ public class BlobTests : IAsyncLifetime
         var accessor = _scope.ServiceProvider.GetRequiredService<IHandleStreamAccessor>();
         var stream = await accessor.GetStreamAsync(stored.NotesHandle, new MutationContext { Db = read });
         Assert.Equal("likes engines", new StreamReader(stream).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task Json_and_xml_handles_round_trip_through_their_column_types()
+    {
+        var ada = await _db.Customers.SingleAsync(c => c.Name == "Ada");
+        var context = new MutationContext();
+        ada.ProfileHandle.SetSource(new MemoryStream(Encoding.UTF8.GetBytes("{\"likes\": \"engines\"}")), context);
+        ada.CardHandle.SetSource(new MemoryStream(Encoding.UTF8.GetBytes("<card>Ada</card>")), context);
+
+        await _db.SaveChangesAsync(_scope.ServiceProvider, context);
+
+        var stored = await _provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>().Customers.SingleAsync(c => c.Name == "Ada");
+        Assert.Equal(("{\"likes\": \"engines\"}", "<card>Ada</card>"), (stored.Profile!, stored.Card!));
+    }
+
+    [Fact]
+    public async Task A_handle_set_from_another_rows_handle_takes_its_bytes()
+    {
+        var ada = await _db.Customers.SingleAsync(c => c.Name == "Ada");
+        var grace = await _db.Customers.SingleAsync(c => c.Name == "grace");
+        ada.Photo = [4, 5, 6];
+        await _db.SaveChangesAsync();
+        var context = new MutationContext();
+        grace.PhotoHandle.SetSource(ada.PhotoHandle, context);
+
+        await _db.SaveChangesAsync(_scope.ServiceProvider, context);
+
+        var stored = await _provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>().Customers.SingleAsync(c => c.Name == "grace");
+        Assert.Equal([4, 5, 6], stored.Photo!);
     }
 
     [Fact]

@@ -80,10 +80,14 @@ public class MiddlewareTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Cache_keeps_results_per_query_and_projection()
+    public async Task Cache_keeps_results_per_query_projection_and_captured_value()
     {
         var cache = _provider.GetRequiredService<IMemoryCache>();
         var sp = _scope.ServiceProvider;
+        var longerThan = 3;
+        Assert.Equal(2, await _db.Customers.CountAsync(c => c.Name.Length > longerThan, sp, await Query(cache)));
+        longerThan = 4;
+        Assert.Equal(1, await _db.Customers.CountAsync(c => c.Name.Length > longerThan, sp, await Query(cache)));
 
         Assert.Equal(3, (await _db.Customers.ToListAsync(sp, await Query(cache))).Count);
         await _db.Database.ExecuteSqlRawAsync("delete from \"Orders\"; delete from \"Customers\" where \"Name\" = 'Alan'");

@@ -1,6 +1,7 @@
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.Extensions;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations.Extensions;
+using Briraria.Platform.Storage.ColumnType;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -29,6 +30,11 @@ public class ShopDb : DbContext, IShopDb
         modelBuilder.Entity<Order>().Property(o => o.Price).HasPrecision(10, 2);
         modelBuilder.Entity<Customer>().Property(c => c.Tag).UpperPropertyRef(nameof(Customer.TagUpper));
         modelBuilder.Model.SetAnnotation(typeof(ICustomer).FullName!, typeof(Customer).FullName);
+        if (Database.IsNpgsql())
+        {
+            modelBuilder.Entity<Customer>().Property(c => c.Profile).Build(null!, HbmProviderType.Npgsql, DataType.Json, new string[4], false, 0, 0, 0, false, false, true, HbmTimezoneType.Utc, HbmAccuracyType.Seconds);
+            modelBuilder.Entity<Customer>().Property(c => c.Card).Build(null!, HbmProviderType.Npgsql, DataType.Xml, new string[4], false, 0, 0, 0, false, false, true, HbmTimezoneType.Utc, HbmAccuracyType.Seconds);
+        }
         modelBuilder.ConfigureTvp<long>().ConfigureTvp<long, long>().ConfigureTvp<Guid>().ConfigureTvp<long, double>();
     }
 }
@@ -55,8 +61,12 @@ public class Customer : ICustomer, IKeyedEntity
     public string? TagUpper { get; set; }
     public byte[]? Photo { get; set; }
     public string? Notes { get; set; }
+    public string? Profile { get; set; }
+    public string? Card { get; set; }
     public Blob.BlobHandle PhotoHandle => new(nameof(Photo), typeof(ICustomer), nameof(Photo), typeof(ICustomer), nameof(Photo), this);
     public Blob.ClobHandle NotesHandle => new(nameof(Notes), typeof(ICustomer), nameof(Notes), typeof(ICustomer), nameof(Notes), this);
+    public Blob.JsonHandle ProfileHandle => new(nameof(Profile), typeof(ICustomer), nameof(Profile), typeof(ICustomer), nameof(Profile), this);
+    public Blob.XmlHandle CardHandle => new(nameof(Card), typeof(ICustomer), nameof(Card), typeof(ICustomer), nameof(Card), this);
     public List<Order> Orders { get; set; } = [];
 }
 

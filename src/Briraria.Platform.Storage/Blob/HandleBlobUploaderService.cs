@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Briraria.Platform.Storage.Blob.HandleSources;
 using Briraria.Platform.Storage.Middleware;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Briraria.Platform.Storage.Blob
 {
@@ -24,6 +26,11 @@ namespace Briraria.Platform.Storage.Blob
                 var blobInfoResource = await _businessBlobApis.GetBlobInfoAsync(source.Value,
                     new MiddlewareContextBase(middlewareContext.User, middlewareContext.UserData, middlewareContext.Db,
                         middlewareContext.Cache, middlewareContext.CancellationToken));
+                if (blobInfoResource.Uri is BlobUris.DbUri dbUri)
+                {
+                    dbUri.Connection ??= middlewareContext.Db.Database.GetDbConnection();
+                    dbUri.Transaction ??= middlewareContext.Db.Database.CurrentTransaction?.GetDbTransaction();
+                }
                 await using var stream = await LoadAsync(blobInfoResource.Uri, middlewareContext.CancellationToken);
                 await SaveAsync(blobInfo, stream, middlewareContext.CancellationToken);
             }

@@ -249,9 +249,7 @@ namespace Briraria.Platform.Storage
                         _ => propertyBuilder
                     }
                     : propertyBuilder,
-                DataType.Json => providerType == HbmProviderType.Oracle
-                    ? propertyBuilder
-                    : propertyBuilder.HasConversion(new TimeConverter()),
+                DataType.Json => propertyBuilder,
                 DataType.TimeAsTimeSpan => columnType switch
                 {
                     "INTERVAL DAY TO SECOND" => propertyBuilder,

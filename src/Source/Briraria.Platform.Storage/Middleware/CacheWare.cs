@@ -8,8 +8,9 @@ public class CacheWare<T> : IMiddleware<QueryContext<T>>
 {
     public async Task InvokeAsync(QueryContext<T> context, Briraria.Platform.Middleware.Delegate<QueryContext<T>> next)
     {
-        string key = context.QueryType.ToString() + context.Predicate?.ToString()
-            + (context.TransformQueryable?.Invoke(context.Source) ?? (IQueryable)context.Source).ToQueryString();
+        // the SQL text carries the values that the predicate captures
+        var source = context.Predicate == null ? context.Source : context.Source.Where(context.Predicate);
+        string key = context.QueryType.ToString() + (context.TransformQueryable?.Invoke(source) ?? (IQueryable)source).ToQueryString();
 
         if (context.Cache != null && context.Cache.TryGetValue(key, out object value))
         {

@@ -21,10 +21,13 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
 
     public virtual string LoadSql(DbUri uri) => $"SELECT {Quote(uri.DataColumn)} FROM {Table(uri)} WHERE {KeyCondition(uri)}";
 
+    /// <summary>The value written to the data column: the data parameter.</summary>
+    protected virtual string DataValue(DbUri uri) => Parameter("data");
+
     public virtual string SaveSql(DbUri uri) => uri.CreateNewOnSave
         ? $"INSERT INTO {Table(uri)} ({string.Join(", ", uri.PkColumns.Append(uri.DataColumn).Select(Quote))}) " +
-          $"VALUES ({string.Join(", ", uri.PkColumns.Select((_, i) => Parameter("k" + i)).Append(Parameter("data")))})"
-        : $"UPDATE {Table(uri)} SET {Quote(uri.DataColumn)} = {Parameter("data")} WHERE {KeyCondition(uri)}";
+          $"VALUES ({string.Join(", ", uri.PkColumns.Select((_, i) => Parameter("k" + i)).Append(DataValue(uri)))})"
+        : $"UPDATE {Table(uri)} SET {Quote(uri.DataColumn)} = {DataValue(uri)} WHERE {KeyCondition(uri)}";
 
     public override async Task<Stream> LoadAsync(DbUri uri, CancellationToken cancellationToken)
     {
@@ -82,6 +85,10 @@ public class BlobApiNpgsqlProcessor : BlobApiDbProcessor
 {
     protected override string Quote(string identifier) => $"\"{identifier}\"";
     protected override string Parameter(string name) => "@" + name;
+
+    /// <summary>A json or xml column takes no text parameter: the text is cast to the column's type.</summary>
+    protected override string DataValue(DbUri uri) =>
+        uri.BlobType is BlobType.Json or BlobType.Xml ? $"CAST({Parameter("data")} AS {uri.DataColumnType})" : base.DataValue(uri);
 }
 
 public class BlobApiOracleProcessor : BlobApiDbProcessor
