@@ -86,6 +86,14 @@ public class CaseInsensitiveTests : IAsyncLifetime
 
         Assert.Equal(["Ada"], await _db.FromSqlRaw<ICustomer>("select * from \"Customers\" where \"City\" = {0}", "London").Select(c => c.Name).ToListAsync());
         Assert.Equal(["grace"], await _db.FromSqlInterpolated<ICustomer>($"select * from \"Customers\" where \"Name\" = {name}").Select(c => c.Name).ToListAsync());
+
+        await using var other = Host.Start(s => s.AddDbContext(HbmProviderType.PostgreSQL, TestDatabase.ConnectionString("case_insensitive_clients"),
+            typeof(OtherShopDb), typeof(OtherShopDb), (_, o) => o.UseModelCacheKeyGenerator(() => "clients"),
+            m => m.Entity<Client>().Metadata.Model.SetAnnotation(typeof(ICustomer).FullName!, typeof(Client).FullName)));
+        var clients = await other.Recreate<OtherShopDb>();
+        clients.Add(new Client { Name = "Barbara" });
+        await clients.SaveChangesAsync();
+        Assert.Equal("Barbara", Assert.IsType<Client>(Assert.Single(await clients.FromSqlRaw<ICustomer>("select * from \"Client\"").ToListAsync())).Name);
     }
 
     [Theory]

@@ -45,6 +45,17 @@ public class ExceptionTests : IAsyncLifetime
         await Assert.ThrowsAsync<CommandCanceledException>(() => _db.Database.SqlQueryRaw<int>("select 1 as \"Value\" from pg_sleep(5)").ToListAsync(canceled.Token));
     }
 
+    [Fact]
+    public async Task Unreachable_servers_are_connection_errors()
+    {
+        await using var connection = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=1;Username=x;Password=x");
+
+        var refused = await Assert.ThrowsAnyAsync<Npgsql.NpgsqlException>(() => connection.OpenAsync());
+
+        Assert.IsType<StorageConnectionException>(refused.AsStorageException(_db.Model));
+        Assert.IsType<StorageConnectionException>(new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound).AsStorageException(_db.Model));
+    }
+
     private static SqlException SqlServerError(int number, string message)
     {
         var errors = (SqlErrorCollection)Activator.CreateInstance(typeof(SqlErrorCollection), true)!;

@@ -138,6 +138,20 @@ public class FilterTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Filters_bind_constants_when_parameter_binding_is_off()
+    {
+        await using var provider = Host.Start(s => s
+            .Configure<Briraria.Platform.Storage.Configurations.StorageConfiguration>(c => c.UseParameterBindingIntoQuery = false)
+            .AddDbContext(Briraria.Platform.Metadata.HbmProviderType.PostgreSQL, TestDatabase.ConnectionString("filters"), typeof(IShopDb), typeof(ShopDb)));
+        using var scope = provider.CreateScope();
+
+        var items = await scope.ServiceProvider.GetRequiredService<IShopDb>().Orders
+            .Where(new OrderFilter { Price = new() { Greater = new(5m) } }, scope.ServiceProvider).Select(o => o.Item).ToListAsync();
+
+        Assert.Equal(["Engine"], items);
+    }
+
+    [Fact]
     public async Task A_string_operation_without_a_value_is_refused()
     {
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => Customers(new() { Name = new() { StartsWith = new("") } }));

@@ -101,6 +101,19 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Pending_static_migration_runs_and_the_changed_model_follows()
+    {
+        await using var provider = Host.Start(s => s.AddDbContext(Briraria.Platform.Metadata.HbmProviderType.PostgreSQL,
+            TestDatabase.ConnectionString("migrate_pending"), typeof(PendingShopDb), typeof(PendingShopDb)));
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<PendingShopDb>();
+        await db.Database.EnsureDeletedAsync();
+
+        Assert.Equal(MigrationResult.CreatedNow, await db.GetService<IMigrationsExecutor>().MigrateAsync(db, (false, false, null!)));
+        Assert.Contains("Name", await Columns("migrate_pending", "Customers"));
+        Assert.Equal(["Text"], await Columns("migrate_pending", "Notes"));
+    }
+
+    [Fact]
     public async Task Migration_code_is_generated_and_compiled_into_an_assembly()
     {
         var folder = Path.Combine(Path.GetTempPath(), "backend_migration_code") + Path.DirectorySeparatorChar;

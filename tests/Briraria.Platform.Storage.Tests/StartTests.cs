@@ -131,6 +131,18 @@ public class StartTests
     }
 
     [Fact]
+    public async Task A_services_action_alone_gets_its_own_services()
+    {
+        await using var plain = Host.StartShop("start_services");
+        _ = plain.CreateScope().ServiceProvider.GetRequiredService<IShopDb>().Model;
+        await using var provider = Host.StartShop("start_services", (_, o) => o.UseServicesAction(s => s.AddSingleton(new Uri("urn:services-only"))));
+
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
+
+        Assert.Equal("urn:services-only", db.GetService<Uri>().OriginalString);
+    }
+
+    [Fact]
     public async Task Sensitive_log_interceptor_writes_parameters_and_rows()
     {
         var log = new ListLoggerProvider();
@@ -146,6 +158,8 @@ public class StartTests
         await db.Customers.Where(c => c.City == city).Select(c => c.Name).ToListAsync();
 
         Assert.Contains(log.Messages, m => m.Contains("'London'") && m.Contains("Ada") && m.Contains("LoggingRowCount=1"));
+        await db.Database.ExecuteSqlRawAsync("update \"Customers\" set \"City\" = 'Paris' where \"City\" is not null");
+        Assert.Contains(log.Messages, m => m.Contains("Results=[2]") && m.Contains("'Paris'"));
     }
 
     [Fact]
@@ -171,6 +185,12 @@ public class StartTests
         });
 
         Assert.Equal((42, 2), (result, attempts));
+        attempts = 0;
+        db.Database.SetCommandTimeout(1);
+        await Assert.ThrowsAsync<CommandTimeoutException>(() => db.Database.CreateExecutionStrategy().ExecuteAsync(() =>
+            ++attempts > 0 ? db.Database.SqlQueryRaw<int>("select 1 as \"Value\" from pg_sleep(3)").ToListAsync() : null!));
+        Assert.Equal(1, attempts);
+        db.Database.SetCommandTimeout(null);
         db.Customers.Add(new Customer { Id = 1, Name = "Ada" });
         await db.SaveChangesAsync();
         db.ChangeTracker.Clear();

@@ -16,6 +16,21 @@ public class NotesMigration : Migration
         migrationBuilder.Sql("CREATE TABLE \"Notes\" (\"Text\" text)");
 }
 
+/// <summary>A context type whose static migration's snapshot is older than its model.</summary>
+public class PendingShopDb(DbContextOptions<PendingShopDb> options) : ShopDb(options);
+
+[DbContext(typeof(PendingShopDb))]
+[Migration("20240101000000_Notes")]
+public class PendingNotesMigration : NotesMigration;
+
+[DbContext(typeof(PendingShopDb))]
+public class PendingShopDbModelSnapshot : ModelSnapshot
+{
+    protected override void BuildModel(ModelBuilder modelBuilder)
+    {
+    }
+}
+
 /// <summary>Seeds one note, once.</summary>
 public class NotesInitializer : IDatabaseInitializer
 {

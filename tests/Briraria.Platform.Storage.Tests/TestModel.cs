@@ -70,6 +70,13 @@ public class Customer : ICustomer, IKeyedEntity
     public List<Order> Orders { get; set; } = [];
 }
 
+/// <summary>Another class behind <see cref="ICustomer"/>, for a context whose model maps the interface to it.</summary>
+public class Client : ICustomer
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = "";
+}
+
 public class Order
 {
     public long Id { get; set; }

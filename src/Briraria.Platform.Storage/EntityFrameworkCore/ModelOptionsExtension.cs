@@ -127,7 +127,8 @@ namespace Briraria.Platform.Storage
                 _extension.NameCustomizer?.GetHashCode() ?? 0,
                 _extension.WindowFunctionsSupportEnabled,
                 _extension.Configuration,
-                _extension.DatabaseInitializers.Count
+                _extension.DatabaseInitializers.Count,
+                _extension.ServicesAction
                 );
             
             public override bool ShouldUseSameServiceProvider(DbContextOptionsExtensionInfo other)
@@ -137,7 +138,8 @@ namespace Briraria.Platform.Storage
                    && info._extension.NameCustomizer == _extension.NameCustomizer
                    && info._extension.WindowFunctionsSupportEnabled == _extension.WindowFunctionsSupportEnabled
                    && info._extension.Configuration == _extension.Configuration
-                   && info._extension.DatabaseInitializers.SetEquals(_extension.DatabaseInitializers);
+                   && info._extension.DatabaseInitializers.SetEquals(_extension.DatabaseInitializers)
+                   && info._extension.ServicesAction == _extension.ServicesAction;
             
             public override void PopulateDebugInfo(IDictionary<string, string> debugInfo)
             {

@@ -77,7 +77,7 @@ namespace Briraria.Platform.Storage.Execution.PostgreSQL
         protected override bool ShouldRetryOn(Exception exception)
         {
             if (exception is StorageException && ((StorageException)exception).InnerException != null)
-                return base.ShouldRetryOn(((StorageException)exception).InnerException);
+                return ShouldRetryOn(((StorageException)exception).InnerException);
 
             if(exception is NpgsqlException && exception.InnerException != null && exception.InnerException is TimeoutException)
                 return false;

@@ -7,6 +7,7 @@ using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -62,7 +63,9 @@ public static class SqlServerDbContextOptionsBuilderExtensions
         ((IRelationalDbContextOptionsBuilderInfrastructure)sqlServerDbContextOptionsBuilder).OptionsBuilder
             .ReplaceService<IMigrationsSqlGenerator, SqlServerMigrationsSqlGeneratorEx>()
             .ReplaceService<IHistoryRepository, SqlServerHistoryRepositoryEx>()
-            .ReplaceService<IMigrator, SqlServerMigratorEx>();
+            .ReplaceService<IMigrator, SqlServerMigratorEx>()
+            // an automatic migration after the static ones takes up the model's pending changes
+            .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
 
         return sqlServerDbContextOptionsBuilder;
     }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 
 namespace Briraria.Platform.Storage.EntityFrameworkCore;
 
@@ -16,7 +17,7 @@ public static class DbContextRelationalQueryableExtensions
     private static readonly MethodInfo FromSqlInterpolatedMethod =
         typeof(RelationalQueryableExtensions).GetMethod(nameof(RelationalQueryableExtensions.FromSqlInterpolated))!;
 
-    private static readonly ConcurrentDictionary<(Type Type, MethodInfo SqlMethod), (MethodInfo SetMethod, MethodInfo FromSqlMethod)>
+    private static readonly ConcurrentDictionary<(IModel Model, Type Type, MethodInfo SqlMethod), (MethodInfo SetMethod, MethodInfo FromSqlMethod)>
         Cache =
             new();
 
@@ -26,7 +27,7 @@ public static class DbContextRelationalQueryableExtensions
         params object[] parameters)
         where T : class
     {
-        var (setMethod, fromSqlMethod) = Cache.GetOrAdd((typeof(T), FromSqlRawMethod),
+        var (setMethod, fromSqlMethod) = Cache.GetOrAdd((context.Model, typeof(T), FromSqlRawMethod),
             key => { return GetOrCreateGenericMethods(context, key.Type, key.SqlMethod); });
         var dbSet = setMethod.Invoke(context, null)!;
         return (IQueryable<T>)fromSqlMethod.Invoke(null, new object[] { dbSet, sql, parameters })!;
@@ -38,7 +39,7 @@ public static class DbContextRelationalQueryableExtensions
         FormattableString sql)
         where T : class
     {
-        var (setMethod, fromSqlMethod) = Cache.GetOrAdd((typeof(T), FromSqlInterpolatedMethod),
+        var (setMethod, fromSqlMethod) = Cache.GetOrAdd((context.Model, typeof(T), FromSqlInterpolatedMethod),
             key => { return GetOrCreateGenericMethods(context, key.Type, key.SqlMethod); });
         var dbSet = setMethod.Invoke(context, null)!;
         return (IQueryable<T>)fromSqlMethod.Invoke(null, new object[] { dbSet, sql })!;

@@ -73,6 +73,10 @@ public static class StorageExceptionFactory
             return new CommandTimeoutException(ex.Message, ex);
         }
 
+        // Npgsql 10 names the host that it could not reach
+        if (ex.Message.StartsWith("Failed to connect to", StringComparison.Ordinal))
+            return new StorageConnectionException(ex.Message, ex);
+
         switch (ex.Message)
         {
             case "Exception while connecting":
@@ -86,9 +90,9 @@ public static class StorageExceptionFactory
 
     private static StorageException AsStorageException(this SocketException ex)
     {
-        switch (ex.NativeErrorCode)
+        switch (ex.SocketErrorCode)
         {
-            case 11001:
+            case SocketError.HostNotFound:
                 return new StorageConnectionException(ex.Message, ex);
         }
 

@@ -1,4 +1,5 @@
 using Briraria.Platform.CodeGeneration;
+using Briraria.Platform.Logging;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Interceptors;
@@ -227,6 +228,7 @@ public static class ServiceCollectionExtension
         serviceCollection.TryAddScoped<IMigrationNameGenerator, MigrationNameGenerator>();
         serviceCollection.TryAddScoped<IMigrationCodeGenerator, MigrationCodeGenerator>();
         serviceCollection.TryAddScoped<IMigrationAssemblyCompiler, MigrationAssemblyCompiler>();
+        serviceCollection.TryAddSingleton(typeof(ITimeLogger<>), typeof(TimeLogger<>));
     }
 
     private static void AddInterceptors(IServiceCollection serviceCollection)

@@ -1,5 +1,6 @@
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.Migrations;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Infrastructure;
@@ -40,7 +41,9 @@ public static class NpgsqlDbContextOptionsBuilderExtensions
         optionsBuilder
             .ReplaceService<IMigrationsSqlGenerator, NpgsqlMigrationsSqlGeneratorEx>()
             .ReplaceService<IHistoryRepository, NpgsqlHistoryRepositoryEx>()
-            .ReplaceService<IMigrator, NpgsqlMigratorEx>();
+            .ReplaceService<IMigrator, NpgsqlMigratorEx>()
+            // an automatic migration after the static ones takes up the model's pending changes
+            .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
         return npgsqlDbContextOptionsBuilder;
     }
 

@@ -1,6 +1,7 @@
 using Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations;
 using Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection;
@@ -48,7 +49,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Extensions
             optionsBuilder
                 .ReplaceService<IMigrationsSqlGenerator, OracleMigrationsSqlGeneratorEx>()
                 .ReplaceService<IHistoryRepository, OracleHistoryRepositoryEx>()
-                .ReplaceService<IMigrator, OracleMigratorEx>();
+                .ReplaceService<IMigrator, OracleMigratorEx>()
+                // an automatic migration after the static ones takes up the model's pending changes
+                .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
 
             return oracleDbContextOptionsBuilder;
         }

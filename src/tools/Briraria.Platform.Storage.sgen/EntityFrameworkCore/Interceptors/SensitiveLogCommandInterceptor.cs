@@ -130,7 +130,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         int result,
         CancellationToken cancellationToken = default)
     {
-        LogExecutedCommand(command, eventData);
+        LogExecutedCommand(command, eventData, result);
 
         return base.NonQueryExecutedAsync(command, eventData, result, cancellationToken);
     }
