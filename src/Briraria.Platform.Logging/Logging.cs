@@ -38,6 +38,19 @@ namespace Briraria.Platform.Logging
     {
         public static IReadOnlyList<LogFilterRule> FilterRules { get; set; } = [];
     }
+
+    /// <summary>A logger whose entries carry an event name.</summary>
+    public interface ITimeLogger<T>
+    {
+        void LogWarning(string eventName, string message);
+    }
+
+    /// <summary>Writes <see cref="ITimeLogger{T}"/> entries to the category logger of <typeparamref name="T"/>.</summary>
+    public class TimeLogger<T>(ILogger<T> logger) : ITimeLogger<T>
+    {
+        public void LogWarning(string eventName, string message) =>
+            logger.LogWarning(new EventId(0, eventName), "{Message}", message);
+    }
 }
 
 namespace Briraria.Platform.Logging.Internal
@@ -71,21 +84,5 @@ namespace Briraria.Platform.Logging.Internal
 
             return rule == null || level >= rule.MinLevel;
         }
-    }
-}
-
-namespace Briraria.Platform.Logging
-{
-    /// <summary>A logger whose entries carry an event name.</summary>
-    public interface ITimeLogger<T>
-    {
-        void LogWarning(string eventName, string message);
-    }
-
-    /// <summary>Writes <see cref="ITimeLogger{T}"/> entries to the category logger of <typeparamref name="T"/>.</summary>
-    public class TimeLogger<T>(ILogger<T> logger) : ITimeLogger<T>
-    {
-        public void LogWarning(string eventName, string message) =>
-            logger.LogWarning(new EventId(0, eventName), "{Message}", message);
     }
 }

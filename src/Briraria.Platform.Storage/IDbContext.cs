@@ -8,7 +8,7 @@ namespace Briraria.Platform.Storage;
 /// <summary>
 /// A DbContext seen through its interface; the host's contexts implement it.
 /// </summary>
-public interface IDbContext : IInfrastructure<IServiceProvider>, IDisposable, IAsyncDisposable
+public interface IDbContext : IInfrastructure<IServiceProvider>
 {
     IModel Model { get; }
 
@@ -17,10 +17,6 @@ public interface IDbContext : IInfrastructure<IServiceProvider>, IDisposable, IA
     ChangeTracker ChangeTracker { get; }
 
     DbSet<TEntity> Set<TEntity>() where TEntity : class;
-
-    EntityEntry Entry(object entity);
-
-    int SaveChanges();
 
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
 }

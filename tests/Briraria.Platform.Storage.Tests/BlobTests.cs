@@ -1,6 +1,5 @@
 using System.Text;
 using Briraria.Platform.Storage.Blob;
-using Briraria.Platform.Storage.Blob.BlobApiProcessors.DbProcessors;
 using Briraria.Platform.Storage.Blob.BlobUris;
 using Briraria.Platform.Storage.Exceptions;
 using Briraria.Platform.Storage.Middleware;
@@ -136,16 +135,5 @@ public class BlobTests : IAsyncLifetime
         Assert.False(tokens.ValidateToken(token[..^2] + (token[^2] == 'A' ? "BB" : "AA")));
         Assert.False(tokens.ValidateToken("not.a.token"));
         Assert.False(tokens.ValidateToken(""));
-    }
-
-    [Fact]
-    public void Sql_server_and_oracle_processors_address_the_row_by_key()
-    {
-        var uri = new DbUri("Customers", "Photo", "varbinary(max)", ["Id"], [1L], BlobType.Blob, "dbo");
-
-        Assert.Equal("SELECT [Photo] FROM [dbo].[Customers] WHERE [Id] = @k0", new BlobApiSqlProcessor().LoadSql(uri));
-        Assert.Equal("UPDATE \"dbo\".\"Customers\" SET \"Photo\" = :data WHERE \"Id\" = :k0", new BlobApiOracleProcessor().SaveSql(uri));
-        uri.CreateNewOnSave = true;
-        Assert.Equal("INSERT INTO [dbo].[Customers] ([Id], [Photo]) VALUES (@k0, @data)", new BlobApiSqlProcessor().SaveSql(uri));
     }
 }

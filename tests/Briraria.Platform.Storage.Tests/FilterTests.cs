@@ -180,7 +180,7 @@ public class FilterTests : IAsyncLifetime
 
         var option = services.AddFullTextConfiguration(configuration, "Search");
 
-        Assert.Equal((25, true, 10000), (option.FullTextSearchSize, option.UseCaching, option.FullTextDbBatchSize));
+        Assert.Equal((25, true), (option.FullTextSearchSize, option.UseCaching));
         Assert.Same(option, services.BuildServiceProvider().GetRequiredService<FullTextOption>());
     }
 

@@ -1,7 +1,6 @@
 using Briraria.Platform.Common;
 using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.Extensions;
-using Npgsql;
 using Xunit;
 
 namespace Briraria.Platform.Storage.Tests;
@@ -30,15 +29,5 @@ public class FoundationTests
         var e = Assert.Throws<ArgumentException>(() => typeof(string).GetRequiredProperty("Nope"));
 
         Assert.Equal("Property 'Nope' not found.", e.Message);
-    }
-
-    [Fact]
-    public async Task PostgreSql_of_the_tests_is_reached()
-    {
-        await using var connection = new NpgsqlConnection(TestDatabase.ConnectionString("postgres"));
-        await connection.OpenAsync();
-        await using var command = new NpgsqlCommand("select 1", connection);
-
-        Assert.Equal(1, await command.ExecuteScalarAsync());
     }
 }

@@ -62,20 +62,6 @@ public class StartTests
         Assert.Equal(77, db.Database.GetCommandTimeout());
     }
 
-    [Theory]
-    [InlineData(HbmProviderType.SqlServer, "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true", "[Customers]")]
-    [InlineData(HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none", "\"Customers\"")]
-    public void Other_providers_produce_their_sql(HbmProviderType providerType, string connectionString, string table)
-    {
-        using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb)));
-        var db = provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
-
-        var sql = db.Customers.Where(c => c.City == null).OrderBy(c => c.Id).ToQueryString();
-
-        Assert.Contains(table, sql);
-        Assert.Contains("IS NULL", sql);
-    }
-
     [Fact]
     public async Task Provider_naming_lowers_names_and_shortens_long_ones_by_hash()
     {

@@ -20,17 +20,3 @@ public interface IDefaultBusinessBlobApi : IBusinessBlobApi
 public interface IBlobUploaderService<T> : IBlobUploaderService where T : class, IHandleSource
 {
 }
-
-/// <summary>A handle of XML data.</summary>
-public class XmlHandle(string path, Type lightType, string lightPropertyName, Type heavyType, string heavyPropertyName, IKeyedEntity entity)
-    : Handle(path, lightType, lightPropertyName, heavyType, heavyPropertyName, entity);
-
-/// <summary>Uploads handles whose source is a stream set by the caller.</summary>
-public class StreamBlobUploaderService(IBlobApi blobApi) : BlobUploaderServiceBase<StreamSource>(blobApi)
-{
-    public override async Task UploadAsync(IList<BlobInfo> blobInfos, Middleware.MiddlewareContextBase middlewareContext)
-    {
-        foreach (var blobInfo in blobInfos)
-            await SaveAsync(blobInfo, blobInfo.Handle.GetSource<StreamSource>().Value, middlewareContext.CancellationToken);
-    }
-}

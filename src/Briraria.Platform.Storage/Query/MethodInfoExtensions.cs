@@ -15,17 +15,14 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Query
       return false;
     }
   }
-}
 
-namespace Briraria.Platform.Storage.EntityFrameworkCore.Query
-{
-    /// <summary>The Enumerable methods that the query visitors look for (EF Core's own list is internal).</summary>
-    internal static class EnumerableMethods
-    {
-        public static System.Reflection.MethodInfo Contains { get; } = typeof(Enumerable).GetMethods()
-            .Single(m => m.Name == nameof(Enumerable.Contains) && m.GetParameters().Length == 2);
+	/// <summary>The Enumerable methods that the query visitors look for (EF Core's own list is internal).</summary>
+	internal static class EnumerableMethods
+  {
+    public static MethodInfo Contains { get; } = typeof(Enumerable).GetMethods()
+      .Single(m => m.Name == nameof(Enumerable.Contains) && m.GetParameters().Length == 2);
 
-        public static System.Reflection.MethodInfo AnyWithPredicate { get; } = typeof(Enumerable).GetMethods()
-            .Single(m => m.Name == nameof(Enumerable.Any) && m.GetParameters().Length == 2);
-    }
+    public static MethodInfo AnyWithPredicate { get; } = typeof(Enumerable).GetMethods()
+      .Single(m => m.Name == nameof(Enumerable.Any) && m.GetParameters().Length == 2);
+  }
 }

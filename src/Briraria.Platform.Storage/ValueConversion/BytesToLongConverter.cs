@@ -8,11 +8,10 @@ namespace Briraria.Platform.Storage.ValueConversion;
 /// </summary>
 public class BytesToLongConverter : ValueConverter<byte[], long>
 {
-    public BytesToLongConverter(ConverterMappingHints? mappingHints = null)
+    public BytesToLongConverter()
         : base(
             v => BinaryPrimitives.ReadInt64BigEndian(v),
-            v => ToBytes(v),
-            mappingHints)
+            v => ToBytes(v))
     {
     }
 

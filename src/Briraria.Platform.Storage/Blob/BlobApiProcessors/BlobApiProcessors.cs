@@ -53,9 +53,6 @@ public class BlobApiFileSystemProcessor : BlobApiProcessor<FileSystemUri>
 
     public override async Task SaveAsync(FileSystemUri uri, Stream stream, CancellationToken cancellationToken)
     {
-        if (uri.CreateNewOnSave && File.Exists(uri.Path))
-            throw new IOException($"The file '{uri.Path}' already exists.");
-
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(uri.Path))!);
         await using var file = File.Create(uri.Path);
         await stream.CopyToAsync(file, cancellationToken);

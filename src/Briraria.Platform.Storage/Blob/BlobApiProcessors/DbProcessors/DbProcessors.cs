@@ -19,12 +19,12 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
     private string KeyCondition(DbUri uri) =>
         string.Join(" AND ", uri.PkColumns.Select((c, i) => $"{Quote(c)} = {Parameter("k" + i)}"));
 
-    public virtual string LoadSql(DbUri uri) => $"SELECT {Quote(uri.DataColumn)} FROM {Table(uri)} WHERE {KeyCondition(uri)}";
+    private string LoadSql(DbUri uri) => $"SELECT {Quote(uri.DataColumn)} FROM {Table(uri)} WHERE {KeyCondition(uri)}";
 
     /// <summary>The value written to the data column: the data parameter.</summary>
     protected virtual string DataValue(DbUri uri) => Parameter("data");
 
-    public virtual string SaveSql(DbUri uri) => uri.CreateNewOnSave
+    private string SaveSql(DbUri uri) => uri.CreateNewOnSave
         ? $"INSERT INTO {Table(uri)} ({string.Join(", ", uri.PkColumns.Append(uri.DataColumn).Select(Quote))}) " +
           $"VALUES ({string.Join(", ", uri.PkColumns.Select((_, i) => Parameter("k" + i)).Append(DataValue(uri)))})"
         : $"UPDATE {Table(uri)} SET {Quote(uri.DataColumn)} = {DataValue(uri)} WHERE {KeyCondition(uri)}";
