@@ -13,43 +13,43 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
             throw new NotSupportedException("Oracle TVP values are only written.");
     }
 
-    public class OracleJsonDecimalConverter : OracleJsonWriteConverter<decimal>
+    /// <summary>Writes a number in the given number format.</summary>
+    public abstract class OracleJsonNumberConverter<T> : OracleJsonWriteConverter<T>
+        where T : IFormattable
     {
         private readonly NumberFormatInfo _numberFormat;
 
+        protected OracleJsonNumberConverter(NumberFormatInfo numberFormat)
+        {
+            _numberFormat = numberFormat;
+        }
+
+        public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) =>
+            writer.WriteStringValue(value.ToString(null, _numberFormat));
+    }
+
+    public class OracleJsonDecimalConverter : OracleJsonNumberConverter<decimal>
+    {
         public OracleJsonDecimalConverter(NumberFormatInfo numberFormat)
+            : base(numberFormat)
         {
-            _numberFormat = numberFormat;
         }
-
-        public override void Write(Utf8JsonWriter writer, decimal value, JsonSerializerOptions options) =>
-            writer.WriteStringValue(value.ToString(_numberFormat));
     }
 
-    public class OracleJsonDoubleConverter : OracleJsonWriteConverter<double>
+    public class OracleJsonDoubleConverter : OracleJsonNumberConverter<double>
     {
-        private readonly NumberFormatInfo _numberFormat;
-
         public OracleJsonDoubleConverter(NumberFormatInfo numberFormat)
+            : base(numberFormat)
         {
-            _numberFormat = numberFormat;
         }
-
-        public override void Write(Utf8JsonWriter writer, double value, JsonSerializerOptions options) =>
-            writer.WriteStringValue(value.ToString(_numberFormat));
     }
 
-    public class OracleJsonFloatConverter : OracleJsonWriteConverter<float>
+    public class OracleJsonFloatConverter : OracleJsonNumberConverter<float>
     {
-        private readonly NumberFormatInfo _numberFormat;
-
         public OracleJsonFloatConverter(NumberFormatInfo numberFormat)
+            : base(numberFormat)
         {
-            _numberFormat = numberFormat;
         }
-
-        public override void Write(Utf8JsonWriter writer, float value, JsonSerializerOptions options) =>
-            writer.WriteStringValue(value.ToString(_numberFormat));
     }
 
     public class OracleJsonDateTimeConverter : OracleJsonWriteConverter<DateTime>
