@@ -53,7 +53,8 @@ public class ExceptionTests : IAsyncLifetime
         var refused = await Assert.ThrowsAnyAsync<Npgsql.NpgsqlException>(() => connection.OpenAsync());
 
         Assert.IsType<StorageConnectionException>(refused.AsStorageException(_db.Model));
-        Assert.IsType<StorageConnectionException>(new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound).AsStorageException(_db.Model));
+        var unknownHost = new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound);
+        Assert.IsType<StorageConnectionException>(new Npgsql.NpgsqlException(unknownHost.Message, unknownHost).AsStorageException(_db.Model));
     }
 
     private static SqlException SqlServerError(int number, string message)

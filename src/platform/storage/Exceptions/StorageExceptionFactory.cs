@@ -73,6 +73,10 @@ public static class StorageExceptionFactory
             return new CommandTimeoutException(ex.Message, ex);
         }
 
+        // Npgsql 10 wraps the socket's failure, e.g. an unknown host
+        if (ex.InnerException is SocketException socketException && socketException.AsStorageException() is { } socketError)
+            return socketError;
+
         // Npgsql 10 names the host that it could not reach
         if (ex.Message.StartsWith("Failed to connect to", StringComparison.Ordinal))
             return new StorageConnectionException(ex.Message, ex);
