@@ -50,6 +50,8 @@ public class CaseInsensitiveTests : IAsyncLifetime
             .Join(_db.Orders, c => c.Name, o => o.Item == "Engine" ? "ADA" : "GRACE", (c, o) => c.Name + ":" + o.Item)
             .OrderBy(x => x).ToListAsync();
         Assert.Equal(["Ada:Engine", "grace:Cards", "grace:Compiler"], joined);
+        Assert.Equal(["Ada"], await _db.Customers.Join(_db.Orders, c => new { c.Id, c.Name }, o => new { Id = o.CustomerId, Name = o.Item == "Engine" ? "ADA" : "-" },
+            (c, o) => c.Name).ToListAsync());
     }
 
     [Fact]
@@ -101,7 +103,8 @@ public class CaseInsensitiveTests : IAsyncLifetime
     [InlineData(HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none")]
     public void Other_providers_compare_through_upper(HbmProviderType providerType, string connectionString)
     {
-        using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb)));
+        using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb),
+            (_, o) => o.UseModelCacheKeyGenerator(() => "ansi" + providerType), m => m.Entity<Customer>().Property(c => c.City).IsUnicode(false)));
         var db = provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
 
         var sql = db.Customers.Where(c => c.Name == "ada" && c.Code == "Ab" && c.Name.StartsWith("a") && c.Tag == "m").ToQueryString();
@@ -110,5 +113,6 @@ public class CaseInsensitiveTests : IAsyncLifetime
         Assert.DoesNotContain("UPPER([c].[Code])", sql);
         Assert.DoesNotContain("UPPER(\"c\".\"Code\")", sql);
         Assert.Contains("TagUpper", sql);
+        Assert.Contains("UPPER('B') <", db.Customers.Where(c => "B".LessThan(c.City)).ToQueryString());
     }
 }

@@ -170,4 +170,21 @@ public class MigrationTests
         Assert.Equal("customer_names", databaseObject.Name);
         Assert.Same(databaseObject, db.Model.FindDatabaseObject("customer_names"));
     }
+
+    [Fact]
+    public void Oracle_views_are_dropped_by_the_name_they_are_created_with()
+    {
+        using var provider = Host.Start(s => s.AddDbContext(Briraria.Platform.Metadata.HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none",
+            typeof(IShopDb), typeof(ShopDb), (_, o) => o.UseModelCacheKeyGenerator(() => "oracle view"), m =>
+            {
+                m.Model.SetAnnotation("HbmModel", Convert.ToBase64String("<HbmModel><hibernate-mapping><database-object><dialect-scope type=\"SqlServer\"/></database-object></hibernate-mapping></HbmModel>"u8.ToArray()));
+                m.Entity<Client>().ToView("clientView").HasAnnotation("Subselect", "select 1 \"Id\", 'x' \"Name\" from dual");
+            }));
+        var db = provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
+
+        var script = db.Database.GenerateCreateScript();
+
+        Assert.Contains("drop view \"clientView\"", script);
+        Assert.Contains("CREATE VIEW \"clientView\"", script);
+    }
 }

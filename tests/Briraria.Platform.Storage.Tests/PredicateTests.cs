@@ -33,6 +33,9 @@ public class PredicateTests : IAsyncLifetime
         Assert.Equal(["Compiler", "Engine"], await _db.Orders.AddFilterByPredicates(_paidOnly).OrderBy(o => o.Item).Select(o => o.Item).ToListAsync());
         Assert.Equal([1, 0, 1], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Orders.Count).AddFilterByPredicates(_paidOnly).ToListAsync());
         Assert.Equal([1, 0, 1], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Orders.Where(o => o.Price > 0).Count()).AddFilterByPredicates(_paidOnly).ToListAsync());
+        Assert.Equal([10m, 0m, 5m], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Orders.Sum(o => o.Price)).AddFilterByPredicates(_paidOnly).ToListAsync());
+        Assert.Equal([true, false, true], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Orders.Any()).AddFilterByPredicates(_paidOnly).ToListAsync());
+        Assert.Empty(await _db.Orders.Where(o => o.Customer!.Orders.Count > 1).AddFilterByPredicates(_paidOnly).ToListAsync());
         Assert.Equal(2, await _db.Orders.Concat(_db.Orders.Where(o => o.Price < 4)).AddFilterByPredicates(_paidOnly).CountAsync());
     }
 
@@ -48,6 +51,8 @@ public class PredicateTests : IAsyncLifetime
 
         var byInterface = new FilterPredicateProviderBuilder();
         byInterface.AddPredicate<ICustomer>(c => c.Name != "Alan");
+        byInterface.AddPredicate<IOrder>(o => o.Paid);
+        Assert.Equal([1, 1], await _db.Customers.OrderBy(c => c.Name).Select(c => c.Orders.Count).AddFilterByPredicates(byInterface.Build()).ToListAsync());
         Assert.Equal(["Ada", "grace"], await _db.Customers.AddFilterByPredicates(byInterface.Build()).OrderBy(c => c.Name).Select(c => c.Name).ToListAsync());
     }
 

@@ -77,7 +77,12 @@ public class Client : ICustomer
     public string Name { get; set; } = "";
 }
 
-public class Order
+public interface IOrder
+{
+    bool Paid { get; }
+}
+
+public class Order : IOrder
 {
     public long Id { get; set; }
     public long CustomerId { get; set; }

@@ -197,7 +197,7 @@ namespace Briraria.Platform.Storage.Extensions
          foreach ( var item in items )
          {
             Expression expression = Expression.Constant(item);
-            if ( doesItemNeedToConvert )
+            if ( doesItemNeedToConvert || item is null )
             {
                expression = Expression.Convert(expression, arrayItemType);
             }
@@ -209,9 +209,10 @@ namespace Briraria.Platform.Storage.Extensions
       public static Expression ArrayExpression(this object[] array, Type arrayItemType, bool allElementsHaveTheSameType = true)
       {
          var nonNullableItem = array.Where(x => x != null).FirstOrDefault();
-         if ( allElementsHaveTheSameType is false || nonNullableItem is not null && nonNullableItem.GetType() != arrayItemType )
+         var itemType = Nullable.GetUnderlyingType(arrayItemType) ?? arrayItemType;
+         if ( allElementsHaveTheSameType is false || nonNullableItem is not null && nonNullableItem.GetType() != itemType )
          {
-            array = [.. array.Select(i => Convert.ChangeType(i, arrayItemType))];
+            array = [.. array.Select(i => i is null ? null : Convert.ChangeType(i, itemType))];
          }
          var actualArray = Array.CreateInstance(arrayItemType, array.Length);
          Array.Copy(array, actualArray, array.Length);

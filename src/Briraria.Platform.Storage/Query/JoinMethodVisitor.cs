@@ -101,7 +101,9 @@ public class JoinMethodVisitor : ExpressionVisitor
 
   protected override Expression VisitUnary(UnaryExpression node)
   {
-    _isKeySelector = false;
+    // only a quoted lambda starts or ends a key selector, not the conversions inside one
+    if (node.NodeType == ExpressionType.Quote)
+      _isKeySelector = false;
     if (_stringProperties.TryPeek(out var s) && node.NodeType == ExpressionType.Quote)
     {
       if (node.Operand is LambdaExpression operand)

@@ -18,7 +18,7 @@ public class ComparisonTranslator : IMethodCallTranslator
   }
   public SqlExpression? Translate(SqlExpression? instance, MethodInfo method, IReadOnlyList<SqlExpression> arguments, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
   {
-    if (method.ReturnType == typeof(bool))
+    if (method.ReturnType == typeof(bool) && method.DeclaringType == typeof(EFCompare))
     {
       SqlExpression? result = null;
       SqlExpression? other = null;

@@ -36,7 +36,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
         {
             var args = expressions.ToArray();
             var typeMapping = args.Select(a => a.GetStringColumnExpression())
-                .ToArray().FirstOrDefault()?.TypeMapping;
+                .ToArray().FirstOrDefault(c => c != null)?.TypeMapping;
             if (typeMapping != null)
             {
                 for (var i = 0; i < args.Length; i++)

@@ -62,7 +62,7 @@ public static class MigrationOperationGenerator
 						var sql =
 							$@"
 begin
-  execute immediate 'drop view {view.Name}';
+  execute immediate 'drop view ""{view.Name}""';
 exception when others then
   if sqlcode != -942 then
      raise;

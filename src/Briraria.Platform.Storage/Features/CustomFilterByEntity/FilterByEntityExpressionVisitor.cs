@@ -116,7 +116,12 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             foreach (Expression argument in node.Arguments.Reverse())
             {
                 var wasFilterAdded = _wasFilterAdded;
-                arguments.Add(Visit(argument));
+                var visited = Visit(argument);
+                // a filtered navigation passed on to a method (Any, Sum …) goes as its Where, which EF translates there and a ToList it does not
+                if (visited != argument && argument is MemberExpression && visited is MethodCallExpression { Method.Name: nameof(Enumerable.ToList) } toList
+                    && parameters.Length == node.Arguments.Count && node.Method.GetParameters()[node.Arguments.IndexOf(argument)].ParameterType.IsAssignableFrom(toList.Arguments[0].Type))
+                    visited = toList.Arguments[0];
+                arguments.Add(visited);
                 // a second source (Concat, Union, Join …) does not filter the first one
                 if (argument != node.Arguments[0] && typeof(IQueryable).IsAssignableFrom(argument.Type))
                     _wasFilterAdded = wasFilterAdded;
@@ -140,9 +145,11 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                 if (filterParameterOfLambda != null)
                 {
                     var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], filterParameterOfLambda);
+                    // the body's own collections and subqueries take the filter too
+                    var body = ((LambdaExpression)Visit(System.Linq.Expressions.Expression.Lambda(node.Body, node.Parameters))).Body;
 
                     _wasFilterAdded = true;
-                    return System.Linq.Expressions.Expression.Lambda(Join(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                    return System.Linq.Expressions.Expression.Lambda(Join(body, replacedForCurrentParameterFilter), node.Parameters);
                 }
 
                 ParameterExpression? sectionParameterOfLambda = node.Parameters.FirstOrDefault(p => _sections.Keys.Any(k => p.Type.IsAssignableTo(k)));
@@ -151,9 +158,10 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     var sectionExpression = _sections.FirstOrDefault(x => sectionParameterOfLambda.Type.IsAssignableTo(x.Key)).Value;
                     var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], sectionExpression.Body);
                     replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(replacedForCurrentParameterFilter, sectionExpression.Parameters[0], sectionParameterOfLambda);
+                    var body = ((LambdaExpression)Visit(System.Linq.Expressions.Expression.Lambda(node.Body, node.Parameters))).Body;
 
                     _wasFilterAdded = true;
-                    return System.Linq.Expressions.Expression.Lambda(Join(node.Body, replacedForCurrentParameterFilter), node.Parameters);
+                    return System.Linq.Expressions.Expression.Lambda(Join(body, replacedForCurrentParameterFilter), node.Parameters);
                 }
             }
 
@@ -255,10 +263,11 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
         private (LambdaExpression newLambdaExpression, FoundMemberState foundMemberState) SearchFilterTypeInLambda<T>(Expression<T> node)
         {
+            var needSearchMemberByFilterType = _needSearchMemberByFilterType;
             _needSearchMemberByFilterType = true;
             _foundMemberState.Push(new FoundMemberState());
             var exp = (LambdaExpression)base.VisitLambda(node);
-            _needSearchMemberByFilterType = false;
+            _needSearchMemberByFilterType = needSearchMemberByFilterType;
 
             return (exp, _foundMemberState.Pop());
         }
@@ -286,9 +295,14 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
         }
         private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression)
         {
-            var where = Expression.Call(typeof(Enumerable), "Where", new[] { filterExpression.Parameters[0].Type }, expression, filterExpression);
-            // a List<T>/ICollection<T> navigation keeps its type, so that its members (Count) still apply
-            return expression.Type.IsAssignableFrom(where.Type) ? where : Expression.Call(typeof(Enumerable), "ToList", new[] { filterExpression.Parameters[0].Type }, where);
+            // the filter may be written for an interface or base type of the collection's element
+            var itemType = (expression.Type.IsGenericType && expression.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>) ? expression.Type
+                : expression.Type.GetInterfaces().First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))).GetGenericArguments()[0];
+            var parameter = Expression.Parameter(itemType, filterExpression.Parameters[0].Name);
+            var where = Expression.Call(typeof(Enumerable), "Where", new[] { itemType }, expression, Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(filterExpression.Body, filterExpression.Parameters[0], parameter), parameter));
+            // a List<T>/ICollection<T>/ISet<T> navigation keeps its type, so that its members (Count) still apply
+            return expression.Type.IsAssignableFrom(where.Type) ? where
+                : Expression.Call(typeof(Enumerable), expression.Type.IsAssignableFrom(typeof(List<>).MakeGenericType(itemType)) ? "ToList" : "ToHashSet", new[] { itemType }, where);
         }
 
     }
