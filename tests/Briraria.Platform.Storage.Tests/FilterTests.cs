@@ -160,6 +160,13 @@ public class FilterTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Array_expressions_take_nulls_and_nullable_items()
+    {
+        Assert.Equal(["a", null], Expression.Lambda<Func<string?[]>>(new object?[] { "a", null }.NewArrayExpression(typeof(string))).Compile()());
+        Assert.Equal([1, null], Expression.Lambda<Func<int?[]>>(new object?[] { 1, null }.ArrayExpression(typeof(int?))).Compile()());
+    }
+
+    [Fact]
     public async Task Polymorphic_links_match_and_test_for_null()
     {
         Assert.Equal(["grace"], await Customers(new() { LinkedOrders = new() { Any = new() { Item = new() { Equal = new("compiler") } } } }));
