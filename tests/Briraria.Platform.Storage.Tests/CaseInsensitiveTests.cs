@@ -2,6 +2,7 @@ using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.Comparision;
 using Briraria.Platform.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -70,6 +71,9 @@ public class CaseInsensitiveTests : IAsyncLifetime
         Assert.Equal(["grace"], await Names(_db.Customers.Where(c => c.Code == "AB")));
         Assert.Equal(["Ada"], await Names(_db.Customers.Where(c => c.Tag == "marked")));
         Assert.Equal(["grace"], await Names(_db.Customers.Where(c => c.Tag!.Trim() == "marked")));
+        var code = "Ab";
+        var value = new Briraria.Platform.Storage.EntityFrameworkCore.Query.ValuesVisitor(((DbContext)_db).Model.FindEntityType(typeof(Customer))!.FindProperty(nameof(Customer.Code))!).Visit(((Expression<Func<string>>)(() => code)).Body);
+        Assert.Equal("Ab", ((ConstantExpression)value).Value);
     }
 
     [Fact]

@@ -69,6 +69,23 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task A_renamed_table_with_a_unique_key_is_migrated()
+    {
+        var db = await Empty("migrate_rename", "customers", m => m.Entity<Customer>().HasAlternateKey(c => c.Name));
+        await db.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)db, (false, false, null!));
+
+        var renamed = Version("migrate_rename", "clients", m => m.Entity<Customer>().ToTable("Clients").HasAlternateKey(c => c.Name));
+        Assert.Equal(MigrationResult.ExecutedNow, await renamed.GetService<IMigrationsExecutor>().MigrateAsync((DbContext)renamed, (false, false, null!)));
+        Assert.Contains("Name", await Columns("migrate_rename", "Clients"));
+    }
+
+    [Fact]
+    public void Column_operations_that_differ_only_in_case_are_one() =>
+        Assert.True(new HashSet<Microsoft.EntityFrameworkCore.Migrations.Operations.ColumnOperation>(ColumnOperationComparer.Default)
+            { new Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation { ColumnType = "text", DefaultValueSql = "now()" } }
+            .Contains(new Microsoft.EntityFrameworkCore.Migrations.Operations.AddColumnOperation { ColumnType = "TEXT", DefaultValueSql = "NOW()" }));
+
+    [Fact]
     public async Task Database_model_is_compared_with_the_live_schema()
     {
         var db = await Empty("migrate_live", "with code");

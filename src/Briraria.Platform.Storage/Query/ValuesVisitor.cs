@@ -57,13 +57,14 @@ public class ValuesVisitor : ExpressionVisitor
 
   private ConstantExpression CreateConstantExpression(object? value)
   {
+    var upper = _property is not null && !_property.IsCaseSensitive();
     if (value is IEnumerable<string> strings)
     {
-      return Expression.Constant(strings.Where(s => s is not null).Select(s => s.ToUpper()).Distinct().ToList());
+      return Expression.Constant(strings.Where(s => s is not null).Select(s => upper ? s.ToUpper() : s).Distinct().ToList());
     }
     else if (value is string str)
     {
-      return Expression.Constant(str.ToUpper());
+      return Expression.Constant(upper ? str.ToUpper() : str);
     }
     else if (value is IEnumerable<long> ids)
     {

@@ -33,10 +33,10 @@ public class ColumnOperationComparer : IEqualityComparer<ColumnOperation>
 	public int GetHashCode(ColumnOperation obj)
 	{
 		var hash = new HashCode();
-		hash.Add(obj.ColumnType);
+		hash.Add(obj.ColumnType, StringComparer.InvariantCultureIgnoreCase);
 		hash.Add(obj.IsNullable);
-		hash.Add(obj.DefaultValueSql?.CleanDefaultValueSql());
-		hash.Add(obj.ComputedColumnSql?.CleanComputedColumnSql());
+		hash.Add(obj.DefaultValueSql?.CleanDefaultValueSql(), StringComparer.InvariantCultureIgnoreCase);
+		hash.Add(obj.ComputedColumnSql?.CleanComputedColumnSql(), StringComparer.InvariantCultureIgnoreCase);
 		hash.Add(obj.Collation);
 		return hash.ToHashCode();
 	}

@@ -14,7 +14,7 @@ public static class MigrationOperationExtensions
         if (operation is DropUniqueConstraintOperation dropUniqueConstraintOperation &&
             db.Database.IsNpgsql())
             foreach (var constraint in db.Model.GetRelationalModel().Tables
-                         .First(t => t.Name == dropUniqueConstraintOperation.Table).UniqueConstraints)
+                         .FirstOrDefault(t => t.Name == dropUniqueConstraintOperation.Table)?.UniqueConstraints ?? [])
                 if (!constraint.GetIsPrimaryKey() &&
                     string.Equals(dropUniqueConstraintOperation.Name, constraint.Name,
                         StringComparison.InvariantCultureIgnoreCase))
