@@ -203,6 +203,18 @@ public class FilterTests : IAsyncLifetime
         Assert.Equal(["Ada", "Alan"], names);
     }
 
+    [Fact]
+    public void Dense_ranks_give_tied_hits_one_rank()
+    {
+        var key = typeof(Customer).GetProperty(nameof(Customer.Id))!;
+        FullTextResultHit[] hits = [new() { PrimaryKeyValue = 1L, SortValues = ["a"] }, new() { PrimaryKeyValue = 2L, SortValues = ["a"] }, new() { PrimaryKeyValue = 3L, SortValues = ["b"] }];
+
+        var ranks = Filters.Extensions.FullTextResultHitExtensions.GetDictionaryKeyRecordAndFullTextResultHitGeneric(hits, [key], true,
+            Filters.Extensions.FullTextResultHitExtensions.GetKeyRecordFactory<KeyRecord<long, double>>([key], true)).Keys.Select(k => k.Item2);
+
+        Assert.Equal([1d, 1d, 2d], ranks);
+    }
+
     [Theory]
     [InlineData(Briraria.Platform.Metadata.HbmProviderType.SqlServer, "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true")]
     [InlineData(Briraria.Platform.Metadata.HbmProviderType.Oracle, "User Id=none;Password=x;Data Source=localhost:1/none")]

@@ -2,6 +2,7 @@ using Briraria.Platform.Metadata;
 using Briraria.Platform.Storage.Exceptions;
 using Briraria.Platform.Storage.EntityFrameworkCore.Interceptors;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Npgsql;
@@ -67,13 +68,14 @@ public class StartTests
     {
         var longName = "Order_" + new string('x', 50);
         await using var provider = Host.StartShop("start_naming", (_, o) => o.UseProviderNaming(),
-            m => m.Entity<Order>().ToTable(longName));
+            m => { m.Entity<Order>().ToTable(longName); m.Entity<Client>().ToView("ClientView"); });
         var db = await provider.Recreate<IShopDb>();
         await db.Seed();
         var order = db.Model.FindEntityType(typeof(Order))!;
 
         Assert.Equal(longName.ToLowerInvariant(), order.GetTableName());
         Assert.Equal("customerid", order.FindProperty(nameof(Order.CustomerId))!.GetColumnName());
+        Assert.Equal("name", db.Model.FindEntityType(typeof(Client))!.FindProperty(nameof(Client.Name))!.GetColumnName(StoreObjectIdentifier.View("clientview")));
         Assert.Equal("ix_customers_name", db.Model.FindEntityType(typeof(Customer))!.GetIndexes().Single().GetDatabaseName());
         Assert.Matches("^ix_[0-9a-f]{32}$", order.GetIndexes().Single().GetDatabaseName());
         Assert.Matches("^fk_[0-9a-f]{32}$", order.GetForeignKeys().Single().GetConstraintName());

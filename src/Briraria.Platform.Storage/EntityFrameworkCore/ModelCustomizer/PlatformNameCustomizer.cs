@@ -67,9 +67,11 @@ public class PlatformNameCustomizer : INameCustomizer
             {
                 var schema = table.GetSchema();
                 var tableName = table.GetTableName();
-                if (!string.IsNullOrWhiteSpace(tableName))
+                var viewName = table.GetViewName();
+                if (!string.IsNullOrWhiteSpace(tableName) || !string.IsNullOrWhiteSpace(viewName))
                 {
-                    var tableIdentifier = StoreObjectIdentifier.Table(tableName, schema);
+                    // an entity mapped to a view only has its columns there
+                    var tableIdentifier = !string.IsNullOrWhiteSpace(tableName) ? StoreObjectIdentifier.Table(tableName, schema) : StoreObjectIdentifier.View(viewName!, table.GetViewSchema());
                     if (property.GetUseProviderNaming())
                     {
                         var columnName = property.GetColumnName(tableIdentifier);

@@ -88,12 +88,12 @@ public static class FullTextResultHitExtensions
         IKeyRecordFactory<TKeyRecord> keyRecordFactory) where TKeyRecord : class, IKeyRecord
     {
         object[] lastSortValues = Array.Empty<object>();
-        var currentDenseRank = 1;
+        var currentDenseRank = 0;
         
         var getScore = asDenseRank 
             ? new Func<FullTextResultHit, double>(hit =>
             {
-                var denseRank = !lastSortValues.SequenceEqual(hit.SortValues) ? currentDenseRank++ : currentDenseRank;
+                var denseRank = !lastSortValues.SequenceEqual(hit.SortValues) ? ++currentDenseRank : currentDenseRank;
                 lastSortValues = hit.SortValues!;
                 return denseRank;
             }) 
