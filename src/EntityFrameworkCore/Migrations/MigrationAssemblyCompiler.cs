@@ -74,11 +74,12 @@ public class MigrationAssemblyCompiler : IMigrationAssemblyCompiler
         var emitResult = compilation.Emit(migrationOptions.AssemblyPath, cancellationToken: cancellationToken);
         if (!emitResult.Success)
         {
-            foreach (var error in emitResult.Diagnostics)
+            var errors = emitResult.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
+            foreach (var error in errors)
             {
                 _logger.LogError("{Error}", error);
-                throw new Exception(error.ToString());
             }
+            throw new Exception(string.Join(Environment.NewLine, errors));
         }
     }
 }

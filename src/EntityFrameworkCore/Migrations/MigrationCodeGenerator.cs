@@ -46,15 +46,15 @@ public class MigrationCodeGenerator : IMigrationCodeGenerator
         {
             Directory.CreateDirectory(migrationOptions.CodeFolder);
         }
-        var migrationCodePath = migrationOptions.CodeFolder + migration.MigrationId + migration.FileExtension;
+        var migrationCodePath = Path.Combine(migrationOptions.CodeFolder, migration.MigrationId + migration.FileExtension);
         _logger.LogInformation("Writing {MigrationCode}", migrationCodePath);
         await File.WriteAllTextAsync(migrationCodePath, migration.MigrationCode, cancellationToken);
 
-        var migrationDesignerCodePath = migrationOptions.CodeFolder + migration.MigrationId + ".Designer" + migration.FileExtension;
+        var migrationDesignerCodePath = Path.Combine(migrationOptions.CodeFolder, migration.MigrationId + ".Designer" + migration.FileExtension);
         _logger.LogInformation("Writing {MetadataCode}", migrationDesignerCodePath);
         await File.WriteAllTextAsync(migrationDesignerCodePath, migration.MetadataCode, cancellationToken);
 
-        var migrationSnapshotCodePath = migrationOptions.CodeFolder + migration.SnapshotName + migration.FileExtension;
+        var migrationSnapshotCodePath = Path.Combine(migrationOptions.CodeFolder, migration.SnapshotName + migration.FileExtension);
         _logger.LogInformation("Writing {SnapshotCode}", migrationSnapshotCodePath);
         await File.WriteAllTextAsync(migrationSnapshotCodePath, migration.SnapshotCode, cancellationToken);
     }

@@ -38,12 +38,13 @@ internal static class MigratorExtensions
         IMigrationsSqlGenerator migrationsSqlGenerator,
         IRelationalCommandDiagnosticsLogger commandLogger)
     {
-        var scaffolderDependencies = new DesignTimeServicesBuilder(
+        using var designTimeServices = new DesignTimeServicesBuilder(
             currentContext.Context.GetService<IMigrationsAssembly>().Assembly,
             Assembly.GetEntryAssembly()!,
             new OperationReporter(null),
             null).CreateServiceCollection(currentContext.Context).AddSingleton<ICSharpHelper, CSharpHelperEx>()
-            .BuildServiceProvider().GetRequiredService<MigrationsScaffolderDependencies>();
+            .BuildServiceProvider();
+        var scaffolderDependencies = designTimeServices.GetRequiredService<MigrationsScaffolderDependencies>();
 
         var migrationsNamespace = migration.GetType().Namespace;
         var modelSnapshotName = $"{currentContext.Context.GetType().Name}ModelSnapshot";

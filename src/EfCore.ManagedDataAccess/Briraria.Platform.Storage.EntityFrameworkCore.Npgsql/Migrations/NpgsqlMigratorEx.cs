@@ -95,11 +95,16 @@ public class NpgsqlMigratorEx : Migrator, ITypeManager
    {
       var conn = (global::Npgsql.NpgsqlConnection)context.Database.GetDbConnection();
 
-      if (conn.State == ConnectionState.Closed)
+      var wasClosed = conn.State == ConnectionState.Closed;
+      if (wasClosed)
       {
          conn.Open();
       }
 
       conn.ReloadTypes();
+      if (wasClosed)
+      {
+         conn.Close();
+      }
    }
 }

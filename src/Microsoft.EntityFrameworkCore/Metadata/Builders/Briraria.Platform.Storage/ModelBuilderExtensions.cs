@@ -22,7 +22,7 @@ internal static class ModelBuilderExtensions
             var derivedTypes = table.GetDerivedTypes().ToArray();
             if (derivedTypes.Any() && derivedTypes.Any(t => t.GetTableName() != table.GetTableName()))
             {
-                foreach (var key in table.GetDeclaredKeys())
+                foreach (var key in table.GetDeclaredKeys().Where(k => k.IsPrimaryKey()))
                 {
                     var name = getName(modelBuilder, key);
                     primaryKeys.Add(name);
