@@ -135,5 +135,6 @@ public class BlobTests : IAsyncLifetime
         Assert.False(tokens.ValidateToken(token[..^2] + (token[^2] == 'A' ? "BB" : "AA")));
         Assert.False(tokens.ValidateToken("not.a.token"));
         Assert.False(tokens.ValidateToken(""));
+        Assert.NotNull(new IBusinessBlobApi[] { new ShopBlobApi(), new ShopBlobApi() }.GetLoadSupportedService(nameof(ICustomer), "Photo", true));
     }
 }

@@ -86,20 +86,28 @@ public class StartTests
     }
 
     [Theory]
-    [InlineData(HbmProviderType.PostgreSQL, "numeric(12,2)", "character varying(20)")]
-    [InlineData(HbmProviderType.SqlServer, "decimal(12,2)", "varchar(20)")]
-    public void Column_types_follow_the_data_type_per_provider(HbmProviderType providerType, string currency, string ansiString)
+    [InlineData(HbmProviderType.PostgreSQL, "numeric(12,2)", "character varying(20)", "timestamp with time zone")]
+    [InlineData(HbmProviderType.SqlServer, "decimal(12,2)", "varchar(20)", "datetime2")]
+    [InlineData(HbmProviderType.Oracle, "NUMBER(12,2)", "VARCHAR2(20)", "TIMESTAMP(7)")]
+    public void Column_types_follow_the_data_type_per_provider(HbmProviderType providerType, string currency, string ansiString, string ticks)
     {
-        var connectionString = providerType == HbmProviderType.SqlServer ? "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true" : TestDatabase.ConnectionString("none");
+        var connectionString = providerType switch
+        {
+            HbmProviderType.SqlServer => "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true",
+            HbmProviderType.Oracle => "User Id=none;Password=x;Data Source=localhost:1/none",
+            _ => TestDatabase.ConnectionString("none")
+        };
         using var provider = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb),
             (_, o) => o.UseModelCacheKeyGenerator(() => "column types " + providerType), m =>
             {
                 m.Entity<Order>().Property(o => o.Price).Build(null!, providerType, DataType.Currency, new string[4], false, 0, 12, 2, false, true, true, HbmTimezoneType.Utc, HbmAccuracyType.Seconds);
                 m.Entity<Order>().Property(o => o.Item).Build(null!, providerType, DataType.AnsiString, new string[4], false, 20, 0, 0, false, true, true, HbmTimezoneType.Utc, HbmAccuracyType.Seconds);
+                m.Entity<Order>().Property(o => o.PlacedAt).Build(null!, providerType, DataType.DateTime, new string[4], false, 0, 0, 0, false, true, true, HbmTimezoneType.Utc, HbmAccuracyType.Ticks);
             }));
         var order = provider.CreateScope().ServiceProvider.GetRequiredService<IShopDb>().Model.FindEntityType(typeof(Order))!;
 
-        Assert.Equal((currency, ansiString), (order.FindProperty(nameof(Order.Price))!.GetColumnType(), order.FindProperty(nameof(Order.Item))!.GetColumnType()));
+        Assert.Equal((currency, ansiString, ticks), (order.FindProperty(nameof(Order.Price))!.GetColumnType(), order.FindProperty(nameof(Order.Item))!.GetColumnType(),
+            order.FindProperty(nameof(Order.PlacedAt))!.GetColumnType()));
     }
 
     [Fact]

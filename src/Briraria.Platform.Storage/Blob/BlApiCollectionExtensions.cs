@@ -46,7 +46,8 @@ public static class BlBlobApiCollectionExtensions
             case > 1:
                 throw new Exception("Ambigious call between BusinessBlobApis");
             case 0:
-                return null;
+                // only default apis work with it: any of them will do
+                return servicesWithWorker[0];
             default:
                 return defaultWorkerList[0];
         }

@@ -25,7 +25,7 @@ namespace Briraria.Platform.Storage.ColumnType
                 {
                     HbmAccuracyType.Seconds => "TIMESTAMP(6)",
                     HbmAccuracyType.Milliseconds => "TIMESTAMP(6)",
-                    HbmAccuracyType.Ticks => "DATE",
+                    HbmAccuracyType.Ticks => "TIMESTAMP(7)",
                     _ => "DATE"
                 },
                 DataType.Decimal => $"NUMBER({precision}, {scale})",
@@ -41,7 +41,7 @@ namespace Briraria.Platform.Storage.ColumnType
                 {
                     HbmAccuracyType.Seconds => "TIMESTAMP(6)",
                     HbmAccuracyType.Milliseconds => "TIMESTAMP(6)",
-                    HbmAccuracyType.Ticks => "DATE",
+                    HbmAccuracyType.Ticks => "TIMESTAMP(7)",
                     _ => "DATE"
                 },
                 DataType.TimeSpan => "INTERVAL DAY(2) TO SECOND(6)",

@@ -25,7 +25,7 @@ namespace Briraria.Platform.Storage.ColumnType
                 {
                     HbmAccuracyType.Seconds => "DATETIME2",
                     HbmAccuracyType.Milliseconds => "DATETIME",
-                    HbmAccuracyType.Ticks => "DATETIME",
+                    HbmAccuracyType.Ticks => "DATETIME2",
                     _ => "DATETIME"
                 },
                 DataType.Decimal => $"DECIMAL({precision}, {scale})",
