@@ -69,9 +69,9 @@ public class TvpTests : IAsyncLifetime
     private const string SqlServer = "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true";
     private const string Oracle = "User Id=none;Password=x;Data Source=localhost:1/none";
 
-    private static IShopDb Registered(HbmProviderType providerType, string connectionString, Action<DbContextOptionsBuilder>? options = null)
+    private static IShopDb Registered(HbmProviderType providerType, string connectionString, Action<DbContextOptionsBuilder>? options = null, Action<ModelBuilder>? model = null)
     {
-        var db = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb), (_, o) => options?.Invoke(o)))
+        var db = Host.Start(s => s.AddDbContext(providerType, connectionString, typeof(IShopDb), typeof(ShopDb), (_, o) => options?.Invoke(o), model))
             .CreateScope().ServiceProvider.GetRequiredService<IShopDb>();
         // what an Oracle session would answer for NLS_NUMERIC_CHARACTERS (no server runs here)
         db.GetService<IMemoryCache>().Set(("OracleNumberFormatProvider", "NumberFormat"), new NumberFormatInfo { NumberDecimalSeparator = "," }, new MemoryCacheEntryOptions { Size = 1 });
@@ -103,6 +103,8 @@ public class TvpTests : IAsyncLifetime
 
         Assert.Equal("<ROWSET><ROW><Item1>1</Item1><Item2>AB01</Item2></ROW></ROWSET>", xmlParameter.Value);
         Assert.Contains("XMLTABLE", xml.AsQueryable(new[] { new KeyRecord<long>(1) }).ToQueryString());
+        var signed = Registered(HbmProviderType.Oracle, Oracle, o => o.UseModelCacheKeyGenerator(() => "signed bytes"), m => m.ConfigureTvp<sbyte>());
+        Assert.Contains("\"Item1\" NUMBER(3) PATH", signed.AsQueryable(new[] { new KeyRecord<sbyte>(-12) }).ToQueryString());
 
         var json = Registered(HbmProviderType.Oracle, Oracle, o => new OracleDbContextOptionsBuilder(o).AddTvpOperationsSupport(OracleTvpType.Json));
         var jsonParameter = json.GetService<ITvpParameterFactory>().Create(new[] { new KeyRecord<decimal, DateTime>(1.5m, new DateTime(2024, 1, 2, 3, 4, 5)) }, "keys");
