@@ -64,6 +64,7 @@ public class TvpTests : IAsyncLifetime
     public async Task FindCollection_loads_entities_by_keys()
     {
         Assert.Equal(["Alan", "grace"], await _db.FindCollection<Customer>([[2L], [3L]]).OrderBy(c => c.Name).Select(c => c.Name).ToListAsync());
+        Assert.Equal(2, await _db.FindCollection(typeof(Customer), new[] { 2, 3 }).CountAsync());
     }
 
     private const string SqlServer = "Server=localhost,1;Database=none;User Id=sa;Password=x;TrustServerCertificate=true";

@@ -51,7 +51,8 @@ public static class DbContextExtensions
 		if (keyPropertyTypes.Length > 1)
 			throw new IndexOutOfRangeException("Первичный ключ должен быть односоставным");
 		var keyPropType = keyPropertyTypes[0];
-		if (typeof(TSingleKey) != typeof(object))
+		// int keys travel widened to long, as the key type above is: through the per-value branch
+		if (typeof(TSingleKey) != typeof(object) && typeof(TSingleKey) != typeof(int))
 		{
 			if (typeof(TSingleKey) != keyPropType)
 				throw new ArgumentException($"Несопадение входного типа {typeof(TSingleKey).Name} с типом первичного ключа {keyPropType.Name}");
