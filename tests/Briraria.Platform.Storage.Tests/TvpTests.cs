@@ -94,6 +94,10 @@ public class TvpTests : IAsyncLifetime
         var table = Registered(HbmProviderType.SqlServer, SqlServer, o => new SqlServerDbContextOptionsBuilder(o).AddTvpOperationsSupport(SqlServerTvpType.DataTable))
             .GetService<ITvpParameterFactory>().Create(new[] { new KeyRecord<long>(7), new KeyRecord<long>(8) }, "keys");
         Assert.Equal([7L, 8L], ((DataTable)table.Value!).Rows.Cast<DataRow>().Select(r => (long)r[0]));
+
+        var command = new SqlCommand("select * from @p0123456789abcdef01") { Parameters = { new SqlParameter("@p0123456789abcdef01", 1) } };
+        new Briraria.Platform.Storage.EntityFrameworkCore.Interceptors.TvpParameterNormalizationInterceptor().ReaderExecuting(command, null!, default);
+        Assert.Equal(("select * from @tvp_0", "@tvp_0"), (command.CommandText, command.Parameters[0].ParameterName));
     }
 
     [Fact]

@@ -52,9 +52,11 @@ public partial class TvpParameterNormalizationInterceptor : DbCommandInterceptor
 
         foreach (DbParameter param in command.Parameters)
         {
-            if (TvpParameterPattern.IsMatch(param.ParameterName))
+            var match = TvpParameterPattern.Match(param.ParameterName);
+            if (match.Success)
             {
-                var newName = $"tvp_{index++}";
+                // the provider's prefix ('@') stays
+                var newName = param.ParameterName[..match.Index] + $"tvp_{index++}";
                 paramMap[param.ParameterName] = newName;
                 param.ParameterName = newName;
             }
