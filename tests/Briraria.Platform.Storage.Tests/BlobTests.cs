@@ -120,6 +120,11 @@ public class BlobTests : IAsyncLifetime
         await (await api.LoadAsync(uri, default)).CopyToAsync(read);
 
         Assert.Equal([9, 8, 7], read.ToArray());
+
+        var missing = new DbUri("NoSuchTable", "Data", "bytea", ["Id"], [1L], BlobType.Blob, null!) { Connection = new Npgsql.NpgsqlConnection(TestDatabase.ConnectionString("blobs")) };
+        await Assert.ThrowsAsync<Npgsql.PostgresException>(() => api.LoadAsync(missing, default));
+        await Assert.ThrowsAsync<Npgsql.PostgresException>(() => api.SaveAsync(missing, new MemoryStream([1]), default));
+        Assert.Equal(System.Data.ConnectionState.Closed, missing.Connection.State);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Briraria.Platform.Storage.Middleware;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Briraria.Platform.Storage.Blob
 {
@@ -22,7 +23,10 @@ namespace Briraria.Platform.Storage.Blob
         {
             var blobInfo = await _businessBlobApis.GetBlobInfoAsync(handle, contextBase);
             if (blobInfo.Uri is BlobUris.DbUri dbUri)
+            {
                 dbUri.Connection ??= contextBase.Db.Database.GetDbConnection();
+                dbUri.Transaction ??= contextBase.Db.Database.CurrentTransaction?.GetDbTransaction();
+            }
             return await _blobApi.LoadAsync(blobInfo.Uri, contextBase.CancellationToken);
         }
     }

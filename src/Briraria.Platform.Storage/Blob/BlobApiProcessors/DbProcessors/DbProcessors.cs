@@ -32,9 +32,16 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
     public override async Task<Stream> LoadAsync(DbUri uri, CancellationToken cancellationToken)
     {
         var opened = await OpenAsync(uri, cancellationToken);
-        await using var command = CreateCommand(uri, LoadSql(uri));
-        var value = await command.ExecuteScalarAsync(cancellationToken);
-        if (opened) await uri.Connection.CloseAsync();
+        object? value;
+        try
+        {
+            await using var command = CreateCommand(uri, LoadSql(uri));
+            value = await command.ExecuteScalarAsync(cancellationToken);
+        }
+        finally
+        {
+            if (opened) await uri.Connection.CloseAsync();
+        }
         return new MemoryStream(value switch
         {
             byte[] bytes => bytes,
@@ -53,8 +60,14 @@ public abstract class BlobApiDbProcessor : BlobApiProcessor<DbUri>
         data.Value = uri.BlobType == BlobType.Blob ? buffer.ToArray() : Encoding.UTF8.GetString(buffer.ToArray());
         command.Parameters.Add(data);
         var opened = await OpenAsync(uri, cancellationToken);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-        if (opened) await uri.Connection.CloseAsync();
+        try
+        {
+            await command.ExecuteNonQueryAsync(cancellationToken);
+        }
+        finally
+        {
+            if (opened) await uri.Connection.CloseAsync();
+        }
     }
 
     /// <summary>Opens the URI's connection when it is closed; true when it was opened here.</summary>
