@@ -56,7 +56,7 @@ namespace Briraria.Platform.Storage.Blob
 
         public override string ToString()
         {
-            return $"Root={Root}, Path={Path}, Values=({String.Join(", ", KeyValues)})";
+            return $"Root={Root}, Path={Path}, Values=({String.Join(", ", KeyValues ?? [])})";
         }
 
         public DbUri CreateUri(IDbContext db) => CreateUri(db.Model);

@@ -33,6 +33,7 @@ namespace Briraria.Platform.Storage
 		public static void Clear<TElement>(this IEnumerable<TElement> enumerable)
 		{
 			var method = enumerable.GetType().GetMethod("Clear");
+			if (method is null) throw new MissingMethodException(enumerable.GetType().Name, "Clear");
 			method.Invoke(enumerable, null);
 		}
 

@@ -214,7 +214,7 @@ internal class CsvWriter : IDisposable, IAsyncDisposable
 
     public void Dispose()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_disposed) return;
 
         GC.SuppressFinalize(this);
 
@@ -231,7 +231,7 @@ internal class CsvWriter : IDisposable, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_disposed) return;
 
         GC.SuppressFinalize(this);
 

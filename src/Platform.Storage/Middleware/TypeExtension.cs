@@ -12,7 +12,7 @@ public static class TypeExtension
 
         if (dataContextType.IsInterface)
         {
-            foreach (var prop in dataContextType.GetProperties())
+            foreach (var prop in dataContextType.GetInterfaces().Prepend(dataContextType).SelectMany(t => t.GetProperties()))
             {
                 if (prop.PropertyType.Name == QueryableType)
                 {

@@ -44,7 +44,7 @@ public class SqlServerTvpDataReader<T> : DbDataReader where T : class, IKeyRecor
     public override int FieldCount => _data.Properties.Count;
 
     /// <inheritdoc />
-    public override bool HasRows => true;
+    public override bool HasRows => _enumerable.Any();
 
     /// <inheritdoc />
     public override bool IsClosed => _closed;

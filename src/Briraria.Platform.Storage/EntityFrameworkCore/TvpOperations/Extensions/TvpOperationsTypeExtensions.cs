@@ -37,6 +37,10 @@ public static class TvpOperationsTypeExtensions
             {
                 builder.Append(name);
             }
+            else
+            {
+                builder.Append(type.Name);
+            }
         }
         
 
