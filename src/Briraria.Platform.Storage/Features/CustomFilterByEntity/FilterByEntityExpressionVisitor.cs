@@ -119,7 +119,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                 var visited = Visit(argument);
                 // a filtered navigation passed on to a method (Any, Sum …) goes as its Where, which EF translates there and a ToList it does not
                 if (visited != argument && argument is MemberExpression && visited is MethodCallExpression { Method.Name: nameof(Enumerable.ToList) } toList
-                    && parameters.Length == node.Arguments.Count && node.Method.GetParameters()[node.Arguments.IndexOf(argument)].ParameterType.IsAssignableFrom(toList.Arguments[0].Type))
+                    && node.Method.GetParameters()[node.Arguments.IndexOf(argument)].ParameterType.IsAssignableFrom(toList.Arguments[0].Type))
                     visited = toList.Arguments[0];
                 arguments.Add(visited);
                 // a second source (Concat, Union, Join …) does not filter the first one
@@ -138,6 +138,8 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             bool isPredicate = _predicates.TryGetValue(node, out bool ofAll);
             // All is judged over the rows the filter lets through, the other predicates take only those rows
             Expression Join(Expression body, Expression filter) => ofAll ? Expression.OrElse(Expression.Not(filter), body) : Expression.AndAlso(body, filter);
+            // the body's own collections and subqueries take the filter too
+            Expression VisitedBody() => ((LambdaExpression)Visit(Expression.Lambda(node.Body, node.Parameters))).Body;
 
             if (isPredicate)
             {
@@ -145,8 +147,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                 if (filterParameterOfLambda != null)
                 {
                     var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], filterParameterOfLambda);
-                    // the body's own collections and subqueries take the filter too
-                    var body = ((LambdaExpression)Visit(System.Linq.Expressions.Expression.Lambda(node.Body, node.Parameters))).Body;
+                    var body = VisitedBody(); // before the filter counts as added
 
                     _wasFilterAdded = true;
                     return System.Linq.Expressions.Expression.Lambda(Join(body, replacedForCurrentParameterFilter), node.Parameters);
@@ -158,7 +159,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     var sectionExpression = _sections.FirstOrDefault(x => sectionParameterOfLambda.Type.IsAssignableTo(x.Key)).Value;
                     var replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], sectionExpression.Body);
                     replacedForCurrentParameterFilter = ParameterReplacer.ReplaceParameterRaw(replacedForCurrentParameterFilter, sectionExpression.Parameters[0], sectionParameterOfLambda);
-                    var body = ((LambdaExpression)Visit(System.Linq.Expressions.Expression.Lambda(node.Body, node.Parameters))).Body;
+                    var body = VisitedBody(); // before the filter counts as added
 
                     _wasFilterAdded = true;
                     return System.Linq.Expressions.Expression.Lambda(Join(body, replacedForCurrentParameterFilter), node.Parameters);
@@ -240,9 +241,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
                     _foundMemberState.Peek().SectionTypeFoundInMember(sectionType, result);
                 }
 
-                var enumerableType = result.Type.IsGenericType && result.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
-                    ? result.Type
-                    : result.Type == typeof(string) ? null : result.Type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+                var enumerableType = EnumerableTypeOf(result.Type);
                 if (enumerableType != null)
                 {
                     if (enumerableType.GetGenericArguments()[0].IsAssignableTo(_filter.Parameters[0].Type))
@@ -293,11 +292,16 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             var parameter = Expression.Parameter(expression.Type.GetGenericArguments()[0], filterExpression.Parameters[0].Name);
             return Expression.Call(typeof(Queryable), "Where", new[] { parameter.Type }, expression, Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(filterExpression.Body, filterExpression.Parameters[0], parameter), parameter));
         }
+        /// <summary>The IEnumerable&lt;T&gt; that <paramref name="type"/> is or implements; none for string.</summary>
+        private static Type? EnumerableTypeOf(Type type) =>
+            type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
+                ? type
+                : type == typeof(string) ? null : type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+
         private Expression AddFilterToEnumerableExpression(Expression expression, LambdaExpression filterExpression)
         {
             // the filter may be written for an interface or base type of the collection's element
-            var itemType = (expression.Type.IsGenericType && expression.Type.GetGenericTypeDefinition() == typeof(IEnumerable<>) ? expression.Type
-                : expression.Type.GetInterfaces().First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))).GetGenericArguments()[0];
+            var itemType = EnumerableTypeOf(expression.Type)!.GetGenericArguments()[0];
             var parameter = Expression.Parameter(itemType, filterExpression.Parameters[0].Name);
             var where = Expression.Call(typeof(Enumerable), "Where", new[] { itemType }, expression, Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(filterExpression.Body, filterExpression.Parameters[0], parameter), parameter));
             // a List<T>/ICollection<T>/ISet<T> navigation keeps its type, so that its members (Count) still apply
