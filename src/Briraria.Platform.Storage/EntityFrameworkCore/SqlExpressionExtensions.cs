@@ -32,8 +32,8 @@ public static class SqlExpressionExtensions
 
     internal static ColumnExpression GetStringColumnExpression(this SqlExpression sqlExpression)
     {
-        var existsColumnRemovingVisitor = new StringColumnExpressionVisitor();
-        existsColumnRemovingVisitor.Visit(sqlExpression);
-        return existsColumnRemovingVisitor.StringColumnExpression;
+        var visitor = new StringColumnExpressionVisitor();
+        visitor.Visit(sqlExpression);
+        return visitor.StringColumnExpression;
     }
 }

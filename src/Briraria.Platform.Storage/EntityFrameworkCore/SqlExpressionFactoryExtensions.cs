@@ -15,9 +15,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
         private static SqlFunctionExpression Upper(this ISqlExpressionFactory expressionFactory, SqlExpression instance, bool nullableParameter)
         {
             var nullable = true;
-            var col = instance.GetStringColumnExpression();
-            if (col != null)
-                nullable = col.IsNullable;
+            var column = instance.GetStringColumnExpression();
+            if (column != null)
+                nullable = column.IsNullable;
             else if (instance is SqlConstantExpression constant)
             {
                 nullable = constant.Value == null;
@@ -44,7 +44,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
                         args[i] = new SqlConstantExpression(constant.Value, constant.Type, typeMapping);
             }
 
-            // fix the first arugument
+            // fix the first argument
             SqlExpression caseInSensitiveArg1 = null;
             if (args[0].Type.UnwrapNullableType() == typeof(string))
             {
@@ -62,7 +62,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore
                 return new []{caseInSensitiveArg1};
             }
 
-            // fix the second arugument
+            // fix the second argument
             SqlExpression caseInSensitiveArg2 = null;
             if (args[1].Type.UnwrapNullableType() == typeof(string))
             {

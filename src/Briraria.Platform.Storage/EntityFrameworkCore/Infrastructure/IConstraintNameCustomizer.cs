@@ -22,7 +22,7 @@ public interface IConstraintNameCustomizer
 {
     IConstraintContext Context { get; }
     void Customize(ModelBuilder modelBuilder, DbContext context);
-    string GetName(ModelBuilder modelBuilder, IReadOnlyKey primaryKey);
+    string GetName(ModelBuilder modelBuilder, IReadOnlyKey key);
     string GetName(ModelBuilder modelBuilder, IReadOnlyForeignKey foreignKey);
     string GetName(ModelBuilder modelBuilder, IReadOnlyIndex index);
     string CompleteName(ModelBuilder modelBuilder, IReadOnlyAnnotatable constraint, string name);

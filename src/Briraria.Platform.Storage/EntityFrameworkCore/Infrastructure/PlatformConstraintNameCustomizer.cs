@@ -69,14 +69,14 @@ public class PlatformConstraintNameCustomizer : IConstraintNameCustomizer
     /// 根据模型构建器与主键配置，生成对应主键的名称。
     /// </summary>
     /// <param name="modelBuilder">模型构建器，提供模型的元数据与配置信息。</param>
-    /// <param name="primaryKey">主键配置对象。</param>
+    /// <param name="key">主键配置对象。</param>
     /// <returns>主键的名称。</returns>
-    public virtual string GetName(ModelBuilder modelBuilder, IReadOnlyKey primaryKey)
+    public virtual string GetName(ModelBuilder modelBuilder, IReadOnlyKey key)
     {
-        var tableName = primaryKey.DeclaringEntityType.GetTableName();
-        if (!primaryKey.IsPrimaryKey())
+        var tableName = key.DeclaringEntityType.GetTableName();
+        if (!key.IsPrimaryKey())
             return new StringBuilder().Append("AK_").Append(tableName).Append('_')
-                        .AppendJoin("_", primaryKey.Properties.Select(p => p.GetColumnName()))
+                        .AppendJoin("_", key.Properties.Select(p => p.GetColumnName()))
                         .ToString();
         return "PK_" + tableName;
     }

@@ -45,16 +45,16 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Infrastructure
                     entityType.SetSchema(null);
                     entityType.SetViewSchema(null);
 
-                    var skeys = entityType.GetKeys().Where(k => !k.IsPrimaryKey()).ToArray();
-                    var indexes = entityType.GetIndexes().Where(i => i.IsUnique).ToArray();
+                    var alternateKeys = entityType.GetKeys().Where(k => !k.IsPrimaryKey()).ToArray();
+                    var uniqueIndexes = entityType.GetIndexes().Where(i => i.IsUnique).ToArray();
 
-                    foreach (var skey in skeys)
+                    foreach (var alternateKey in alternateKeys)
                     {
-                        foreach (var sindex in indexes)
+                        foreach (var uniqueIndex in uniqueIndexes)
                         {
-                            if (sindex.Properties.Select(p => p.Name).SequenceEqual(skey.Properties.Select(p => p.Name)))
+                            if (uniqueIndex.Properties.Select(p => p.Name).SequenceEqual(alternateKey.Properties.Select(p => p.Name)))
                             {
-                                entityType.RemoveIndex(sindex);
+                                entityType.RemoveIndex(uniqueIndex);
                             }
                         }
                     }

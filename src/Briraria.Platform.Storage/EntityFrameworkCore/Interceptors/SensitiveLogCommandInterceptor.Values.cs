@@ -3,7 +3,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Interceptors;
 public partial class SensitiveLogCommandInterceptor
 {
     /// <summary>A read value as it is logged: byte arrays as hex and long strings cut to their log sizes.</summary>
-    private static string? ConvertObjectIntoStringable(object? value) => value switch
+    private static string? ToLogString(object? value) => value switch
     {
         null or DBNull => null,
         byte[] bytes => "0x" + Convert.ToHexString(bytes, 0, Math.Min(bytes.Length, _maxBytesLogSize))

@@ -162,7 +162,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
             command.CommandType,
             command.CommandTimeout,
             loggingDataReader.TotalCount,
-            loggingDataReader.CatchedRows.Count,
+            loggingDataReader.CapturedRows.Count,
             Environment.NewLine,
             command.CommandText,
             Environment.NewLine,
@@ -175,14 +175,14 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         using StringWriter buffer = new();
         using (var csv = new CsvWriter(buffer, false))
         {
-            if (loggingDataReader.CatchedRows.Count != 0)
+            if (loggingDataReader.CapturedRows.Count != 0)
             {
                 csv.WriteLine(loggingDataReader.Columns);
-                foreach (var row in loggingDataReader.CatchedRows)
+                foreach (var row in loggingDataReader.CapturedRows)
                 {
                     foreach (var value in row)
                     {
-                        csv.WriteValue(ConvertObjectIntoStringable(value));
+                        csv.WriteValue(ToLogString(value));
                     }
                     csv.NextLine();
                 }
@@ -226,12 +226,12 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         public required DbCommand Command { get; init; }
         public required CommandExecutedEventData EventData { get; init; }
         public DateTime ReadingStart { get; } = DateTime.Now;
-        public IReadOnlyList<object?[]> CatchedRows => _catchedRows;
+        public IReadOnlyList<object?[]> CapturedRows => _capturedRows;
         public string[] Columns { get; private set; } = [];
         public int TotalCount { get; private set; } = 0;
         private int _readDepth;
         private int _logCount;
-        private readonly List<object?[]> _catchedRows = [];
+        private readonly List<object?[]> _capturedRows = [];
         private readonly SensitiveLogCommandInterceptor _interceptor;
 
         public LoggingDbDataReader(DbDataReader reader, SensitiveLogCommandInterceptor interceptor) : base(reader)
@@ -244,7 +244,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         {
             try
             {
-                if (_logCount == 0 || _catchedRows.Count != 0)
+                if (_logCount == 0 || _capturedRows.Count != 0)
                 {
                     _logCount++;
                     FlushLog();
@@ -259,7 +259,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         {
             try
             {
-                if (_logCount == 0 || _catchedRows.Count != 0)
+                if (_logCount == 0 || _capturedRows.Count != 0)
                 {
                     _logCount++;
                     FlushLog();
@@ -274,7 +274,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         {
             try
             {
-                if (_logCount == 0 || _catchedRows.Count != 0)
+                if (_logCount == 0 || _capturedRows.Count != 0)
                 {
                     _logCount++;
                     FlushLog();
@@ -292,7 +292,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
             if (_readDepth == 1 && result)
             {
                 TotalCount++;
-                CatchNextValue();
+                CaptureRow();
             }
             _readDepth--;
             return result;
@@ -304,12 +304,12 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
             if (_readDepth == 1 && result)
             {
                 TotalCount++;
-                CatchNextValue();
+                CaptureRow();
             }
             _readDepth--;
             return result;
         }
-        private void CatchNextValue()
+        private void CaptureRow()
         {
             var fieldCount = FieldCount;
             if (Columns.Length == 0)
@@ -325,8 +325,8 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
             {
                 rowValues[i] = GetValue(i);
             }
-            _catchedRows.Add(rowValues);
-            if (_catchedRows.Count >= _logBatchSize)
+            _capturedRows.Add(rowValues);
+            if (_capturedRows.Count >= _logBatchSize)
             {
                 FlushLog();
             }
@@ -335,7 +335,7 @@ public partial class SensitiveLogCommandInterceptor : DbCommandInterceptor
         {
             _logCount++;
             _interceptor.LogDbDataReaderResults(this);
-            _catchedRows.Clear();
+            _capturedRows.Clear();
         }
     }
 }

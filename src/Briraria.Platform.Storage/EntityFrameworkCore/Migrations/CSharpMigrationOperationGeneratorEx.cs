@@ -13,8 +13,6 @@ public class CSharpMigrationOperationGeneratorEx : CSharpMigrationOperationGener
 
     public override void Generate(string builderName, IReadOnlyList<MigrationOperation> operations, IndentedStringBuilder builder)
     {
-        var operations2= new List<MigrationOperation>(operations);
-
-        base.Generate(builderName, operations2, builder);
+        base.Generate(builderName, new List<MigrationOperation>(operations), builder);
     }
 }

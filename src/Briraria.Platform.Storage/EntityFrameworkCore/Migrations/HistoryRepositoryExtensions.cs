@@ -8,8 +8,8 @@ internal static class HistoryRepositoryExtensions
 {
     internal static async Task<string> ReadSnapshotSourceAsync(this IHistoryRepository historyRepository, CancellationToken cancellationToken)
     {
-        var snapshotContainer = await historyRepository.GetAppliedMigrationsAsync(cancellationToken) ;
-        var snapshot = snapshotContainer.LastOrDefault() as HistoryRowEx; 
+        var appliedMigrations = await historyRepository.GetAppliedMigrationsAsync(cancellationToken);
+        var snapshot = appliedMigrations.LastOrDefault() as HistoryRowEx; 
 
         return (snapshot?.Snapshot).DecompressSnapshotSource();
     }

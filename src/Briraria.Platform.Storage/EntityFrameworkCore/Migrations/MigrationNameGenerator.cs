@@ -18,10 +18,10 @@ public class
         {
             actualName = name + i;
 
-            var existMigraionWithSameName = existingMigrationNames.Select(m => migrationIdGenerator.GetName(m))
+            var existsMigrationWithSameName = existingMigrationNames.Select(m => migrationIdGenerator.GetName(m))
                 .Contains(actualName);
 
-            if (!existMigraionWithSameName) break;
+            if (!existsMigrationWithSameName) break;
         }
 
         logger.LogInformation("Generated new migration name: {MigrationName}", actualName);

@@ -47,8 +47,8 @@ public static class MigrationOperationExtensions
                 if (uc.Columns.Select(c => c.Name).SequenceEqual(createIndexOperation.Columns))
                     return false;
 
-        if (operation is AlterColumnOperation operation1 &&
-            ColumnOperationComparer.Default.Equals(operation1, operation1.OldColumn))
+        if (operation is AlterColumnOperation alterColumnOperation &&
+            ColumnOperationComparer.Default.Equals(alterColumnOperation, alterColumnOperation.OldColumn))
             return false;
 
         return true;

@@ -107,7 +107,7 @@ IF OBJECT_ID('{viewSchema}.{viewName}', 'V') IS NOT NULL
 		var topologicallySortedDatabaseObjects = providerSpecifiedDatabaseObjects
 			.TopologicalSort(databaseObject =>
 			{
-				var ret = new List<HbmDatabaseObject>();
+				var dependencies = new List<HbmDatabaseObject>();
 
 				foreach (var hbmDependency in databaseObject.Items.OfType<HbmDependency>())
 				{
@@ -115,12 +115,12 @@ IF OBJECT_ID('{viewSchema}.{viewName}', 'V') IS NOT NULL
 					{
 						if (string.Equals(o.name, hbmDependency.name, StringComparison.InvariantCultureIgnoreCase))
 						{
-							ret.Add(o);
+							dependencies.Add(o);
 						}
 					}
 				}
 
-				return ret;
+				return dependencies;
 			})
 			.ToArray();
 

@@ -17,6 +17,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Briraria.Platform.Migrations.Abstractions;
 using Briraria.Platform.Storage.EntityFrameworkCore.Migrations.Exceptions;
 
 namespace Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
@@ -35,7 +36,7 @@ public abstract class MigrationsProcessor : MigrationsWriter
     /// Часть статических миграций может быть проигнорирована в процессе функционирования приложения.
     /// Оставшиеся статические миграции и автоматические миграции применяются на этапе конфигурации приложения при каждом старте.
     /// </summary>
-    protected async Task<Briraria.Platform.Migrations.Abstractions.MigrationResult> ProcessAsync(
+    protected async Task<MigrationResult> ProcessAsync(
         DbContext db,
         MigrationContext migrationContext,
         CancellationToken cancellationToken = default)
@@ -44,7 +45,7 @@ public abstract class MigrationsProcessor : MigrationsWriter
 
         var migrationAssembly = db.GetService<IMigrationsAssembly>();
         var dependencies = GetMigrationsScaffolderDependencies(db, migrationAssembly.Assembly, Assembly.GetEntryAssembly(), _logger);
-        var migrationResult = Briraria.Platform.Migrations.Abstractions.MigrationResult.SkipCurrent;
+        var migrationResult = MigrationResult.SkipCurrent;
         
         var declaredMigrations = db.Database.GetMigrations().ToArray();
         var appliedMigrations = (await db.Database.GetAppliedMigrationsAsync(cancellationToken)).ToList();
@@ -82,7 +83,7 @@ public abstract class MigrationsProcessor : MigrationsWriter
             if (hasUnappliedMigrations)
             {
                 await MigrateDatabaseAsync(db, migrationContext, dependencies, cancellationToken);
-                migrationResult = Briraria.Platform.Migrations.Abstractions.MigrationResult.MigratedNow;
+                migrationResult = MigrationResult.MigratedNow;
             }
 
             if (!migrationContext.UseDatabaseModel)
@@ -91,22 +92,21 @@ public abstract class MigrationsProcessor : MigrationsWriter
             }
         }
 
-        var oldModel = db.GetService<IDesignTimeModel>().Model;
-        var newModel = modelSnapshot?.Model;
+        var newModel = db.GetService<IDesignTimeModel>().Model;
+        var oldModel = modelSnapshot?.Model;
 
         if (migrationContext.UseDatabaseModel)
         {
-            newModel = db.GetDatabaseModel(false);
+            oldModel = db.GetDatabaseModel(false);
         }
 
-        var snapshotSource2 = await ProcessAsync(db, migrationContext, dependencies, newModel, oldModel, cancellationToken);
-        if (snapshotSource2 is not null)
+        if (await ProcessAsync(db, migrationContext, dependencies, oldModel, newModel, cancellationToken) is not null)
         {
             // Есть отличия схемы из БД от scaffold.
             // Созданы и применены автоматические миграции 
             migrationResult = appliedMigrations.Any()
-                ? Briraria.Platform.Migrations.Abstractions.MigrationResult.ExecutedNow
-                : Briraria.Platform.Migrations.Abstractions.MigrationResult.CreatedNow;
+                ? MigrationResult.ExecutedNow
+                : MigrationResult.CreatedNow;
         }
 
         return migrationResult;

@@ -163,8 +163,7 @@ public abstract class MigrationsWriter
                 new SqlOperation { Sql = historyRepository.GetCreateScript() });
         }
 
-        var sql = db.GetService<IMigrationsSqlGenerator>();
-        var migrationsSqlGeneratorEx = (IMigrationsSqlGeneratorEx)sql;
+        var migrationsSqlGeneratorEx = (IMigrationsSqlGeneratorEx)db.GetService<IMigrationsSqlGenerator>();
         var migrationCommands = migrationsSqlGeneratorEx.Generate(
             migrationContext.AllowDestructiveChanges,
             migrationOperations, 

@@ -164,11 +164,11 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Query
             if (Nullable.GetUnderlyingType(propertyExpression.Expression.Type) != null)
             {
                 var stack = new Stack<MemberExpression>();
-                Expression curExpr = propertyExpression;
-                while (curExpr is MemberExpression memberExpression)
+                Expression current = propertyExpression;
+                while (current is MemberExpression memberExpression)
                 {
                     stack.Push(memberExpression);
-                    curExpr = memberExpression.Expression;
+                    current = memberExpression.Expression;
                 }
 
                 originalPropertyExpression = stack.Pop();

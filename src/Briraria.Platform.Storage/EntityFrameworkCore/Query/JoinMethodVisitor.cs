@@ -104,7 +104,7 @@ public class JoinMethodVisitor : ExpressionVisitor
     // only a quoted lambda starts or ends a key selector, not the conversions inside one
     if (node.NodeType == ExpressionType.Quote)
       _isKeySelector = false;
-    if (_stringProperties.TryPeek(out var s) && node.NodeType == ExpressionType.Quote)
+    if (_stringProperties.TryPeek(out _) && node.NodeType == ExpressionType.Quote)
     {
       if (node.Operand is LambdaExpression operand)
         _isKeySelector = operand.Parameters.Count == 1;

@@ -4,7 +4,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Query;
 
 public class StringNotOperationVisitor : ExpressionVisitor
 {
-  private IReadOnlyCollection<string> _convertableStringOperations = new List<string>() { "StartsWith", "EndsWith", "Contains", "Like" };
+  private IReadOnlyCollection<string> _convertibleStringOperations = new List<string>() { "StartsWith", "EndsWith", "Contains", "Like" };
 
   protected override Expression VisitUnary(UnaryExpression node)
   {
@@ -12,7 +12,7 @@ public class StringNotOperationVisitor : ExpressionVisitor
     {
       if (node.Operand is MethodCallExpression m)
       {
-        if (_convertableStringOperations.Contains(m.Method.Name))
+        if (_convertibleStringOperations.Contains(m.Method.Name))
         {
           if (m.Method.Name == "Like")
           {

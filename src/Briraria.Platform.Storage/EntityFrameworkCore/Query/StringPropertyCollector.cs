@@ -21,9 +21,9 @@ internal sealed class StringPropertyCollector : ExpressionVisitor
   {
     if (node.Member.DeclaringType != null)
     {
-      if (node.Expression is ParameterExpression paramExp && node.Member.DeclaringType.Namespace != null)
+      if (node.Expression is ParameterExpression parameter && node.Member.DeclaringType.Namespace != null)
       {
-        var type = _classTypeProvider.GetClassType(paramExp.Type);
+        var type = _classTypeProvider.GetClassType(parameter.Type);
         var property = _context.GetEntityType(type).FindProperty(node.Member.Name);
         if (property != null && property.ClrType == typeof(string))
         {

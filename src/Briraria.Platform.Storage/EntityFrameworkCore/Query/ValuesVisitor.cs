@@ -37,17 +37,16 @@ public class ValuesVisitor : ExpressionVisitor
     // static property
     if (expression is null)
     {
-      var exp = memberExpression;
       var member = memberExpression.Member;
       if (member is FieldInfo fieldInfo)
       {
-        var value = fieldInfo.GetValue(exp);
+        var value = fieldInfo.GetValue(null);
         return CreateConstantExpression(value);
       }
 
       if (member is PropertyInfo propertyInfo)
       {
-        var value = propertyInfo.GetValue(exp, null);
+        var value = propertyInfo.GetValue(null, null);
         return CreateConstantExpression(value);
       }
     }

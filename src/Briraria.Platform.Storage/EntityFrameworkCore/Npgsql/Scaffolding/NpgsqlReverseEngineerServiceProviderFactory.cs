@@ -32,8 +32,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.Scaffolding
                 .AddSingleton<ProviderCodeGeneratorDependencies>()
                 .AddSingleton<AnnotationCodeGeneratorDependencies>();
 
-            var services = new NpgsqlDesignTimeServices();
-            services.ConfigureDesignTimeServices(serviceCollection);
+            new NpgsqlDesignTimeServices().ConfigureDesignTimeServices(serviceCollection);
             return serviceCollection.BuildServiceProvider();
         }
     }

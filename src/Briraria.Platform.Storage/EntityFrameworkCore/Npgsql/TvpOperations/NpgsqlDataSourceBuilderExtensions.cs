@@ -21,9 +21,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.TvpOperations
             using var serviceProvider = services.BuildServiceProvider();
             using var context = (DbContext)serviceProvider.GetRequiredService(serviceType);
 
-            foreach (var keyRecord in context.Model.GetEntityTypes())
+            foreach (var entityType in context.Model.GetEntityTypes())
             {
-                var type = keyRecord.ClrType;
+                var type = entityType.ClrType;
                 if (type.GetGenericArguments().Length == 0)
                     continue;
                 if (!type.Name.StartsWith("KeyRecord"))

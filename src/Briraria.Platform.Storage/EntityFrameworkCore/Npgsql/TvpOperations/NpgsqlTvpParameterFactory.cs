@@ -11,8 +11,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.TvpOperations
     {
         public DbParameter Create<T>(IEnumerable<T> enumerable, string name) where T : class, IKeyRecord
         {
-            var array = enumerable.ToArray();
-            return new NpgsqlParameter<T[]>(name, array);
+            return new NpgsqlParameter<T[]>(name, enumerable.ToArray());
         }
     }
 }

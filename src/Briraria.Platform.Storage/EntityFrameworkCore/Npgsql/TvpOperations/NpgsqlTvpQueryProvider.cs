@@ -29,13 +29,11 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Npgsql.TvpOperations
                 name = typeof(T).GetParameterName();
             }
 
-            var sequenceText = _factory.Create(array, name);
+            var parameter = _factory.Create(array, name);
 
-            var entityQuery = _context
+            return _context
                 .Set<T>()
-                .FromSqlInterpolated($"select * from unnest({sequenceText})");
-
-            return entityQuery;
+                .FromSqlInterpolated($"select * from unnest({parameter})");
         }
     }
 }

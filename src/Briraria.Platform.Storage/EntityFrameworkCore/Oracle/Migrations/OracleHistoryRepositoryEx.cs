@@ -57,9 +57,7 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations
                    .Append(" = {1}")
                    .AppendLine(SqlGenerationHelper.StatementTerminator);
 
-      string result = stringBuilder.ToString();
-
-      return result;
+      return stringBuilder.ToString();
     }
 
     protected virtual string GetInsertScript(HistoryRowEx row)
@@ -104,9 +102,7 @@ BEGIN
 
 END;");
 
-      string result = resultStringBuilder.ToString();
-
-      return result;
+      return resultStringBuilder.ToString();
     }
 
     protected override string GetAppliedMigrationsSql
@@ -127,9 +123,7 @@ END;");
                      .Append(SqlGenerationHelper.DelimitIdentifier(MigrationIdColumnName))
                      .Append(SqlGenerationHelper.StatementTerminator);
 
-        string result = stringBuilder.ToString();
-
-        return result;
+        return stringBuilder.ToString();
       }
     }
 

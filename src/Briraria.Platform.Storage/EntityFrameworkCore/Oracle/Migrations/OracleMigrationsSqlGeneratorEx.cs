@@ -33,18 +33,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Migrations
                                                     IModel? model = null,
                                                     MigrationsSqlGenerationOptions options = MigrationsSqlGenerationOptions.Default)
     {
-      IReadOnlyList<MigrationCommand> baseResult;
-
-      if (allowDestructiveChanges)
-      {
-        baseResult = Generate(operations, model, options);
-      }
-      else
-      {
-        baseResult = base.Generate(operations, model, options);
-      }
-
-      return baseResult;
+      return allowDestructiveChanges
+               ? Generate(operations, model, options)
+               : base.Generate(operations, model, options);
     }
   }
 }

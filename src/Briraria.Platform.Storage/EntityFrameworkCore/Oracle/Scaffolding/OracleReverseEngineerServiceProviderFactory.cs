@@ -34,12 +34,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.Scaffolding
                                                .AddSingleton<ProviderCodeGeneratorDependencies>()
                                                .AddSingleton<AnnotationCodeGeneratorDependencies>();
 
-      OracleDesignTimeServices designTimeServices = new OracleDesignTimeServices();
-      designTimeServices.ConfigureDesignTimeServices(serviceCollection);
+      new OracleDesignTimeServices().ConfigureDesignTimeServices(serviceCollection);
 
-      IServiceProvider result = serviceCollection.BuildServiceProvider();
-
-      return result;
+      return serviceCollection.BuildServiceProvider();
     }
   }
 }

@@ -11,11 +11,11 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
             var stringBuilder = stringBuilderPool.Get();
             try
             {
-                var chars = value.ToByteArray();
-                for(var i = 0; i < chars.Length; i++)
+                var bytes = value.ToByteArray();
+                for(var i = 0; i < bytes.Length; i++)
                 {
-                    var c = chars[i];
-                    stringBuilder.Append($"{c:X2}");
+                    var b = bytes[i];
+                    stringBuilder.Append($"{b:X2}");
                 }
 
                 return stringBuilder.ToString();

@@ -20,8 +20,8 @@ public class ComparisonTranslator : IMethodCallTranslator
   {
     if (method.ReturnType == typeof(bool) && method.DeclaringType == typeof(EFCompare))
     {
-      SqlExpression? result = null;
-      SqlExpression? other = null;
+      SqlExpression? left = null;
+      SqlExpression? right = null;
 
       if (method.Name == nameof(EFCompare.GreaterThan)
         || method.Name == nameof(EFCompare.LessThan)
@@ -31,12 +31,12 @@ public class ComparisonTranslator : IMethodCallTranslator
         if (arguments.Count == 2
           && arguments[0].Type.UnwrapNullableType() == arguments[1].Type.UnwrapNullableType())
         {
-          result = arguments[0];
-          other = arguments[1];
+          left = arguments[0];
+          right = arguments[1];
         }
       }
 
-      if (result != null && other != null)
+      if (left != null && right != null)
       {
         var newArgs = _expressionFactory.Upper(arguments, true);
         if (Enum.TryParse<ExpressionType>(method.Name, out var expressionType))

@@ -60,7 +60,7 @@ public static class SqlServerDbContextOptionsBuilderExtensions
 
         ((IDbContextOptionsBuilderInfrastructure)builder).AddOrUpdateExtension(extension);
 
-        ((IRelationalDbContextOptionsBuilderInfrastructure)sqlServerDbContextOptionsBuilder).OptionsBuilder
+        builder
             .ReplaceService<IMigrationsSqlGenerator, SqlServerMigrationsSqlGeneratorEx>()
             .ReplaceService<IHistoryRepository, SqlServerHistoryRepositoryEx>()
             .ReplaceService<IMigrator, SqlServerMigratorEx>()

@@ -131,13 +131,13 @@ public class SqlServerTvpDataReader<T> : DbDataReader where T : class, IKeyRecor
     /// <inheritdoc />
     public override int GetValues(object[] values)
     {
-        var num = Math.Min(values.Length, FieldCount);
-        for (var i = 0; i < num; i++)
+        var count = Math.Min(values.Length, FieldCount);
+        for (var i = 0; i < count; i++)
         {
             values[i] = IsDBNull(i) ? DBNull.Value : GetValue(i);
         }
 
-        return num;
+        return count;
     }
 
     /// <inheritdoc />

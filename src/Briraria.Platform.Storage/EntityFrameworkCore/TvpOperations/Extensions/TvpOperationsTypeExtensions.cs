@@ -79,9 +79,9 @@ public static class TvpOperationsTypeExtensions
         return TypeToNameDictionary.GetOrAdd(type,CreateName);
     }
 
-    private static string CreateName(Type arg)
+    private static string CreateName(Type type)
     {
-        return $"{arg.GetTvpName()}_at";
+        return $"{type.GetTvpName()}_at";
     }
     
     

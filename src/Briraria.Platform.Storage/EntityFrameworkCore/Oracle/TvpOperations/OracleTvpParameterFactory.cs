@@ -59,9 +59,9 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
                 for (var j = 0; j < element.Length; j++)
                 {
                     var value = element.GetValue(j);
-                    if (value is Guid b)
+                    if (value is Guid guid)
                     {
-                        value = b.ToByteArray();
+                        value = guid.ToByteArray();
                     }
                     args[j] = value;
                 }
@@ -74,31 +74,6 @@ namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
             {
                 UdtTypeName = typeof(T).GetTvpArrayTypeName()
             };
-        }
-    }
-
-    public class OracleTvpQueryProvider : ITvpQueryProvider
-    {
-        private readonly DbContext _context;
-        private readonly ITvpParameterFactory _factory;
-
-        public OracleTvpQueryProvider(
-            ICurrentDbContext context,
-            ITvpParameterFactory factory)
-        {
-            _context = context.Context;
-            _factory = factory;
-        }
-
-        public IQueryable<T> CreateQuery<T>(IEnumerable<T> enumerable, string name = null) where T : class, IKeyRecord
-        {
-            if (string.IsNullOrWhiteSpace(name))
-                name = typeof(T).GetParameterName();
-
-            var parameter = _factory.Create(enumerable, name);
-
-            return _context.Set<T>().FromSqlRaw($"SELECT * FROM TABLE ({{0}})",
-                parameter);
         }
     }
 }

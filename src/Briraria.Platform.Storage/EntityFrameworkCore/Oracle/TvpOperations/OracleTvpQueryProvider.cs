@@ -1,0 +1,41 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Query;
+using System.Linq;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using System.Data.Common;
+using Microsoft.EntityFrameworkCore.Design;
+using System;
+using System.Collections.Generic;
+using Oracle.ManagedDataAccess.Client;
+using System.Data;
+using Microsoft.EntityFrameworkCore;
+using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
+using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations.Extensions;
+
+namespace Briraria.Platform.Storage.EntityFrameworkCore.Oracle.TvpOperations
+{
+    public class OracleTvpQueryProvider : ITvpQueryProvider
+    {
+        private readonly DbContext _context;
+        private readonly ITvpParameterFactory _factory;
+
+        public OracleTvpQueryProvider(
+            ICurrentDbContext context,
+            ITvpParameterFactory factory)
+        {
+            _context = context.Context;
+            _factory = factory;
+        }
+
+        public IQueryable<T> CreateQuery<T>(IEnumerable<T> enumerable, string name = null) where T : class, IKeyRecord
+        {
+            if (string.IsNullOrWhiteSpace(name))
+                name = typeof(T).GetParameterName();
+
+            var parameter = _factory.Create(enumerable, name);
+
+            return _context.Set<T>().FromSqlRaw($"SELECT * FROM TABLE ({{0}})",
+                parameter);
+        }
+    }
+}
