@@ -133,12 +133,11 @@ public class PlatformNameCustomizer : INameCustomizer
     public virtual string? Customize(HbmProviderType providerType, string? name)
     {
         if (string.IsNullOrWhiteSpace(name)) return name;
-        var result = providerType switch
+        return providerType switch
         {
             HbmProviderType.PostgreSql => name.ToLower(),
             HbmProviderType.Oracle => name.ToUpper(),
             _ => name
         };
-        return result;
     }
 }
