@@ -33,9 +33,9 @@ internal sealed class ModifierQueryableVisitor<TEntity> : ExpressionVisitor
     {
         if (node.Method.Name == "SelectMany")
         {
-            var firstResursiveMethod = node.Arguments[0] as MethodCallExpression;
-            if (firstResursiveMethod != null
-                && firstResursiveMethod.Method.Name == "SelectMany")
+            var firstRecursiveMethod = node.Arguments[0] as MethodCallExpression;
+            if (firstRecursiveMethod != null
+                && firstRecursiveMethod.Method.Name == "SelectMany")
             {
                 var args = node.Arguments.ToArray();
                 args[1] = Visit(node.Arguments[1]);

@@ -21,33 +21,33 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             public bool SectionTypeWasFoundInMember { get; private set; }
             public bool FilterTypeCollectionWasFoundInMember { get; private set; }
             public bool SectionTypeCollectionWasFoundInMember { get; private set; }
-            public Expression? FoundedFilteredEntity { get; private set; }
-            public Expression? FoundedFilteredEntityCollection { get; private set; }
-            public List<(Type SectionType, Expression SectionEntity)> FoundedSectionEntityCollection { get; private set; } = [];
-            public (Type SectionType, Expression SectionEntity) FoundedSectionEntity { get; private set; }
+            public Expression? FoundFilteredEntity { get; private set; }
+            public Expression? FoundFilteredEntityCollection { get; private set; }
+            public List<(Type SectionType, Expression SectionEntity)> FoundSectionEntityCollection { get; private set; } = [];
+            public (Type SectionType, Expression SectionEntity) FoundSectionEntity { get; private set; }
 
-            public void FilterTypeFoundInMember(Expression foundedFilteredEntity)
+            public void FilterTypeFoundInMember(Expression foundFilteredEntity)
             {
                 FilterTypeWasFoundInMember = true;
-                FoundedFilteredEntity = foundedFilteredEntity;
+                FoundFilteredEntity = foundFilteredEntity;
             }
 
-            public void SectionTypeFoundInMember(Type sectionType, Expression foundedSectionEntity)
+            public void SectionTypeFoundInMember(Type sectionType, Expression foundSectionEntity)
             {
                 SectionTypeWasFoundInMember = true;
-                FoundedSectionEntity = (sectionType, foundedSectionEntity);
+                FoundSectionEntity = (sectionType, foundSectionEntity);
             }
 
-            public void FilterTypeCollectionFoundInMember(Expression foundedFilteredEntityCollection)
+            public void FilterTypeCollectionFoundInMember(Expression foundFilteredEntityCollection)
             {
                 FilterTypeCollectionWasFoundInMember = true;
-                FoundedFilteredEntityCollection = foundedFilteredEntityCollection;
+                FoundFilteredEntityCollection = foundFilteredEntityCollection;
             }
 
-            public void SectionTypeCollectionFoundInMember(Type sectionType, Expression foundedSectionEntity)
+            public void SectionTypeCollectionFoundInMember(Type sectionType, Expression foundSectionEntity)
             {
                 SectionTypeCollectionWasFoundInMember = true;
-                FoundedSectionEntityCollection.Add((sectionType, foundedSectionEntity));
+                FoundSectionEntityCollection.Add((sectionType, foundSectionEntity));
             }
         }
 
@@ -72,17 +72,17 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
             if (node.Type.IsGenericType && node.Type.GetGenericTypeDefinition() == typeof(IQueryable<>))
             {
-                Type genericArgType = node.Type.GetGenericArguments()[0];
-                if (genericArgType.IsAssignableTo(_filter.Parameters[0].Type))
+                Type elementType = node.Type.GetGenericArguments()[0];
+                if (elementType.IsAssignableTo(_filter.Parameters[0].Type))
                 {
                     return AddFilterToQueryableExpression(node, _filter);
                 }
 
-                Type? foundedSectionType = _sections.Keys.FirstOrDefault(key => genericArgType.IsAssignableTo(key));
-                if (foundedSectionType != null)
+                Type? foundSectionType = _sections.Keys.FirstOrDefault(key => elementType.IsAssignableTo(key));
+                if (foundSectionType != null)
                 {
-                    var foundedSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[foundedSectionType].Body), _sections[foundedSectionType].Parameters[0]);
-                    return AddFilterToQueryableExpression(node, foundedSectionPredicate);
+                    var foundSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[foundSectionType].Body), _sections[foundSectionType].Parameters[0]);
+                    return AddFilterToQueryableExpression(node, foundSectionPredicate);
                 }
             }
 
@@ -179,18 +179,18 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
             {
                 if (foundMemberState.FilterTypeWasFoundInMember)
                 {
-                    var replacedExp = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundMemberState.FoundedFilteredEntity!);
-                    exp = System.Linq.Expressions.Expression.Lambda(Join(exp.Body, replacedExp), exp.Parameters);
+                    var filterBody = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundMemberState.FoundFilteredEntity!);
+                    exp = System.Linq.Expressions.Expression.Lambda(Join(exp.Body, filterBody), exp.Parameters);
 
                     _wasFilterAdded = true;
                 }
 
                 if (foundMemberState.SectionTypeWasFoundInMember)
                 {
-                    var sectionData = foundMemberState.FoundedSectionEntity;
-                    var foundedSectionPredicate = _sections[sectionData.SectionType];
-                    var replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundedSectionPredicate.Body);
-                    replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(replacedParameterInSectionExpression, foundedSectionPredicate.Parameters[0], sectionData.SectionEntity);
+                    var sectionData = foundMemberState.FoundSectionEntity;
+                    var foundSectionPredicate = _sections[sectionData.SectionType];
+                    var replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], foundSectionPredicate.Body);
+                    replacedParameterInSectionExpression = ParameterReplacer.ReplaceParameterRaw(replacedParameterInSectionExpression, foundSectionPredicate.Parameters[0], sectionData.SectionEntity);
                     exp = System.Linq.Expressions.Expression.Lambda(Join(exp.Body, replacedParameterInSectionExpression), exp.Parameters);
 
                     _wasFilterAdded = true;
@@ -199,16 +199,16 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
 
             if (foundMemberState.FilterTypeCollectionWasFoundInMember)
             {
-                var expressionByWhere = AddFilterToEnumerableExpression(foundMemberState.FoundedFilteredEntityCollection!, _filter);
-                exp = (LambdaExpression)ReplaceMember(exp, foundMemberState.FoundedFilteredEntityCollection!, expressionByWhere)!;
+                var expressionByWhere = AddFilterToEnumerableExpression(foundMemberState.FoundFilteredEntityCollection!, _filter);
+                exp = (LambdaExpression)ReplaceMember(exp, foundMemberState.FoundFilteredEntityCollection!, expressionByWhere)!;
             }
 
             if (foundMemberState.SectionTypeCollectionWasFoundInMember)
             {
-                foreach (var sectionData in foundMemberState.FoundedSectionEntityCollection)
+                foreach (var sectionData in foundMemberState.FoundSectionEntityCollection)
                 {
-                    var foundedSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[sectionData.SectionType].Body), _sections[sectionData.SectionType].Parameters[0]);
-                    var expressionByWhere = AddFilterToEnumerableExpression(sectionData.SectionEntity, foundedSectionPredicate);
+                    var foundSectionPredicate = System.Linq.Expressions.Expression.Lambda(ParameterReplacer.ReplaceParameterRaw(_filter.Body, _filter.Parameters[0], _sections[sectionData.SectionType].Body), _sections[sectionData.SectionType].Parameters[0]);
+                    var expressionByWhere = AddFilterToEnumerableExpression(sectionData.SectionEntity, foundSectionPredicate);
                     exp = (LambdaExpression)ReplaceMember(exp, sectionData.SectionEntity!, expressionByWhere)!;
                 }
             }
@@ -220,7 +220,7 @@ namespace Briraria.Platform.Storage.Features.CustomFilterByEntity
         {
             Expression result = base.VisitMember(node);
 
-            if (result is MemberExpression mem && mem.Expression is ConstantExpression)
+            if (result is MemberExpression member && member.Expression is ConstantExpression)
                 return result;
 
             if (_needReplaceMember && result == _sourceMemberToReplace)

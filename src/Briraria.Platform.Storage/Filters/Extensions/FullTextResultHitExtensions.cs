@@ -214,8 +214,7 @@ public static class FullTextResultHitExtensions
             4 => typeof(KeyRecord<,,,>),
             _ => throw new ArgumentOutOfRangeException()
         };
-        var resultFactoryType = factoryType.MakeGenericType(resultGenericArguments.ToArray());
-        return resultFactoryType;
+        return factoryType.MakeGenericType(resultGenericArguments.ToArray());
     }
     
     private static object? GetValue(IDictionary<string, object?> primaryKeyValueDictionary, PropertyInfo propertyInfo)

@@ -27,9 +27,9 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 		{
 			Expression? value = null;
 
-			if (Value is ComparisonTargetSet value1)
+			if (Value is ComparisonTargetSet targetSet)
 			{
-				value = value1.CreateExpression(member, ProviderArgs.ServiceProvider);
+				value = targetSet.CreateExpression(member, ProviderArgs.ServiceProvider);
 			}
 			else if (Value is IComparisonTargetSetList collectionSet)
 			{
@@ -43,7 +43,7 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 				}
 			}
 
-			Expression comparison = OperationType switch
+			return OperationType switch
 			{
 				OperationType.Equal => Expression.Equal(member, value!),
 				OperationType.NotEqual => Expression.NotEqual(member, value!),
@@ -67,8 +67,6 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 				OperationType.HasFlag => GetHasFlagExpression(member, value!),
 				_ => null!,
 			};
-
-			return comparison;
 		}
 
 		Expression GetHasFlagExpression(Expression member, Expression value)
@@ -136,16 +134,12 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 
 			var lambdaExpression = RawComparisonFilterItem.ClosestQueryFilterItemParent.LambdaExpressionByPrimaryKeys(ProviderArgs.ServiceProvider, recordSet);
 
-			var inlineLambda = ParameterReplacer.ReplaceParameterRaw(lambdaExpression.Body, lambdaExpression.Parameters[0], containerExpression);
-
-			return inlineLambda;
+			return ParameterReplacer.ReplaceParameterRaw(lambdaExpression.Body, lambdaExpression.Parameters[0], containerExpression);
 		}
 
 		protected override Expression? ToExpressionInner(Expression member)
 		{
-			var filter = GetComparison(member);
-
-			return filter;
+			return GetComparison(member);
 		}
 	}
 }

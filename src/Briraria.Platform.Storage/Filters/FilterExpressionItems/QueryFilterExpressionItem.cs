@@ -64,9 +64,7 @@ namespace Briraria.Platform.Storage.Filters.FilterExpressionItems
 				andExpressions = andExpressions.Append(extraExpression);
 			}
 
-			var queryFilterExpression = andExpressions.And();
-
-			return queryFilterExpression;
+			return andExpressions.And();
 		}
 
 		public (Expression? expression, ParameterExpression parameter) ToTopLevelExpression()

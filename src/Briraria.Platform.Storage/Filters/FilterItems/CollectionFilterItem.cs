@@ -17,8 +17,8 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
         protected CollectionFilterItem(
             PropertyInfo entityProperty,
             FilterItem parent,
-            int сollectionDeepnessLevel,
-            Func<IServiceProvider, LambdaExpression> getLambdaExpressionForLinkedQueryable):base(entityProperty, parent,сollectionDeepnessLevel)
+            int collectionDeepnessLevel,
+            Func<IServiceProvider, LambdaExpression> getLambdaExpressionForLinkedQueryable):base(entityProperty, parent,collectionDeepnessLevel)
         {
             GetLambdaExpressionForLinkedQueryable= getLambdaExpressionForLinkedQueryable;
         }

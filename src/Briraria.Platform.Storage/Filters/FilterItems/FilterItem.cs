@@ -15,13 +15,13 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
         /// </summary>
         /// <param name="entityProperty">Тип свойства сущности, которое будет сравниваться фильтром.</param>
         /// <param name="parent">Элемент-родитель данного элемента во фильтре.</param>
-        /// <param name="сollectionDeepnessLevel">
+        /// <param name="collectionDeepnessLevel">
         /// Текущий уровень погружения в коллекции при рекурсивном формировании фильтра.
         /// </param>
-        public FilterItem(PropertyInfo entityProperty, FilterItem parent, int сollectionDeepnessLevel)
+        public FilterItem(PropertyInfo entityProperty, FilterItem parent, int collectionDeepnessLevel)
         {
             EntityProperty = entityProperty;
-            CollectionDeepnessLevel = сollectionDeepnessLevel;
+            CollectionDeepnessLevel = collectionDeepnessLevel;
             Parent = parent;
         }
 

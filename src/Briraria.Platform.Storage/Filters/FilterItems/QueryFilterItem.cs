@@ -36,7 +36,7 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
             FillItems(filter);
 
             var filterType = filter.GetType();
-            FindPK(filterType);
+            FindPrimaryKey(filterType);
 
             ExtraExpression = filter.ExtraBaseExpression;
             RecalculateTreeContainsFullText();
@@ -51,7 +51,7 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
         {
         }
 
-        private void FindPK(Type filterType)
+        private void FindPrimaryKey(Type filterType)
         {
             var pkAttribute = filterType.GetCustomAttributes<PrimaryKeyAttribute>().FirstOrDefault();
             if (pkAttribute != null)
@@ -73,14 +73,14 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
                     }
 
                     var ownerAttribute = prop.GetCustomAttributes(false).OfType<PropertyOwnerAttribute>().FirstOrDefault();
-                    var ownerProp = ownerAttribute.OwnerType.GetProperty(propName);
-                    if (ownerProp == null)
+                    var ownerProperty = ownerAttribute.OwnerType.GetProperty(propName);
+                    if (ownerProperty == null)
                     {
                         throw new FilterException($"Свойство первичного ключа {propName} не найдено в " +
                                                   $"типе сущности {ownerAttribute.OwnerType.FullName}.");
                     }
 
-                    result.Add(ownerProp);
+                    result.Add(ownerProperty);
                 }
 
                 return result;
@@ -196,10 +196,9 @@ namespace Briraria.Platform.Storage.Filters.FilterItems
             }
         }
         
-        private QueryFilterItem CreateForInnerLogicalItem(QueryFilter filter, int сollectionDeepnessLevel)
+        private QueryFilterItem CreateForInnerLogicalItem(QueryFilter filter, int collectionDeepnessLevel)
         {
-            var result = new QueryFilterItem(filter, EntityType, null, this, сollectionDeepnessLevel);
-            return result;
+            return new QueryFilterItem(filter, EntityType, null, this, collectionDeepnessLevel);
         }
 
         private void FillItems(QueryFilter filter)
