@@ -174,7 +174,7 @@ namespace Briraria.Platform.Storage.Extensions
          }
       }
 
-      public static NewArrayExpression NewArrayExpression<ArrayItem>(this IEnumerable<ArrayItem> items)
+      public static NewArrayExpression NewArrayExpression<TItem>(this IEnumerable<TItem> items)
       {
          var expressions = new List<Expression>();
          foreach ( var item in items )
@@ -184,7 +184,7 @@ namespace Briraria.Platform.Storage.Extensions
                expressions.Add(Expression.Constant(item));
             }
          }
-         return Expression.NewArrayInit(typeof(ArrayItem), expressions);
+         return Expression.NewArrayInit(typeof(TItem), expressions);
       }
 
       public static NewArrayExpression NewArrayExpression(this IEnumerable<object> items, Type arrayItemType, bool allElementsHaveTheSameType = true)

@@ -42,15 +42,15 @@ public class ComparisonTargetSet<TNullable> : ComparisonTargetSet
     }
 }
 
-public class ComparisonTargetSetList<ArrayItem> : System.Collections.Generic.List<ComparisonTargetSet<ArrayItem>>,
+public class ComparisonTargetSetList<TItem> : System.Collections.Generic.List<ComparisonTargetSet<TItem>>,
     IComparisonTargetSetList
 {
     public ComparisonTargetSetList() : base()
     {
     }
 
-    public ComparisonTargetSetList(params ArrayItem[] items) : base(
-        items.Select(i => new ComparisonTargetSet<ArrayItem>(i)))
+    public ComparisonTargetSetList(params TItem[] items) : base(
+        items.Select(i => new ComparisonTargetSet<TItem>(i)))
     {
     }
 

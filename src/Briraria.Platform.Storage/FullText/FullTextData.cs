@@ -29,7 +29,7 @@ public class FullTextData
 
     public bool IsFullTextField(string orderFieldName)
     {
-        return orderFieldName == "_FtScore" || FullTextFields.Contains(orderFieldName.ToFirstLetterLowerCase());
+        return orderFieldName == IIndexedSearchService.ScoreFieldName || FullTextFields.Contains(orderFieldName.ToFirstLetterLowerCase());
     }
 
     private string[] GetFullTextFields()

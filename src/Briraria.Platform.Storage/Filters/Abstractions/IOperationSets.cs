@@ -31,11 +31,11 @@ public interface IGreaterLessOperationSet<TNullable>
     ComparisonTargetSet<TNullable> LessOrEqual { get; set; }
 }
 
-public interface IInOperationSet<ArrayItem>
+public interface IInOperationSet<TItem>
 {
     [OperationType(OperationType.In)]
-    ComparisonTargetSetList<ArrayItem> In { get; set; }
+    ComparisonTargetSetList<TItem> In { get; set; }
 
     [OperationType(OperationType.NotIn)]
-    ComparisonTargetSetList<ArrayItem> NotIn { get; set; }
+    ComparisonTargetSetList<TItem> NotIn { get; set; }
 }
