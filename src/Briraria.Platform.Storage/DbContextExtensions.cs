@@ -81,9 +81,8 @@ public static class DbContextExtensions
 		)!;
 		var specificMethod = method.MakeGenericMethod(entityType, keyRecordType);
 
-		var result = (IQueryable<IKeyedEntity>)specificMethod.Invoke(null,
+		return (IQueryable<IKeyedEntity>)specificMethod.Invoke(null,
 			new object?[] { dbContext, keyProperties, keys, sourceDbSet })!;
-		return result;
 	}
 
 	public static IQueryable<IKeyedEntity> FindCollection<TSingleKey>(this IDbContext dbContext, string name, TSingleKey[] keyValues) // FindCollection для 1 ключевой сущности по имени
@@ -113,8 +112,7 @@ public static class DbContextExtensions
 		where TKeyRecord : class, IKeyRecord
 	{
 		var queryable = getQueryable?.Invoke(dbContext);
-		var result = dbContext.FindCollection(keyValues, queryable);
-		return result;
+		return dbContext.FindCollection(keyValues, queryable);
 	}
 
 	#endregion
@@ -128,15 +126,13 @@ public static class DbContextExtensions
 			        info.PropertyType.GetGenericArguments()[0].Name == entityName
 		).Select(info => info.PropertyType.GetGenericArguments()[0]);
 		
-		var entityType = allDbSetTypes.Single();
-		return entityType;
+		return allDbSetTypes.Single();
 	}
 
 	private static PropertyInfo[] GetPrimaryKeyProperties(this IDbContext dbContext, Type typeEntity)
 	{
-		var result = dbContext.GetEntityType(typeEntity).FindPrimaryKey()!.Properties
+		return dbContext.GetEntityType(typeEntity).FindPrimaryKey()!.Properties
 			.Select(p => typeEntity.GetRequiredProperty(p.Name)).ToArray();
-		return result;
 	}
 
 	private static Type GetFtRecordType(Type[] keyPropertyTypes)
@@ -188,8 +184,7 @@ public static class DbContextExtensions
 
 		var method = typeof(DbContextExtensions).GetMethod(nameof(FindCollectionPrivate), BindingFlags.NonPublic | BindingFlags.Static)!;
 		var specificMethod = method.MakeGenericMethod(entityType, keyRecordType);
-		var result = specificMethod.Invoke(null, new object?[] { dbContext, keyProperties, keys, sourceDbSet });
-		return result;
+		return specificMethod.Invoke(null, new object?[] { dbContext, keyProperties, keys, sourceDbSet });
 	}
 
 	/// <summary>
@@ -235,8 +230,7 @@ public static class DbContextExtensions
 		var injector = new InjectConditionToAnyVisitor(lambdaCondition);
 		var modifiedPredicate = (Expression<Func<TEntity, bool>>)injector.Visit(originalPredicate);
 
-		var result = (queryable ?? db.AsQueryable<TEntity>()).Where(modifiedPredicate);
-		return result;
+		return (queryable ?? db.AsQueryable<TEntity>()).Where(modifiedPredicate);
 	}
 
 	#endregion
@@ -254,8 +248,7 @@ public static class DbContextExtensions
 	{
 		if (type == null) return null;
 		var entityType = context.Model.FindEntityType(type);
-		var result = entityType.GetSchema();
-		return result;
+		return entityType.GetSchema();
 	}
 
 	public static string? GetColumnType(this IDbContext context,Type type, string propertyName)
@@ -264,8 +257,7 @@ public static class DbContextExtensions
 		if (string.IsNullOrWhiteSpace(propertyName)) return null;
 		var entity = context.Model.FindEntityType(type);
 		var property = entity.FindProperty(propertyName);
-		var result = property.GetColumnType();
-		return result;
+		return property.GetColumnType();
 	}
 	
 	public static string? GetColumnName(this IDbContext context,Type type, string propertyName)
@@ -276,8 +268,7 @@ public static class DbContextExtensions
 		var schema = entityType.GetSchema();
 		var storeObjectId = StoreObjectIdentifier.Table(entityType.GetTableName()!, schema);
 		var property = entityType.FindProperty(propertyName);
-		var result = property.GetColumnName(storeObjectId);
-		return result;
+		return property.GetColumnName(storeObjectId);
 	}
 
 	public static string[]? GetColumnNames(this IDbContext context, Type type, string[] propertyNames)
@@ -294,51 +285,43 @@ public static class DbContextExtensions
 			columnNames.Add(colType);
 		}
 
-		var result = columnNames.ToArray();
-		return result;
+		return columnNames.ToArray();
 	}
 
 	public static DbConnection GetDbConnection(this IDbContext db)
 	{
-		var result = db.Database.GetDbConnection();
-		return result;
+		return db.Database.GetDbConnection();
 	}
 
 	public static HbmProviderType GetProviderType(this IDbContext db)
 	{
-		var result = db.Database.GetProviderType();
-		return result;
+		return db.Database.GetProviderType();
 	}
 	
 	public static DbProviderType GetDbProviderType(this IDbContext db)
 	{
-		var result = db.Database.GetProviderType().ToDbProviderType();
-		return result;
+		return db.Database.GetProviderType().ToDbProviderType();
 	}
 	
 	public static string GetConnectionString(this IDbContext db)
 	{
 		var annotation = db.Model.GetAnnotation("ConnectionString");
-		var result = (string)annotation.Value;
-		return result;
+		return (string)annotation.Value;
 	}
 
 	public static HbmModel GetHbmModel(this IDbContext db)
 	{
-		var result = db.Model.GetHbmModel();
-		return result;
+		return db.Model.GetHbmModel();
 	}
 
 	public static IEntityType GetEntityType(this IDbContext db, Type type)
 	{
-		var result = ((DbContext)db).GetEntityType(type);
-		return result;
+		return ((DbContext)db).GetEntityType(type);
 	}
 
 	public static IModelOptionsExtension? GetModelOptionsExtension(this DbContext context)
 	{
-		var result = context.GetService<IDbContextServices>().ContextOptions.FindExtension<ModelOptionsExtension>();
-		return result;
+		return context.GetService<IDbContextServices>().ContextOptions.FindExtension<ModelOptionsExtension>();
 	}
 
 	public static IQueryable<T> AsQueryable<T>(this IDbContext db) where T : class
@@ -367,8 +350,7 @@ public static class DbContextExtensions
 
 	public static IModel GetDatabaseModel(this IDbContext db, string? schema, bool useCache = true)
 	{
-		var result = ((DbContext)db).GetDatabaseModel(schema, useCache);
-		return result;
+		return ((DbContext)db).GetDatabaseModel(schema, useCache);
 	}
 
 	public static IModel GetDatabaseModel(this DbContext db, bool useCache = true)
@@ -378,8 +360,7 @@ public static class DbContextExtensions
 	{
 		var databaseModelProvider = db.GetService<IDatabaseModelProvider>();
 		var con = db.Database.GetDbConnection();
-		var result = databaseModelProvider.GetDatabaseModel(con, schema, useCache);
-		return result;
+		return databaseModelProvider.GetDatabaseModel(con, schema, useCache);
 	} 
 
 	#endregion
@@ -389,29 +370,25 @@ public static class DbContextExtensions
 		public static string? GetMetaIdByInterfaceName(this IDbContext db, string interfaceName)
 		{
 			var annotation = db.Model.FindAnnotation($"InterfaceNameToMetaId:{interfaceName}");
-			var result = (string?)annotation?.Value;
-			return result;
+			return (string?)annotation?.Value;
 		}
 		
 		public static string? GetInterfaceNameByMetaId(this IDbContext db, string metaId)
 		{
 			var annotation = db.Model.FindAnnotation($"MetaIdToInterfaceName:{metaId}");
-			var result = (string?)annotation?.Value;
-			return result;
+			return (string?)annotation?.Value;
 		}
 
 		public static string? GetMetaIdByType(this IDbContext db, Type type)
 		{
 			if (type.IsInterface)
 			{
-				var result = db.GetMetaIdByInterfaceName(type.FullName);
-				return result;
+				return db.GetMetaIdByInterfaceName(type.FullName);
 			}
 
 			var (ns, name) = type.FullName.Deconstruct(); //Namespace.Type.Name
 			var interfaceTypeName = ns + ".I" + name;
-			var metaId = db.GetMetaIdByInterfaceName(interfaceTypeName);
-			return metaId;
+			return db.GetMetaIdByInterfaceName(interfaceTypeName);
 		}
 
 	#endregion
@@ -419,13 +396,11 @@ public static class DbContextExtensions
 	public static IKeyedEntity Create(this IDbContext db, Type type)
 	{
 		var entityType = db.GetEntityType(type);
-		var result = (IKeyedEntity)Activator.CreateInstance(entityType.ClrType, true)!;
-		return result;
+		return (IKeyedEntity)Activator.CreateInstance(entityType.ClrType, true)!;
 	}
 	
 	public static T Create<T>(this IDbContext db) where T : class, IKeyedEntity
 	{
-		var result = (T)db.Create(typeof(T));
-		return result;
+		return (T)db.Create(typeof(T));
 	}
 }

@@ -22,7 +22,7 @@ namespace Briraria.Platform.Storage
         /// </summary>
         public IEnumerable<string> GetReferences()
         {
-            var platformReferences = new string[]
+            return new string[]
             {
                 // 平台存储框架
                 typeof(DbConnection).Assembly.Location,
@@ -43,8 +43,6 @@ namespace Briraria.Platform.Storage
                 typeof(System.ComponentModel.TypeConverter).Assembly.Location,
                 typeof(INullable).Assembly.Location,
             };
-
-            return platformReferences;
         }
     }
 }

@@ -8,9 +8,9 @@ public abstract class BaseBusinessBlobApi : IBusinessBlobApi
 {
     public bool IsLoadSupportedByService(Type entityType, string path)
     {
-        foreach (var interfaceObj in entityType.GetInterfaces())
+        foreach (var interfaceType in entityType.GetInterfaces())
         {
-            if (IsLoadSupportedByService(interfaceObj.Name, path))
+            if (IsLoadSupportedByService(interfaceType.Name, path))
                 return true;
         }
         return false;
@@ -18,9 +18,9 @@ public abstract class BaseBusinessBlobApi : IBusinessBlobApi
 
     public bool? IsDefaultSaveSupported(Type entityType, string path)
     {
-        foreach (var interfaceObj in entityType.GetInterfaces())
+        foreach (var interfaceType in entityType.GetInterfaces())
         {
-            var isDefaultSaveSupported = IsDefaultSaveSupported(interfaceObj.Name, path);
+            var isDefaultSaveSupported = IsDefaultSaveSupported(interfaceType.Name, path);
             if (isDefaultSaveSupported != null)
             {
                 return isDefaultSaveSupported;

@@ -31,9 +31,9 @@ namespace Briraria.Platform.Storage.Blob
                 return null;
             byte[] stringBytes = Convert.FromBase64String(base64);
             string jsonString = Encoding.UTF8.GetString(stringBytes);
-            BlobLoadClientHandle des = System.Text.Json.JsonSerializer.Deserialize<BlobLoadClientHandle>(jsonString);
-            des.PKValues = Briraria.Platform.Storage.Utilities.SimpleTypeSerializer.Deserialize(des.PKValuesSerialized);
-            return des;
+            BlobLoadClientHandle handle = System.Text.Json.JsonSerializer.Deserialize<BlobLoadClientHandle>(jsonString);
+            handle.PKValues = Briraria.Platform.Storage.Utilities.SimpleTypeSerializer.Deserialize(handle.PKValuesSerialized);
+            return handle;
         }
 
         public string Serialize()

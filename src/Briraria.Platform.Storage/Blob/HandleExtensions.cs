@@ -61,16 +61,16 @@ namespace Briraria.Platform.Storage.Blob
             middlewareContext.AddHandle(handle);
         }
 
-        public static void SetSource(this Handle handle, Stream streamSourse,
+        public static void SetSource(this Handle handle, Stream streamSource,
             IMiddlewareContext middlewareContext)
         {
-            handle.SetSource(new StreamSource(streamSourse), middlewareContext);
+            handle.SetSource(new StreamSource(streamSource), middlewareContext);
         }
 
-        public static void SetSource(this Handle handle, Handle handleSourse,
+        public static void SetSource(this Handle handle, Handle handleSource,
             IMiddlewareContext middlewareContext)
         {
-            handle.SetSource(new HandleSources.HandleSource(handleSourse), middlewareContext);
+            handle.SetSource(new HandleSources.HandleSource(handleSource), middlewareContext);
         }
 
         public static void SetSource(this Handle handle, BlobUris.BlobUri blobUriSource,

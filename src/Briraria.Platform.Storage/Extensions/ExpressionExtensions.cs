@@ -108,11 +108,11 @@ namespace Briraria.Platform.Storage.Extensions
          value.ThrowExceptionIfNullOrEmpty(operationName);
 
          var efFunctions = Expression.Property(null, typeof(EF), "Functions");
-         var methodinfo = typeof(DbFunctionsExtensions).GetMethod(operationName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null,
+         var methodInfo = typeof(DbFunctionsExtensions).GetMethod(operationName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null,
              new Type[] { typeof(DbFunctions), typeof(string), typeof(string), typeof(string) }, null);
          var escape = Expression.Constant("\\");
 
-         return Expression.Call(methodinfo, efFunctions, member, value, escape);
+         return Expression.Call(methodInfo, efFunctions, member, value, escape);
       }
 
       public static Expression ArrayContains(this Expression member, Expression arrayValue)
@@ -235,8 +235,7 @@ namespace Briraria.Platform.Storage.Extensions
          return serviceProvider =>
          {
             var providerContext = (IDbContext)serviceProvider.GetRequiredService(attribute.DbContextType);
-            var result = (LambdaExpression)methodInfo.Invoke(null, new object[] { providerContext });
-            return result;
+            return (LambdaExpression)methodInfo.Invoke(null, new object[] { providerContext });
          };
       }
 
@@ -261,8 +260,7 @@ namespace Briraria.Platform.Storage.Extensions
          return (serviceProvider, keyRecords) =>
          {
             var providerContext = (IDbContext)serviceProvider.GetRequiredService(attribute.DbContextType);
-            var result = (LambdaExpression)methodInfo.Invoke(null, new object[] { providerContext, keyRecords });
-            return result;
+            return (LambdaExpression)methodInfo.Invoke(null, new object[] { providerContext, keyRecords });
          };
       }
 

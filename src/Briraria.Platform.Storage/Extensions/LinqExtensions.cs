@@ -30,15 +30,15 @@ namespace Briraria.Platform.Storage.Extensions
          }
 
          var processComplete = false;
-         var rootExprenssion = source.Expression;
+         var rootExpression = source.Expression;
          var rootMethodCallExpressions = new Stack<(MethodCallExpression MethodCallExpression, Expression[] Args)>();
          while ( processComplete == false )
          {
             processComplete = true;
-            if ( rootExprenssion is MethodCallExpression rootMethodCallExpression && removableMethodNames.Contains(rootMethodCallExpression.Method.Name) )
+            if ( rootExpression is MethodCallExpression rootMethodCallExpression && removableMethodNames.Contains(rootMethodCallExpression.Method.Name) )
             {
                rootMethodCallExpressions.Push((rootMethodCallExpression, [.. rootMethodCallExpression.Arguments]));
-               rootExprenssion = rootMethodCallExpression.Arguments[0];
+               rootExpression = rootMethodCallExpression.Arguments[0];
                processComplete = false;
             }
          }
@@ -47,14 +47,14 @@ namespace Briraria.Platform.Storage.Extensions
             return modifyRootQuery.Invoke(source);
          }
 
-         var modifiedRootExprenssion = modifyRootQuery.Invoke(source.Provider.CreateQuery<T>(rootExprenssion)).Expression;
+         var modifiedRootExpression = modifyRootQuery.Invoke(source.Provider.CreateQuery<T>(rootExpression)).Expression;
          while ( rootMethodCallExpressions.Count > 0 )
          {
-            var (Method, Args) = rootMethodCallExpressions.Pop();
-            Args[0] = modifiedRootExprenssion;
-            modifiedRootExprenssion = Method.Update(null, Args);
+            var (methodCall, arguments) = rootMethodCallExpressions.Pop();
+            arguments[0] = modifiedRootExpression;
+            modifiedRootExpression = methodCall.Update(null, arguments);
          }
-         return source.Provider.CreateQuery<T>(modifiedRootExprenssion);
+         return source.Provider.CreateQuery<T>(modifiedRootExpression);
       }
 
       public static IQueryable<TEntity> Where<TEntity>(this IQueryable<TEntity> source, ParameterExpression parameterExpression, Expression predicateExpression)

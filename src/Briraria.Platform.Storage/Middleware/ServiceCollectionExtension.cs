@@ -32,17 +32,17 @@ public static class ServiceCollectionExtension
     public static IServiceCollection AddMiddleware(this IServiceCollection collection,
         IConfiguration configuration, string optionsKey, Type middlewareContextType, params Type[] typeArguments)
     {
-        var middlewareMeth = typeof(ServiceCollectionExtension).GetMethod(nameof(AddMiddleware),
+        var addMiddlewareMethod = typeof(ServiceCollectionExtension).GetMethod(nameof(AddMiddleware),
             new[] { typeof(IServiceCollection), typeof(IConfiguration), typeof(string), typeof(bool), typeof(Type[]) })!;
         var isMutation = middlewareContextType == typeof(MutationContext);
-        var curType = middlewareContextType;
+        var contextType = middlewareContextType;
         if ((middlewareContextType.IsGenericType))
         {
             if (!isMutation)
-                curType = middlewareContextType.MakeGenericType(typeArguments);
+                contextType = middlewareContextType.MakeGenericType(typeArguments);
         }
 
-        middlewareMeth!.MakeGenericMethod(curType)
+        addMiddlewareMethod!.MakeGenericMethod(contextType)
             .Invoke(null, new object[] { collection, configuration, optionsKey, isMutation, typeArguments });
 
         return collection;
@@ -140,17 +140,17 @@ public static class ServiceCollectionExtension
         MiddlewareOptions middlewareOptions,
         Type middlewareContextType, params Type[] typeArguments)
     {
-        var middlewareMeth = typeof(ServiceCollectionExtension).GetMethod(nameof(AddMiddleware),
+        var addMiddlewareMethod = typeof(ServiceCollectionExtension).GetMethod(nameof(AddMiddleware),
             new[] { typeof(IServiceCollection), typeof(MiddlewareOptions), typeof(bool), typeof(Type[]) })!;
         var isMutation = middlewareContextType == typeof(MutationContext);
-        var curType = middlewareContextType;
+        var contextType = middlewareContextType;
         if ((middlewareContextType.IsGenericType))
         {
             if (!isMutation)
-                curType = middlewareContextType.MakeGenericType(typeArguments);
+                contextType = middlewareContextType.MakeGenericType(typeArguments);
         }
 
-        middlewareMeth!.MakeGenericMethod(curType)
+        addMiddlewareMethod!.MakeGenericMethod(contextType)
             .Invoke(null, new object[] { collection, middlewareOptions, isMutation, typeArguments });
 
         return collection;

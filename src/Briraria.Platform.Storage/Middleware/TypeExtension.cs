@@ -31,10 +31,10 @@ public static class TypeExtension
 
                 for (var i = 0; i < map.InterfaceMethods.Length; i++)
                 {
-                    var trgtMethod = map.TargetMethods[i];
-                    if (trgtMethod.ReturnType.Name == QueryableType)
+                    var targetMethod = map.TargetMethods[i];
+                    if (targetMethod.ReturnType.Name == QueryableType)
                     {
-                        var entityType = trgtMethod.ReturnType.GenericTypeArguments.First();
+                        var entityType = targetMethod.ReturnType.GenericTypeArguments.First();
                         result.Add(entityType);
                     }
                 }

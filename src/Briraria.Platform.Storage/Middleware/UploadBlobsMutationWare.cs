@@ -25,13 +25,13 @@ public class UploadBlobsMutationWare : IMiddleware<MutationContext>
     /// <inheritdoc />
     public async Task InvokeAsync(MutationContext context, Delegate<MutationContext> next)
     {
-        var blobInfos1 = await GetBlobInfosByHandleSourceType(FileToUploadSaveOrder.BeforeDataSave, context);
-        await UploadBlobInfos(blobInfos1, context);
+        var blobInfosBeforeSave = await GetBlobInfosByHandleSourceType(FileToUploadSaveOrder.BeforeDataSave, context);
+        await UploadBlobInfos(blobInfosBeforeSave, context);
 
         await next(context);
 
-        var blobInfos2 = await GetBlobInfosByHandleSourceType(FileToUploadSaveOrder.AfterDataSave, context);
-        await UploadBlobInfos(blobInfos2, context);
+        var blobInfosAfterSave = await GetBlobInfosByHandleSourceType(FileToUploadSaveOrder.AfterDataSave, context);
+        await UploadBlobInfos(blobInfosAfterSave, context);
     }
 
     private static void SetTransactionIfNeeded(BlobInfo blobInfo, IMiddlewareContext middlewareContext)
@@ -77,8 +77,8 @@ public class UploadBlobsMutationWare : IMiddleware<MutationContext>
     {
         foreach (var (type, blobInfos) in blobInfosByType)
         {
-            var ctInterface = typeof(IBlobUploaderService<>).MakeGenericType(type);
-            var uploader = (IBlobUploaderService)_serviceProvider.GetRequiredService(ctInterface);
+            var uploaderType = typeof(IBlobUploaderService<>).MakeGenericType(type);
+            var uploader = (IBlobUploaderService)_serviceProvider.GetRequiredService(uploaderType);
             await uploader.UploadAsync(blobInfos, middlewareContext);
 
             foreach (var blobInfo in blobInfos)

@@ -76,9 +76,9 @@ public static class SimpleTypeSerializer
             var v = (short)value;
             return WriteKeyValuesPair(SimpleTypeDiscriminator.Short, v.ToString(CultureInfo.InvariantCulture));
         }
-        if (value is string v1)
+        if (value is string text)
         {
-            return WriteKeyValuesPair(SimpleTypeDiscriminator.String, StringEscaper.Encode(v1, Separator));
+            return WriteKeyValuesPair(SimpleTypeDiscriminator.String, StringEscaper.Encode(text, Separator));
         }
         if (value is TimeSpan)
         {

@@ -4,8 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Briraria.Platform.Storage.EntityFrameworkCore.Migrations;
 
-public class
-    MigrationNameGenerator(ILogger<MigrationNameGenerator> logger) : IMigrationNameGenerator
+public class MigrationNameGenerator(ILogger<MigrationNameGenerator> logger) : IMigrationNameGenerator
 {
     public string GenerateUniqueMigrationName(DbContext context, string name)
     {
