@@ -31,8 +31,8 @@ public class ChangeTrackerIndexDefault : IChangeTrackerIndex
                 AddEntryToIndex(_indexIncludingBaseAndExtensions, interfaceType, brirariaEntry, entry);
             else
             {
-                var platformEntityEntry = (PlatformEntityEntry)Activator.CreateInstance(typeof(PlatformEntityEntry<>).MakeGenericType(interfaceType), entry);
-                AddEntryToIndex(_indexIncludingBaseAndExtensions, interfaceType, platformEntityEntry, entry);
+                var brirariaInterfaceEntry = (PlatformEntityEntry)Activator.CreateInstance(typeof(PlatformEntityEntry<>).MakeGenericType(interfaceType), entry);
+                AddEntryToIndex(_indexIncludingBaseAndExtensions, interfaceType, brirariaInterfaceEntry, entry);
             }
         }
     }
@@ -61,8 +61,8 @@ public class ChangeTrackerIndexDefault : IChangeTrackerIndex
                 UpdateEntryInIndex(_indexIncludingBaseAndExtensions, interfaceType, brirariaEntry, entry);
             else
             {
-                var platformEntityEntry = (PlatformEntityEntry)Activator.CreateInstance(typeof(PlatformEntityEntry<>).MakeGenericType(interfaceType), entry);
-                UpdateEntryInIndex(_indexIncludingBaseAndExtensions, interfaceType, platformEntityEntry, entry);
+                var brirariaInterfaceEntry = (PlatformEntityEntry)Activator.CreateInstance(typeof(PlatformEntityEntry<>).MakeGenericType(interfaceType), entry);
+                UpdateEntryInIndex(_indexIncludingBaseAndExtensions, interfaceType, brirariaInterfaceEntry, entry);
             }
         }
     }
