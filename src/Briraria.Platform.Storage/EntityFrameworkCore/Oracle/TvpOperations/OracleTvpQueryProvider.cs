@@ -1,14 +1,5 @@
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Query;
-using System.Linq;
-using Microsoft.EntityFrameworkCore.Diagnostics;
-using System.Data.Common;
-using Microsoft.EntityFrameworkCore.Design;
-using System;
-using System.Collections.Generic;
-using Oracle.ManagedDataAccess.Client;
-using System.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations;
 using Briraria.Platform.Storage.EntityFrameworkCore.TvpOperations.Extensions;
 
